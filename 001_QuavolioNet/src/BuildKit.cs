@@ -49,7 +49,7 @@ public static class BuildKit
    /// declared between its bounds.
    /// </summary>
    public static bool IsPiece(StructureKind k) =>
-      k is >= StructureKind.WoodFoundation and <= StructureKind.WoodDoorway or StructureKind.CampfireLit or StructureKind.WoodSteps or >= StructureKind.Workbench1 and <= StructureKind.ResearchBench;
+      k is >= StructureKind.WoodFoundation and <= StructureKind.Campfire or StructureKind.CampfireLit or StructureKind.WoodSteps or >= StructureKind.Workbench1 and <= StructureKind.ResearchBench;
 
    static bool IsCell(StructureKind k) => k is StructureKind.WoodFoundation or StructureKind.WoodFloor or StructureKind.WoodRoof;
    static bool IsStandOn(StructureKind k) => k is StructureKind.WoodFoundation or StructureKind.WoodFloor;

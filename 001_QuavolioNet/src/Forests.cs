@@ -16,10 +16,10 @@ public struct Tree
     public float X, Y, Z, Yaw, Scale;
 
     /// <summary>Trunk radius, scaled.</summary>
-    public float TrunkRadius => (Kind >= TreeKind.WildpinA ? 0.18f : Kind >= TreeKind.Copse ? 0.42f : 0.35f) * Scale;
+    public float TrunkRadius => (Kind >= TreeKind.HawthornA ? 0.18f : Kind >= TreeKind.OakA ? 0.42f : 0.35f) * Scale;
 
     /// <summary>Rough radius of the crown, scaled.</summary>
-    public float CrownRadius => (Kind >= TreeKind.WildpinA ? 1.6f : Kind >= TreeKind.Copse ? 3f : 1.7f) * Scale;
+    public float CrownRadius => (Kind >= TreeKind.HawthornA ? 1.6f : Kind >= TreeKind.OakA ? 3f : 1.7f) * Scale;
 }
 
 /// <summary>

@@ -1,14 +1,5 @@
 namespace Quavolio.Net;
 
-/// <summary>What the player has pressed.</summary>
-[System.Flags]
-public enum InputButtons : byte
-{
-    None   = 0,
-    Attack = 1 << 0,
-    Act    = 1 << 1,
-}
-
 /// <summary>
 /// One tick of player intent.
 ///

@@ -31,7 +31,7 @@ namespace Quavolio.Net
                 _sin[r] = MathF.Sin(rocks[r].Yaw);
 
                 // The shape's own dimensions decide how many grid cells the rock reaches into.
-                var shape = RockShapes.All[rocks[r].Kind];
+                var shape = RockShapes.All[(int)rocks[r].Kind];
                 // Shapes are sampled in 0.5 m cells running from X0 to X0 + Nx * 0.5. The farther
                 // end on each axis bounds the rock, and reach adds 1 m on top of that diagonal.
                 float mx = MathF.Max(MathF.Abs(shape.X0), MathF.Abs(shape.X0 + shape.Nx * 0.5f));
@@ -477,7 +477,7 @@ namespace Quavolio.Net
             // construction.
             float lx = dx * _cos[i] - dz * _sin[i];
             float lz = dx * _sin[i] + dz * _cos[i];
-            var shape = RockShapes.All[r.Kind];
+            var shape = RockShapes.All[(int)r.Kind];
             // Local axes are negated before indexing, matching the model-to-world turn used for
             // buildings and places.
             int c = (int)MathF.Floor((-lx - shape.X0) / 0.5f);
@@ -485,7 +485,7 @@ namespace Quavolio.Net
             if (c < 0 || k < 0 || c >= shape.Nx || k >= shape.Nz) return false;
 
             // Whether a body is answering a rock depends on how high its feet are when it arrives.
-            byte top = _tops[r.Kind][k * shape.Nx + c];
+            byte top = _tops[(int)r.Kind][k * shape.Nx + c];
             // A zero top means that cell of the shape has no rock.
             if (top == 0) return false;
             // Top is counted in 0.1 m units, here ClimbRadius. A top of 12 stands 1.2 m above the

@@ -169,7 +169,7 @@ namespace Quavolio.Net
 
         /// <summary>the rooms of each place: (minX, minZ, maxX, maxZ, indoors), the insides of
         /// its walls first and then the open ground around it</summary>
-        public static readonly (float X0, float Z0, float X1, float Z1, bool Indoors)[][] Rooms =
+        public static readonly (float MinX, float MinY, float MaxX, float MaxY, bool Roofed)[][] Rooms =
             new (float, float, float, float, bool)[][]
             {
                 new (float, float, float, float, bool)[] { (-2.75f, -2, 2.75f, 2, true) },   // the cabin

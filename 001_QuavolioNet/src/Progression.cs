@@ -132,10 +132,10 @@ namespace Quavolio.Net
         /// ceiling and roof in any but stone, everything else only in wood</summary>
         public static bool CanTier(StructureKind k, BuildTier t) => k switch
         {
-            StructureKind.WoodFoundation or StructureKind.WoodWall or StructureKind.WoodWindowWall
-                or StructureKind.WoodWindow or StructureKind.WoodGateway or StructureKind.WoodTriangleFoundation
+            StructureKind.WoodFoundation or StructureKind.WoodWall or StructureKind.WoodDoorway
+                or StructureKind.WoodFloor
                 or StructureKind.WoodSteps => true,
-            StructureKind.WoodCeiling or StructureKind.WoodRoof => t != BuildTier.Stone,
+            StructureKind.WoodRoof => t != BuildTier.Stone,
             StructureKind.WoodDoor or StructureKind.WoodDoorOpen => t == BuildTier.Wood,
             _ => t == BuildTier.Wood,
         };
@@ -149,9 +149,9 @@ namespace Quavolio.Net
         /// <summary>what an upgrade to a tier costs for a piece that takes 15 wood</summary>
         static (StructureKind, int)[] WallUpgrade(BuildTier t) => t switch
         {
-            BuildTier.Stone => new[] { (StructureKind.ScrapMetal, 300) },
-            BuildTier.Metal => new[] { (StructureKind.FusedExplosiveBox, 200) },
-            BuildTier.Reinforced => new[] { (StructureKind.FusedExplosiveBox, 40), (StructureKind.ExplosiveAmmo, 20), (StructureKind.Charcoal, 10) },
+            BuildTier.Stone => new[] { (StructureKind.Stone, 300) },
+            BuildTier.Metal => new[] { (StructureKind.MetalFragments, 200) },
+            BuildTier.Reinforced => new[] { (StructureKind.MetalFragments, 40), (StructureKind.MachineParts, 20), (StructureKind.Scrap, 10) },
             _ => Array.Empty<(StructureKind, int)>(),
         };
 

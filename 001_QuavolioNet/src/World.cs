@@ -1,21 +1,5 @@
 namespace Quavolio.Net;
 
-/// <summary>What a scatter is, and therefore how it's read.</summary>
-public enum ScatterKind : byte
-{
-    /// <summary>Bush too spread and tangled to crawl through - climb, hack, or burn it.</summary>
-    GorseBush = 0,
-    Gorse     = 1,
-
-    /// <summary>A young tree, still close enough to brush off.</summary>
-    Sapling = 2,
-    Fir     = 3,
-
-    /// <summary>A long trunk lying low, full of branches and clefts; sits a little proud of the ground.</summary>
-    FallenOak    = 4,
-    FallenSpruce = 5,
-}
-
 /// <summary>
 /// One growth in the ground: a bush to climb or cut, or a tree still close
 /// enough to brush off. Blocks like an object, not like a house.
@@ -29,8 +13,8 @@ public struct Scatter
     /// Both checks rest on enum order: logs are 4 and up, gorse 0 and 1, so new kinds must keep
     /// these ranges.
     /// </summary>
-    public bool IsLog   => Kind >= ScatterKind.FallenOak;
-    public bool IsGorse => Kind <= ScatterKind.Gorse;
+    public bool IsLog   => Kind >= ScatterKind.FallenSpruce;
+    public bool IsGorse => Kind <= ScatterKind.GorseB;
 
     /// <summary>
     /// Example: gorse at Scale 2 has Radius 1.8 and SolidRadius 1.44.
