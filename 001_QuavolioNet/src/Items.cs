@@ -165,4 +165,7 @@ public static class Items
         foreach (var def in All) index[(byte)def.Kind] = def;
         return index;
     }
+
+    /// <summary>The entry for a kind, or default(ItemDef) for a kind that is no item.</summary>
+    public static ItemDef Get(StructureKind kind) => ByKind[(byte)kind];
 }

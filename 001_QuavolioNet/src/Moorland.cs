@@ -98,7 +98,7 @@ namespace Quavolio.Net
                     // Each building is listed in every 32 m cell its reach box touches. A 20 × 10
                     // m footprint has a half-diagonal of about 11.2 m, so its reach is about 15.2
                     // m.
-                    var reach = MathF.Sqrt(b.Size.X * b.Size.X + b.Size.Z * b.Size.Z) / 2f + 4f;
+                    var reach = MathF.Sqrt(b.Size.L * b.Size.L + b.Size.W * b.Size.W) / 2f + 4f;
                     for (var az = Big(b.Z - reach); az <= Big(b.Z + reach); az++)
                         for (var ax = Big(b.X - reach); ax <= Big(b.X + reach); ax++)
                             (_buildingGrid[az * BigDim + ax] ??= new List<int>()).Add(bi);
@@ -147,7 +147,7 @@ namespace Quavolio.Net
                 foreach (var bi in grid)
                 {
                     var b = _buildings[bi];
-                    var reach = MathF.Sqrt(b.Size.X * b.Size.X + b.Size.Z * b.Size.Z) / 2f + margin;
+                    var reach = MathF.Sqrt(b.Size.L * b.Size.L + b.Size.W * b.Size.W) / 2f + margin;
                     if (Dist(x, z, b.X, b.Z) < reach) return true;
                 }
                 return false;

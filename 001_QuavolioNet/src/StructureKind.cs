@@ -4,7 +4,8 @@ namespace Quavolio.Net;
 
 public enum StructureKind : byte
 {
-    // Kind 0 stays unused.
+    // Kind 0 is no structure: an empty hand, nothing in reach.
+    None = 0,
     Foundation = 0x1,
     Wall = 0x2,
     Doorway = 0x3,

@@ -43,7 +43,7 @@ public sealed class WorldFile
     public Tree[] Trees;
     public Building[] Buildings;
     public Place[] Places;
-    public (float X, float Z, float Yaw, float Length)[] Walls;
+    public (float X, float Z, float Y, float Yaw)[] Walls;
     public Moorland.Placed Moor;
     public Farmland.Placed Farm;
 
@@ -311,15 +311,15 @@ public sealed class WorldFile
     /// Four floats a wall after the count, so 3 walls take 4 + 48 = 52 bytes before deflating.
     /// </summary>
     static void Save(BinaryWriter w,
-                     (float X, float Z, float Yaw, float Length)[] walls)
+                     (float X, float Z, float Y, float Yaw)[] walls)
     {
         w.Write(walls.Length);
-        foreach (var c in walls) { w.Write(c.X); w.Write(c.Z); w.Write(c.Yaw); w.Write(c.Length); } 
+        foreach (var c in walls) { w.Write(c.X); w.Write(c.Z); w.Write(c.Y); w.Write(c.Yaw); } 
     }
 
-    static (float X, float Z, float Yaw, float Length)[] LoadWalls(BinaryReader r)
+    static (float X, float Z, float Y, float Yaw)[] LoadWalls(BinaryReader r)
     {
-        var walls = new (float X, float Z, float Yaw, float Length)[r.ReadInt32()];
+        var walls = new (float X, float Z, float Y, float Yaw)[r.ReadInt32()];
         for (int i = 0; i < walls.Length; i++)
             walls[i] = (r.ReadSingle(), r.ReadSingle(), r.ReadSingle(), r.ReadSingle());
         return walls;
