@@ -52,7 +52,7 @@ namespace Quavolio.Client
             // and note what kind of loot it was.
             if (t < 4f)
             {
-                if (_client.InReach != ItemKind.None) _sawLoot = ItemKinds.Name(_client.InReach);
+                if (_client.InReach != StructureKind.None) _sawLoot = ItemKinds.Name(_client.InReach);
                 // Use is held only after 1.5 s, so there is a moment to stand before acting.
                 return new PlayerIntent { Use = t > 1.5f };
             }
@@ -79,7 +79,7 @@ namespace Quavolio.Client
             // Crouching 3 s of every 13.
             intent.Crouch = t % 13f > 10f;
             // Only while alive, so a dead avatar does not keep pressing Use.
-            if (_client.InReach != ItemKind.None && _client.Player.Health > 0)
+            if (_client.InReach != StructureKind.None && _client.Player.Health > 0)
             {
                 _sawLoot = ItemKinds.Name(_client.InReach);
                 intent.Use = true;
@@ -96,12 +96,12 @@ namespace Quavolio.Client
                 var v = _client.Vitals;
                 // Water is chosen only when vitals are known and water is strictly lower. A tie or
                 // unknown vitals gives food.
-                var want = v.Known && v.Water < v.Food ? StructureKind.Water : StructureKind.Food;
+                var want = v.Known && v.Water < v.Food ? StructureKind.WaterBottle : StructureKind.TinnedFood;
                 var slot = _client.Hotbar.SlotOf(want);
                 // If that slot is missing or empty, the other kind is tried; nothing is pressed
                 // unless the slot holds at least one.
                 if (slot < 0 || _client.HotbarCount(slot) == 0)
-                    slot = _client.Hotbar.SlotOf(want == StructureKind.Water ? StructureKind.Food : StructureKind.Water);
+                    slot = _client.Hotbar.SlotOf(want == StructureKind.WaterBottle ? StructureKind.TinnedFood : StructureKind.WaterBottle);
                 if (slot >= 0 && _client.HotbarCount(slot) > 0) _client.PressHotbar(slot);
             }
 
@@ -131,14 +131,11 @@ namespace Quavolio.Client
                     { _client.Craft(r); break; }
             }
 
-            // Hold a building piece for part of every thirty seconds and place it where the
-            // preview allows.
-            var held = _client.Count(StructureKind.Foundation) > 0 ? StructureKind.Foundation
-                : _client.Count(StructureKind.Wall) > 0 ? StructureKind.Wall
-                : _client.Count(StructureKind.Floor) > 0 ? StructureKind.Floor
-                : StructureKind.None;
-            // Building runs 8 s of every 30, from 22 to 30 s, 52 to 60 s and so on. It needs a
-            // piece in stock; foundation is preferred, then wall, then floor.
+            // Hold the hammer for part of every thirty seconds and place its piece where the
+            // preview allows. Pieces are never in the bag: the hammer builds them out of wood.
+            var held = _client.Count(StructureKind.Hammer) > 0 ? StructureKind.Hammer : StructureKind.None;
+            // Building runs 8 s of every 30, from 22 to 30 s, 52 to 60 s and so on. It needs the
+            // hammer in the bag; the preview refuses a piece the wood can't pay for.
             var building = held != StructureKind.None && t % 30f > 22f;
             // The piece is activated and put away once, on entering and leaving the window, not
             // every frame.

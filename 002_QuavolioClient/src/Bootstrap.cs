@@ -12,7 +12,7 @@ namespace Quavolio.Client
             if (Object.FindAnyObjectByType<GameClient>() != null || Shell.Instance != null) return;
             ClientOptions opt = ClientOptions.FromCommandLine();
             // A test run leaves the player's own settings exactly as they are.
-            Settings.Load(saveDefaults: !opt.Autopilot && string.IsNullOrEmpty(opt.Showcase));
+            Settings.Load(keep: !opt.Autopilot && string.IsNullOrEmpty(opt.Showcase));
             GameObject go = new GameObject("Quavolio");
             // A showcase wins over autopilot, and autopilot wins over the normal shell.
             if (!string.IsNullOrEmpty(opt.Showcase))

@@ -72,17 +72,17 @@ namespace Quavolio.Client
             ConnectionProblem problem;
             switch (why)
             {
-                case DisconnectReason.Full:     problem = ConnectionProblem.Full; break;
+                case DisconnectReason.ServerFull: problem = ConnectionProblem.Full; break;
                 case DisconnectReason.Stopping: problem = ConnectionProblem.Stopping; break;
 
                 // "Refused us" rather than "a different build": there is
                 // nothing a player can do about which build the server runs.
-                case DisconnectReason.BadProtocol:
+                case DisconnectReason.OtherVersion:
                     // A version above ours, 11, means the server is newer. Anything else reads as
                     // it being older.
                     problem = serverVersion > 11
-                            ? ConnectionProblem.BuildIsNewer
-                            : ConnectionProblem.BuildIsOlder;
+                            ? ConnectionProblem.NewerServer
+                            : ConnectionProblem.OlderServer;
                     break;
 
                 default: problem = ConnectionProblem.Removed; break;
@@ -107,7 +107,7 @@ namespace Quavolio.Client
 
             // A server that does not know us says goodbye, and that is said as such.
             if (data[3] == (byte)PacketType.Disconnect)
-                Refused(DisconnectReason.BadProtocol, data[2]);
+                Refused(DisconnectReason.OtherVersion, data[2]);
             // Any marked packet of another version is swallowed, so Handle never parses it in our
             // format. Only a goodbye among them sets the refusal.
             return true;
@@ -272,7 +272,7 @@ namespace Quavolio.Client
         public BuildGhost Ghost => _ghost;
         BuildGhost _ghost;
 
-        public StructureKind HammerPiece { get; private set; } = StructureKind.Foundation;
+        public StructureKind HammerPiece { get; private set; } = StructureKind.WoodFoundation;
 
         public void PickPiece(StructureKind k)
         {
@@ -302,14 +302,14 @@ namespace Quavolio.Client
             if (now - _lastClaimAsk < 1f) return;
             foreach (StructureState p in near)
             {
-                if (p.Kind != StructureKind.BuildingPost) continue;
+                if (p.Kind != StructureKind.ClaimPost) continue;
                 if (_onList.ContainsKey(p.Id)) continue;
                 if (_askedAt.TryGetValue(p.Id, out float last) && now - last < AskAgainAfter) continue;
 
                 _askedAt[p.Id] = now;
                 _lastClaimAsk = now;
                 var w = new PacketWriter(_sendBuffer);
-                w.Header(PacketType.ClaimInfo);
+                w.Header(PacketType.Claim);
                 w.U8((byte)ClaimAction.Ask);
                 w.U32(p.Id);
                 _net.Send(w.Written);
@@ -342,7 +342,7 @@ namespace Quavolio.Client
                 for (int dx = Math.Max(0, cx - 1); dx <= Math.Min(StructureDim - 1, cx + 1); dx++)
                     if (_cells.TryGetValue(dz * StructureDim + dx, out CellBuffer cb))
                         foreach (var p in cb.Pieces)
-                            if (!ItemKinds.IsLoot(p.Kind) && p.Kind != StructureKind.StorageBox)
+                            if (!ItemKinds.IsLoot(p.Kind) && p.Kind != StructureKind.Bag)
                                 _near.Add(p);
             return _near;
         }
@@ -428,7 +428,7 @@ namespace Quavolio.Client
         public bool NearLitFire()
         {
             foreach (StructureState p in NearPieces())
-                if (p.Kind == StructureKind.Campfire)
+                if (p.Kind == StructureKind.CampfireLit)
                 {
                     float dx = p.X - _player.X, dz = p.Z - _player.Z, dy = p.Y - _player.Y;
                     if (dx * dx + dz * dz + dy * dy <= 3f * 3f) return true;
@@ -552,7 +552,7 @@ namespace Quavolio.Client
 
             var p = _ghost.Piece;
             var w = new PacketWriter(_sendBuffer);
-            w.Header(PacketType.Build);
+            w.Header(PacketType.Place);
             w.U8((byte)kind);
             w.U16(Quant.Pos(p.X));
             w.U16(Quant.Pos(p.Z));
@@ -618,7 +618,7 @@ namespace Quavolio.Client
 
         const float DoorReach = 2f, PostReach = 3f, FireReach = 2f;
         /// <summary>An empty drink container.</summary>
-        const StructureKind EmptyJerryCan = StructureKind.Canteen;
+        const StructureKind EmptyJerryCan = StructureKind.EmptyJerryCan;
         /// <summary>Wood a fire takes at a time.</summary>
         const int WoodPerLoad = 5;
 
@@ -638,7 +638,7 @@ namespace Quavolio.Client
             foreach (StructureState p in NearPieces())
             {
                 float reach = Pieces.IsDoor(p.Kind) ? DoorReach
-                            : p.Kind == StructureKind.BuildingPost ? PostReach
+                            : p.Kind == StructureKind.ClaimPost ? PostReach
                             : Pieces.IsCampfire(p.Kind) ? FireReach
                             : Progression.IsBench(p.Kind) ? 3f : 0f;
                 if (reach == 0f) continue;
@@ -669,13 +669,13 @@ namespace Quavolio.Client
 
                 Prompt = _promptKind switch
                 {
-                    StructureKind.DoorOpen => $"{keyLabel}Shut the door",
-                    StructureKind.DoorShut => $"{keyLabel}Open the door",
-                    StructureKind.BuildingPost => $"{keyLabel}Claim post",
+                    StructureKind.WoodDoorOpen => $"{keyLabel}Shut the door",
+                    StructureKind.WoodDoor => $"{keyLabel}Open the door",
+                    StructureKind.ClaimPost => $"{keyLabel}Claim post",
                     StructureKind.ResearchBench => $"{keyLabel}Research bench",
                     StructureKind.Workbench1 or StructureKind.Workbench2 or StructureKind.Workbench3
                         => $"{keyLabel}Workbench level {Progression.BenchLevel(_promptKind)}",
-                    StructureKind.Campfire => hasWood ? $"{keyLabel}Add wood" : "Lit campfire. Cook from the crafting list",
+                    StructureKind.CampfireLit => hasWood ? $"{keyLabel}Add wood" : "Lit campfire. Cook from the crafting list",
                     _ => hasWood ? $"{keyLabel}Light the fire" : $"The fire's out. It takes {WoodPerLoad} wood to light",
                 };
                 return;
@@ -692,7 +692,7 @@ namespace Quavolio.Client
             if (FreshWater.InReach(_world.Land, px, pz, _player.Yaw))
             {
                 if (Vitals.Water < 100) Prompt = UseKey + "Drink";
-                else if (Count(StructureKind.Bottle) > 0) Prompt = UseKey + "Fill a bottle";
+                else if (Count(StructureKind.EmptyBottle) > 0) Prompt = UseKey + "Fill a bottle";
                 else if (Count(EmptyJerryCan) > 0) Prompt = UseKey + "Fill the jerry can";
             }
         }
@@ -753,7 +753,7 @@ namespace Quavolio.Client
 
             // Use opens the screen that fits the piece, but not while that screen is already open.
             // Doors and fires do nothing here.
-            if (_promptKind == StructureKind.BuildingPost && !ClaimOpen)
+            if (_promptKind == StructureKind.ClaimPost && !ClaimOpen)
             {
                 OpenClaim(_promptPiece);
                 return;
@@ -811,7 +811,7 @@ namespace Quavolio.Client
             Vector3 eyeF = _cam.transform.position;
             foreach (StructureState p in NearPieces())
             {
-                if (p.Kind != StructureKind.Campfire) continue;
+                if (p.Kind != StructureKind.CampfireLit) continue;
                 Vector3 c = new Vector3(p.X, p.Y, p.Z);
                 if ((c - eyeF).sqrMagnitude >= LightsWithin * LightsWithin) continue;
                 _lightAt.Add((new Vector3(p.X, p.Y + 0.5f, p.Z), false, p.Id));
@@ -1316,10 +1316,10 @@ namespace Quavolio.Client
                 case PacketType.Snapshot:
                     HandleSnapshot(ref r, now);
                     return;
-                case PacketType.Cell:
+                case PacketType.CellData:
                     HandleCell(ref r);
                     return;
-                case PacketType.Patch:
+                case PacketType.CellPatch:
                     HandlePatch(ref r);
                     return;
                 case PacketType.Inventory:
@@ -1874,7 +1874,7 @@ namespace Quavolio.Client
         public void SendClaim(ClaimAction action)
         {
             var w = new PacketWriter(_sendBuffer);
-            w.Header(PacketType.ClaimInfo);
+            w.Header(PacketType.Claim);
             w.U8((byte)action);
             w.U32(Claim.PostId);
             _net.Send(w.Written);
@@ -1926,7 +1926,7 @@ namespace Quavolio.Client
                         Symptoms.Cough(v.Root.transform.position, false);
                     return;
                 }
-                case PacketType.ClaimInfo:
+                case PacketType.Claim:
                 {
                     uint post = r.U32();
                     byte authorised = r.U8();
@@ -1953,7 +1953,7 @@ namespace Quavolio.Client
                     }
                     return;
                 }
-                case PacketType.Names:
+                case PacketType.PlayerName:
                     ReadNames(ref r);
                     return;
                 case PacketType.Blueprints:
@@ -2399,7 +2399,7 @@ namespace Quavolio.Client
                     if (!_cells.TryGetValue(dz * StructureDim + dx, out CellBuffer cb)) continue;
                     foreach (StructureState p in cb.Pieces)
                     {
-                        if (p.Kind != StructureKind.StorageBox) continue;
+                        if (p.Kind != StructureKind.Bag) continue;
                         if (Mathf.Abs(p.Y - _player.Y) > BagReachHeight) continue;
 
                         float ox = p.X - px, oz = p.Z - pz;
@@ -2410,7 +2410,7 @@ namespace Quavolio.Client
                         if (score < best)
                         {
                             best = score;
-                            InReach = StructureKind.StorageBox;
+                            InReach = StructureKind.Bag;
                             _inReachScore = score;
                         }
                     }
@@ -2684,7 +2684,7 @@ namespace Quavolio.Client
 
         static bool IsSetCharge(StructureKind k)
         {
-            return k == StructureKind.SetSatchel || k == StructureKind.SetExplosive;
+            return k == StructureKind.CrudeChargeSet || k == StructureKind.StrongChargeSet;
         }
 
         void UpdateRaid(float now)
@@ -2805,14 +2805,14 @@ namespace Quavolio.Client
             string clip;
             switch (kind)
             {
-                case SoundKind.Shotgun: clip = "gunshot-shotgun"; break;
-                case SoundKind.Pistol: clip = "gunshot-pistol"; break;
-                case SoundKind.Rifle: clip = "gunshot-rifle"; break;
-                case SoundKind.Assault: clip = "gunshot-assault"; break;
-                case SoundKind.Smg: clip = "gunshot-smg"; break;
-                case SoundKind.Revolver: clip = "gunshot-revolver"; break;
+                case SoundKind.GunshotShotgun: clip = "gunshot-shotgun"; break;
+                case SoundKind.GunshotPistol: clip = "gunshot-pistol"; break;
+                case SoundKind.GunshotRifle: clip = "gunshot-rifle"; break;
+                case SoundKind.GunshotAssault: clip = "gunshot-assault"; break;
+                case SoundKind.GunshotSmg: clip = "gunshot-smg"; break;
+                case SoundKind.GunshotRevolver: clip = "gunshot-revolver"; break;
                 case SoundKind.Explosion: clip = "explosion"; break;
-                case SoundKind.SmallExplosion: clip = "explosion-small"; break;
+                case SoundKind.ExplosionSmall: clip = "explosion-small"; break;
                 case SoundKind.MeleeHit: clip = "melee-hit"; break;
                 case SoundKind.MeleeHitPiece: clip = "melee-hit-piece"; break;
                 case SoundKind.PieceBreak: clip = "piece-break"; break;
@@ -2956,12 +2956,12 @@ namespace Quavolio.Client
             switch (land.Cover.Main(x, z))
             {
                 case CoverKind.Heather:
-                case CoverKind.Bilberry:
+                case CoverKind.Gorse:
                 case CoverKind.Bracken:
                     return "footstep-heather";
-                case CoverKind.Bog: return "footstep-wet";
-                case CoverKind.Track: return "footstep-earth";
-                case CoverKind.Rock: return "footstep-stone";
+                case CoverKind.Rushes: return "footstep-wet";
+                case CoverKind.Earth: return "footstep-earth";
+                case CoverKind.Stone: return "footstep-stone";
                 default: return "footstep-grass";
             }
         }
@@ -3039,15 +3039,15 @@ namespace Quavolio.Client
             }
             if (!added && Pieces.IsDoor(was.Kind) && Pieces.IsDoor(now.Kind) && was.Kind != now.Kind)
             {
-                Audio.Play(now.Kind == StructureKind.DoorOpen ? "door-open" : "door-shut", at, 1f);
+                Audio.Play(now.Kind == StructureKind.WoodDoorOpen ? "door-open" : "door-shut", at, 1f);
                 return;
             }
-            if (added && now.Kind == StructureKind.Campfire)
+            if (added && now.Kind == StructureKind.CampfireLit)
             {
                 Audio.Play("fire-light", at, 1f);
                 return;
             }
-            if (added && BuildKit.IsPiece(now.Kind) && now.Kind != StructureKind.FirePit)
+            if (added && BuildKit.IsPiece(now.Kind) && now.Kind != StructureKind.Campfire)
                 Audio.Play("build-place", at, 1f);
         }
 

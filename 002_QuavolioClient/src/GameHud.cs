@@ -696,7 +696,7 @@ public sealed class GameHud
         var list = Controls.KeyName(GameAction.PieceList);
         // What the keys do, which changes once a piece is being put down.
         Shadowed(new UnityEngine.Rect(x - Width, y, Width, BarRow),
-                 c.Placing == HammerHit.None
+                 c.Placing == StructureKind.None
                      ? $"{fire} to build, {turn} to turn, {list} for pieces"
                      : $"{fire} to put it down, {turn} to turn it",
                  _hintRight);
@@ -710,7 +710,7 @@ public sealed class GameHud
         }
         // What this piece will cost, so you can see why a build failed before you
         // make the trip, and in red when you cannot pay for it.
-        var recipe = c.Placing == HammerHit.None ? Recipes.CostOf(c.GhostPiece) : null;
+        var recipe = c.Placing == StructureKind.None ? Recipes.CostOf(c.GhostPiece) : null;
         if (recipe != null)
         {
             Coloured(new UnityEngine.Rect(x - Width, y, Width, BarRow),
@@ -724,7 +724,7 @@ public sealed class GameHud
                  _ammo);
         // Aiming at a piece shows what it is and whether it can be upgraded,
         // because two tiers of the same wall look identical until they start to.
-        if (c.Placing == HammerHit.None && c.AimingAtPiece)
+        if (c.Placing == StructureKind.None && c.AimingAtPiece)
         {
             var aimed = c.AimedPiece;
             var name = Quavolio.Net.Progression.PieceName(aimed.Kind, aimed.Tier);
@@ -780,7 +780,7 @@ public sealed class GameHud
                                   Items.Name(kind), _rowName);
             Quavolio.Net.Recipe made = default;
             // If no recipe is found, the workbench level shows as 0.
-            var bench = Quavolio.Net.Progression.RecipeFor(kind, ref made) ? made.Bench : 0;
+            var bench = Quavolio.Net.Progression.RecipeFor(kind, out made) ? made.Bench : 0;
             var cost = known
                 ? $"Known, made at a level {bench} workbench"
                 : $"{Quavolio.Net.Progression.ResearchScrap(kind)} scrap and one {Items.Name(kind).ToLowerInvariant()}";
@@ -1365,7 +1365,7 @@ public sealed class GameHud
         {
             if (UnityEngine.GUI.Button(new UnityEngine.Rect(left, y, 136, CraftRow), "Take me off", _button))
             {
-                c.SendClaim(Quavolio.Net.ClaimAction.Deauthorise);
+                c.SendClaim(Quavolio.Net.ClaimAction.Leave);
             }
             if (UnityEngine.GUI.Button(new UnityEngine.Rect(left + 136 + gap, y, 136, CraftRow), "Clear the list", _button))
             {

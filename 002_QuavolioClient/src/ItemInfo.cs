@@ -25,7 +25,7 @@ namespace Quavolio.Client
             StructureKind ammo = Items.AmmoFor(k);
             if (ammo != 0) out_.Add("Fires " + ItemKinds.Name(ammo).ToLowerInvariant());
             // Shown only when the tool gets more wood or stone than bare hands (kind 0) do.
-            if (d.Use == ItemUse.AxeSwing && (Gathering.Wood(k) > Gathering.Wood(0) || Gathering.Stone(k) > Gathering.Stone(0)))
+            if (d.Use == ItemUse.Hold && (Gathering.Wood(k) > Gathering.Wood(0) || Gathering.Stone(k) > Gathering.Stone(0)))
                 out_.Add($"Gets {Gathering.Wood(k)} wood from a tree and {Gathering.Stone(k)} stone from a rock each swing");
             if (k == StructureKind.Hammer) out_.Add("Builds base pieces, right click one to upgrade it");
             if (Items.IsCharge(k)) out_.Add("Hold it right by a wall or door and fire to stick it on, it goes off 10 s later");

@@ -26,19 +26,22 @@ namespace Quavolio.Client
         /// </summary>
         static ItemUse Use(StructureKind k) => ItemKinds.IsLoot(k) ? Quavolio.Net.Items.Get(k).Use : ItemUse.None;
 
-        public static bool IsAmmo(StructureKind k) => k == StructureKind.Cartridges || k == StructureKind.PistolRounds;
+        public static bool IsAmmo(StructureKind k) => k == StructureKind.Shells || k == StructureKind.PistolRounds;
 
         /// <summary>A gun, or a weapon that is swung.</summary>
-        public static bool IsWeapon(StructureKind k) => AmmoFor(k) != 0 || k == StructureKind.FireAxe || k == StructureKind.PoisonedBlade;
+        public static bool IsWeapon(StructureKind k) => AmmoFor(k) != 0 || k == StructureKind.FireAxe || k == StructureKind.Machete;
 
         /// <summary>A charge to plant on a wall or door.</summary>
-        public static bool IsCharge(StructureKind k) => k == StructureKind.SettlerCharge || k == StructureKind.RaiderCharge;
+        public static bool IsCharge(StructureKind k) => k == StructureKind.CrudeCharge || k == StructureKind.StrongCharge;
 
         /// <summary>Carried in the hand and swung.</summary>
-        public static bool IsHoldable(StructureKind k) => Use(k) == ItemUse.AxeSwing;
+        public static bool IsHoldable(StructureKind k) => Use(k) == ItemUse.Hold;
 
         /// <summary>Held and then put down somewhere.</summary>
         public static bool IsPlaceable(StructureKind k) => Use(k) == ItemUse.Place;
+
+        /// <summary>Used where it stands, for what it does to the body.</summary>
+        public static bool IsUsable(StructureKind k) => ItemKinds.IsLoot(k) && Quavolio.Net.Items.Get(k).Usable;
 
         /// <summary>Belongs in a hotbar slot at all: used where it stands, carried and swung, or set down as something.</summary>
         public static bool BelongsOnHotbar(StructureKind k) => IsHoldable(k) || IsUsable(k) || IsPlaceable(k);
@@ -49,13 +52,12 @@ namespace Quavolio.Client
             switch (weapon)
             {
                 case StructureKind.Shotgun:
-                    return StructureKind.Cartridges;
+                    return StructureKind.Shells;
                 case StructureKind.Pistol:
-                case StructureKind.RaidPistol:
                     return StructureKind.PistolRounds;
                 case StructureKind.Revolver: return StructureKind.RevolverRounds;
-                case StructureKind.Rifle: return StructureKind.RifleRounds;
-                case StructureKind.SubMachinegun: return StructureKind.SmgRounds;
+                case StructureKind.AssaultRifle: return StructureKind.RifleRounds;
+                case StructureKind.Smg: return StructureKind.PistolRounds;
                 // Returns 0 for no ammo, so callers test it against 0.
                 default: return 0;
             }
@@ -71,10 +73,10 @@ namespace Quavolio.Client
         {
             switch (Use(k))
             {
-                case ItemUse.Food: return "eat";
+                case ItemUse.Eat: return "eat";
                 case ItemUse.Drink: return "drink";
-                case ItemUse.Take: return k == StructureKind.Backpack ? "use" : "take"; // a bag carries, it isn't taken
-                case ItemUse.AxeSwing: return "hold";
+                case ItemUse.Heal: return k == StructureKind.FirstAidKit ? "use" : "take"; // a kit is used, a medicine taken
+                case ItemUse.Hold: return "hold";
                 // ItemInfo.Action wraps this as "Click it in the inventory to hold it, then click
                 // to put it down."
                 case ItemUse.Place: return "hold it, then click to put it down";

@@ -64,7 +64,7 @@ public sealed class LocalPlayer
         // Until the first server answer, and while dead, the position stays put but the input and
         // sample are still recorded.
         if (HasServerPosition && Health > 0)           // The dead do not slide around.
-            Movement.Step(ref X, ref Z, ref Y, ref vx, ref vz, in input,
+            Movement.Step(ref X, ref Z, ref Y, out vx, out vz, in input,
                 1f / 30f, Land);
         _predicted[input.Seq % History] = new Vector3(X, Y, Z);
         Seq = input.Seq;
@@ -74,6 +74,34 @@ public sealed class LocalPlayer
     {
         Yaw = Quant.WrapYaw(Yaw + yawDelta);
         Pitch = Mathf.Clamp(Pitch + pitchDelta, -60f, 75f);
+    }
+
+    /// <summary>
+    /// One tick's intent as the wire's input, under the next Seq. The turn it asks for is taken
+    /// first, so the message carries the facing it is stepped with. Yaw is radians here and on the
+    /// wire; Pitch is kept in degrees for the camera and sent in radians.
+    /// </summary>
+    public InputMessage BuildInput(in PlayerIntent intent, uint ackTick)
+    {
+        Look(intent.YawDelta, intent.PitchDelta);
+        var buttons = InputButtons.None;
+        if (intent.Fire) buttons |= InputButtons.Fire;
+        if (intent.Build) buttons |= InputButtons.Build;
+        if (intent.Sprint) buttons |= InputButtons.Sprint;
+        if (intent.Crouch) buttons |= InputButtons.Crouch;
+        if (intent.Use) buttons |= InputButtons.Use;
+        if (intent.Reload) buttons |= InputButtons.Reload;
+        Seq++;
+        return new InputMessage
+        {
+            Seq = Seq,
+            MoveX = (sbyte)(intent.MoveX * 127f),
+            MoveZ = (sbyte)(intent.MoveZ * 127f),
+            Yaw = Yaw,
+            Pitch = Pitch * Mathf.Deg2Rad,
+            Buttons = buttons,
+            AckTick = ackTick,
+        };
     }
 
     /// Applies a server answer. The server copy becomes true; the inputs the
@@ -137,7 +165,7 @@ public sealed class LocalPlayer
             {
                 var input = _history[q % History];
                 if (input.Seq != q) break;
-                Movement.Step(ref X, ref Z, ref Y, ref rvx, ref rvz, in input,
+                Movement.Step(ref X, ref Z, ref Y, out rvx, out rvz, in input,
                     1f / 30f, Land);
                 _predicted[q % History] = new Vector3(X, Y, Z);
             }

@@ -150,12 +150,12 @@ public sealed partial class MoorRenderer : MonoBehaviour
     // The store models each kind of scatter may be drawn as.
     private static readonly Dictionary<ScatterKind, string[]> Scanned = new()
     {
-        [ScatterKind.BroomClump] = new[] { "Juniper_Bush_01_Var1", "Juniper_Bush_01_Var2", "Juniper_Bush_01_Var3", "Juniper_Bush_01_Var4" },
-        [ScatterKind.Bracken] = new[] { "Juniper_Bush_01_Var5", "Juniper_Bush_01_Var2", "Bush_qilgY2_2x2x4", "RedBush_Var1" },
-        [ScatterKind.Bramble] = new[] { "Broadleaf_Shrub_01_Var1", "Broadleaf_Shrub_01_Var2", "Broadleaf_Shrub_01_Var3", "TS_Bush_A", "EU_Bush01", "EU_Bush05" },
-        [ScatterKind.Furze] = new[] { "Broadleaf_Shrub_01_Var4", "Broadleaf_Shrub_01_Var5", "Broadleaf_Shrub_01_Var6", "Bush_qilgP2_6x6x4", "TS_Bush_B", "GreenBush_Var01", "EU_Bush02", "EU_Bush04" },
-        [ScatterKind.Whin] = new[] { "PineDead_02", "PineDead_03" },
-        [ScatterKind.Tumble] = new[] { "PineDead_03", "PineDead_02" },
+        [ScatterKind.GorseA] = new[] { "Juniper_Bush_01_Var1", "Juniper_Bush_01_Var2", "Juniper_Bush_01_Var3", "Juniper_Bush_01_Var4" },
+        [ScatterKind.GorseB] = new[] { "Juniper_Bush_01_Var5", "Juniper_Bush_01_Var2", "Bush_qilgY2_2x2x4", "RedBush_Var1" },
+        [ScatterKind.ThornA] = new[] { "Broadleaf_Shrub_01_Var1", "Broadleaf_Shrub_01_Var2", "Broadleaf_Shrub_01_Var3", "TS_Bush_A", "EU_Bush01", "EU_Bush05" },
+        [ScatterKind.ThornB] = new[] { "Broadleaf_Shrub_01_Var4", "Broadleaf_Shrub_01_Var5", "Broadleaf_Shrub_01_Var6", "Bush_qilgP2_6x6x4", "TS_Bush_B", "GreenBush_Var01", "EU_Bush02", "EU_Bush04" },
+        [ScatterKind.FallenSpruce] = new[] { "PineDead_02", "PineDead_03" },
+        [ScatterKind.FallenOak] = new[] { "PineDead_03", "PineDead_02" },
     };
 
     private sealed class Kind

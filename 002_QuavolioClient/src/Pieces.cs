@@ -9,14 +9,14 @@ using static BuildKit;
 public static class Pieces
 {
     /// Either kind of door.
-    public static bool IsDoor(StructureKind k) => k is StructureKind.Door or StructureKind.DoorFour;
+    public static bool IsDoor(StructureKind k) => k is StructureKind.WoodDoor or StructureKind.WoodDoorOpen;
 
     /// Either kind of fire.
-    public static bool IsCampfire(StructureKind k) => k is StructureKind.Fireplace or StructureKind.Campfire;
+    public static bool IsCampfire(StructureKind k) => k is StructureKind.Campfire or StructureKind.CampfireLit;
 
     /// The wooden building pieces.
     public static bool IsWoodKit(StructureKind k) => k is
-        >= StructureKind.Foundation and <= StructureKind.DoorFour or StructureKind.Steps;
+        >= StructureKind.WoodFoundation and <= StructureKind.WoodDoorOpen or StructureKind.WoodSteps;
 
     /// Where one placed thing stands, as draw matrices.
     public static IEnumerable<Matrix4x4> WorldBlocks(in StructureState p)
@@ -25,7 +25,7 @@ public static class Pieces
         var world = new List<Matrix4x4>();
         // DoorFour always takes the box path, even when it has solids, so it gets the hinge turn
         // below.
-        if (solids.Count > 0 && p.Kind != StructureKind.DoorFour)
+        if (solids.Count > 0 && p.Kind != StructureKind.WoodDoorOpen)
         {
             foreach (var s in solids)
                 world.Add(Matrix4x4.TRS(new Vector3(s.X, (s.Y0 + s.Y1) / 2, s.Z),
@@ -34,7 +34,7 @@ public static class Pieces
         }
         var q = Quaternion.Euler(0, p.Yaw * Mathf.Rad2Deg, 0);
         var o = new Vector3(p.X, p.Y, p.Z);
-        if (p.Kind == StructureKind.DoorFour)
+        if (p.Kind == StructureKind.WoodDoorOpen)
         {
             // The frame turns about its hinge jamb, not its middle.
             const float back = 0.6f;
@@ -51,20 +51,20 @@ public static class Pieces
 
     /// What a piece of loot places, if anything.
     public static StructureKind ForItem(StructureKind item) =>
-        ItemKinds.IsLoot(item) ? Items.Get(item).Places : StructureKind.None;
+        ItemKinds.IsLoot(item) ? Quavolio.Net.Items.Get(item).Places : StructureKind.None;
 
     public static string Name(StructureKind k) => k switch
     {
-        StructureKind.Foundation => "Foundation",
-        StructureKind.Steps => "Steps",
-        StructureKind.Wall => "Wall",
-        StructureKind.Doorway => "Doorway",
-        StructureKind.Floor => "Floor",
-        StructureKind.Roof => "Roof",
-        StructureKind.Stairs => "Stairs",
-        StructureKind.Door or StructureKind.DoorFour => "Door",
+        StructureKind.WoodFoundation => "Foundation",
+        StructureKind.WoodSteps => "Steps",
+        StructureKind.WoodWall => "Wall",
+        StructureKind.WoodDoorway => "Doorway",
+        StructureKind.WoodFloor => "Floor",
+        StructureKind.WoodRoof => "Roof",
+        StructureKind.WoodStairs => "Stairs",
+        StructureKind.WoodDoor or StructureKind.WoodDoorOpen => "Door",
         StructureKind.ClaimPost => "Claim post",
-        StructureKind.Fireplace or StructureKind.Campfire => "Campfire",
+        StructureKind.Campfire or StructureKind.CampfireLit => "Campfire",
         _ => ItemKinds.Name(k),
     };
 
@@ -85,7 +85,7 @@ public static class Pieces
     /// What the hammer offers, in its own order.
     public static readonly StructureKind[] HammerList =
     {
-        StructureKind.Foundation, StructureKind.Steps, StructureKind.Wall, StructureKind.Doorway,
-        StructureKind.Floor, StructureKind.Roof, StructureKind.Stairs, StructureKind.Door,
+        StructureKind.WoodFoundation, StructureKind.WoodSteps, StructureKind.WoodWall, StructureKind.WoodDoorway,
+        StructureKind.WoodFloor, StructureKind.WoodRoof, StructureKind.WoodStairs, StructureKind.WoodDoor,
     };
 }

@@ -53,8 +53,8 @@ namespace Quavolio.Client
             // The model is the root's first child.
             var body = root.transform.GetChild(0);
             if (Kind == EntityKind.Zombie) _zombie = ZombieBody.Attach(body, (int)Id, (ZombieType)Type);
-            else if (Kind == EntityKind.Deer) _animal = AnimalBody.Attach(body, Id, Type);
-            else if (Kind == EntityKind.Survivor) _survivor = SurvivorBody.Attach(body, Id, -1);
+            else if (Kind == EntityKind.Animal) _animal = AnimalBody.Attach(body, Id, Type);
+            else if (Kind == EntityKind.Player) _survivor = SurvivorBody.Attach(body, Id, -1);
             // With a proper body attached, the stand-in meshes are hidden; their colliders stay.
             if (_zombie != null || _animal != null || _survivor != null)
                 foreach (var r in body.GetComponentsInChildren<MeshRenderer>())
@@ -101,7 +101,7 @@ namespace Quavolio.Client
         {
             LastHeard = now;
             // A survivor's type byte says either that it is asleep or what it is holding.
-            if (Kind == EntityKind.Survivor)
+            if (Kind == EntityKind.Player)
             {
                 var asleep = q.Type == SleepingType;
                 HeldKind = (StructureKind)(byte)(asleep ? 0 : q.Type);

@@ -257,23 +257,23 @@ namespace Quavolio.Client
             void Add(StructureKind kind, float x, float y, float z, float yaw)
                 => pieces.Add(new StructureState { Id = id++, Kind = kind, X = x, Y = y, Z = z, Yaw = yaw });
 
-            // A small two-room building with a bed, walls round it and an upper floor,
+            // A small two-room building with a workbench, walls round it and an upper floor,
             // that the views can look at from outside and walk into.
-            Add(StructureKind.BuildingSite, 400, 0, 400, 0);
-            Add(StructureKind.BuildingSite, 403, 0, 400, 0);
-            Add(StructureKind.Bed, 400, 0, 398.5f, 0);
+            Add(StructureKind.WoodFoundation, 400, 0, 400, 0);
+            Add(StructureKind.WoodFoundation, 403, 0, 400, 0);
+            Add(StructureKind.Workbench1, 400, 0, 398.5f, 0);
             // Only x 403 has a ground-floor wall on the z 398.5 side. The first site is open
             // there, and the doorway view looks through the gap.
-            Add(StructureKind.Wall, 403, 0, 398.5f, 0);
-            Add(StructureKind.Wall, 400, 0, 401.5f, (float)Math.PI);
-            Add(StructureKind.Wall, 403, 0, 401.5f, (float)Math.PI);
-            Add(StructureKind.Wall, 398.5f, 0, 400, 1.5707964f);
-            Add(StructureKind.Wall, 404.5f, 0, 400, -1.5707964f);
-            Add(StructureKind.Floor, 403, 3, 400, 0);
-            Add(StructureKind.Wall, 403, 3, 398.5f, 0);
-            Add(StructureKind.Wall, 403, 3, 401.5f, (float)Math.PI);
-            Add(StructureKind.Wall, 401.5f, 3, 400, 1.5707964f);
-            Add(StructureKind.Wall, 404.5f, 3, 400, -1.5707964f);
+            Add(StructureKind.WoodWall, 403, 0, 398.5f, 0);
+            Add(StructureKind.WoodWall, 400, 0, 401.5f, (float)Math.PI);
+            Add(StructureKind.WoodWall, 403, 0, 401.5f, (float)Math.PI);
+            Add(StructureKind.WoodWall, 398.5f, 0, 400, 1.5707964f);
+            Add(StructureKind.WoodWall, 404.5f, 0, 400, -1.5707964f);
+            Add(StructureKind.WoodFloor, 403, 3, 400, 0);
+            Add(StructureKind.WoodWall, 403, 3, 398.5f, 0);
+            Add(StructureKind.WoodWall, 403, 3, 401.5f, (float)Math.PI);
+            Add(StructureKind.WoodWall, 401.5f, 3, 400, 1.5707964f);
+            Add(StructureKind.WoodWall, 404.5f, 3, 400, -1.5707964f);
             // All pieces go into cell 0, which holds the whole building.
             views.SetCell(0, pieces);
             yield return null;
@@ -492,7 +492,7 @@ namespace Quavolio.Client
             }
 
             // Holding something.
-            yield return Cycle(1.2f, _ => (Vector3.zero, 180f, StructureKind.Rifle));
+            yield return Cycle(1.2f, _ => (Vector3.zero, 180f, StructureKind.AssaultRifle));
             cam.transform.position = at + new Vector3(0, 1.4f, -5.5f);
             cam.transform.LookAt(look);
             yield return null;
@@ -823,7 +823,7 @@ namespace Quavolio.Client
             {
                 var free = true;
                 for (var k = -6; k <= 12; k++)
-                    free &= !river[i + k].Under && !land.LakeLevelNear(river[i + k].X, river[i + k].Z, out _);
+                    free &= !river[i + k].Under && !land.LakeShore(river[i + k].X, river[i + k].Z, out _);
                 if (free) dry.Add(i);
             }
             var shown = 0;
@@ -1036,7 +1036,7 @@ namespace Quavolio.Client
             // An item on every spot in the first building of each kind, grouped into
             // cells of 64 metres.
             var indoors = new HashSet<int>();
-            var kinds = new[] { BuildingKind.Cottage, BuildingKind.Terrace, BuildingKind.TownHall, BuildingKind.WaterMill, BuildingKind.Barn };
+            var kinds = new[] { BuildingKind.CottageA, BuildingKind.Terrace, BuildingKind.Chapel, BuildingKind.CottageB, BuildingKind.Barn };
             for (var k = 0; k < kinds.Length; k++) { var kind = kinds[k]; indoors.Add(System.Array.FindIndex(world.Buildings, x => x.Kind == kind)); }
             var copies = new Dictionary<int, List<StructureState>>();
             var placed = 0;
@@ -1053,7 +1053,7 @@ namespace Quavolio.Client
                     list.Add(new StructureState { Kind = (StructureKind)(16 + placed++ % 112), X = s.X, Y = s.Y, Z = s.Z, Yaw = placed * 1.7f });
                 }
             foreach (var pair in copies) lootViews.SetCell(pair.Key, pair.Value);
-            var cottage0 = System.Array.FindIndex(world.Buildings, x => x.Kind == BuildingKind.Cottage);
+            var cottage0 = System.Array.FindIndex(world.Buildings, x => x.Kind == BuildingKind.CottageA);
             // This is the first spot in the first cottage more than 0.7 m above that building's Y,
             // which is something raised off the floor.
             var inCottage = System.Array.Find(spots, s => s.Building == cottage0 && s.Y - world.Buildings[cottage0].Y > 0.7f);
@@ -1076,8 +1076,8 @@ namespace Quavolio.Client
                 // starting from the middle one.
                 if (around > 30) { oak = trees[start]; break; }
             }
-            var grove = System.Array.Find(trees, t => t.Kind == TreeKind.Beech || t.Kind == TreeKind.Hawthorn);
-            var hawthorn = System.Array.Find(trees, t => (int)t.Kind >= (int)TreeKind.FarmOak);
+            var grove = System.Array.Find(trees, t => t.Kind == TreeKind.OakA || t.Kind == TreeKind.OakB);
+            var hawthorn = System.Array.Find(trees, t => (int)t.Kind >= (int)TreeKind.HawthornA);
 
             // The edge of that wood: the first open land in some direction, a little
             // beyond it.
@@ -1107,10 +1107,10 @@ namespace Quavolio.Client
                 ("valley", Eye(cottage.x, cottage.y), Point(cottagePos.x, cottagePos.y), 70),
                 ("coast", Eye(shore + 70, 4000), Point(shore - 120, 3940), 70),
                 ("reservoir", Eye(inRes + 30, r.Item2), new Vector3(r.Item1, r.Item4, r.Item2), 70),
-                ("in a cottage", Indoors(world, BuildingKind.Cottage, 1.3f), Indoors(world, BuildingKind.Cottage, 5f), 70),
+                ("in a cottage", Indoors(world, BuildingKind.CottageA, 1.3f), Indoors(world, BuildingKind.CottageA, 5f), 70),
                 ("in a terrace house", Indoors(world, BuildingKind.Terrace, 1.3f), Indoors(world, BuildingKind.Terrace, 5f), 70),
-                ("in the chapel", Indoors(world, BuildingKind.TownHall, 1.3f), Indoors(world, BuildingKind.TownHall, 9f), 70),
-                ("cottage doorway", Indoors(world, BuildingKind.WaterMill, -4.0f), Indoors(world, BuildingKind.WaterMill, 2f), 65),
+                ("in the chapel", Indoors(world, BuildingKind.Chapel, 1.3f), Indoors(world, BuildingKind.Chapel, 9f), 70),
+                ("cottage doorway", Indoors(world, BuildingKind.CottageB, -4.0f), Indoors(world, BuildingKind.CottageB, 2f), 65),
                 ("loot on a table", Beside(world, inCottage), new Vector3(inCottage.X, inCottage.Y, inCottage.Z), 60),
                 ("in a barn", Indoors(world, BuildingKind.Barn, 1.5f), Indoors(world, BuildingKind.Barn, 6f), 70),
                 ("village from the road", VillageView(land, town, 70, 1.7f), Point(town.Item1, town.Item2, 3), 65),

@@ -50,15 +50,15 @@ namespace Quavolio.Client
             _cube = p.GetComponent<MeshFilter>().sharedMesh;
             UnityEngine.Object.Destroy(p);
 
-            Load(StructureKind.Foundation, "Build_Wood_Foundation");
-            Load(StructureKind.Wall, "Build_Wood_Wall");
-            Load(StructureKind.Doorway, "Build_Wood_Doorway");
-            Load(StructureKind.Floor, "Build_Wood_Floor");
-            Load(StructureKind.LootTins, "Loot_Tins");
-            Load(StructureKind.LootWater, "Loot_Water");
-            Load(StructureKind.LootBandage, "Loot_Bandage");
-            Load(StructureKind.LootShells, "Loot_Shells");
-            Load(StructureKind.LootPainkillers, "Loot_Painkillers");
+            Load(StructureKind.WoodFoundation, "Build_Wood_Foundation");
+            Load(StructureKind.WoodWall, "Build_Wood_Wall");
+            Load(StructureKind.WoodDoorway, "Build_Wood_Doorway");
+            Load(StructureKind.WoodFloor, "Build_Wood_Floor");
+            Load(StructureKind.TinnedFood, "Loot_Tins");
+            Load(StructureKind.WaterBottle, "Loot_Water");
+            Load(StructureKind.Bandage, "Loot_Bandage");
+            Load(StructureKind.Shells, "Loot_Shells");
+            Load(StructureKind.Painkillers, "Loot_Painkillers");
             Load(StructureKind.Shotgun, "Shotgun_DB");
             if (_kits.TryGetValue(StructureKind.Shotgun, out var sg))
             {   // laid on its side, resting on the ground
@@ -110,7 +110,7 @@ namespace Quavolio.Client
                 return _ash ?? (_ash = WorldLook.LoadMaterial("Campfire", new Color(0.16f, 0.13f, 0.11f)));
             if (Progression.IsBench(k))
                 return _bench ?? (_bench = WorldLook.LoadMaterial("Bench", new Color(0.36f, 0.27f, 0.18f)));
-            if (k == StructureKind.Charge || k == StructureKind.HeavyCharge)
+            if (k == StructureKind.CrudeChargeSet || k == StructureKind.StrongChargeSet)
                 return _charge ?? (_charge = WorldLook.LoadMaterial("Charge", new Color(0.55f, 0.12f, 0.08f)));
             return _fallbackMaterial;
         }
@@ -148,14 +148,14 @@ namespace Quavolio.Client
         {
             // Enumerating this also creates any lazily made material not yet in use.
             foreach (var k in _kits.Values) yield return (k.Mesh, k.Material);
-            yield return (_cube, PieceMaterial(StructureKind.Roof, BuildTier.Wood));
-            yield return (_cube, PieceMaterial(StructureKind.Roof, BuildTier.Stone));
-            yield return (_cube, PieceMaterial(StructureKind.Roof, BuildTier.Metal));
-            yield return (_cube, PieceMaterial(StructureKind.Roof, BuildTier.Reinforced));
-            yield return (_cube, PieceMaterial(StructureKind.Workbench, BuildTier.Wood));
-            yield return (_cube, PieceMaterial(StructureKind.Charge, BuildTier.Wood));
+            yield return (_cube, PieceMaterial(StructureKind.WoodRoof, BuildTier.Wood));
+            yield return (_cube, PieceMaterial(StructureKind.WoodRoof, BuildTier.Stone));
+            yield return (_cube, PieceMaterial(StructureKind.WoodRoof, BuildTier.Metal));
+            yield return (_cube, PieceMaterial(StructureKind.WoodRoof, BuildTier.Reinforced));
+            yield return (_cube, PieceMaterial(StructureKind.Workbench1, BuildTier.Wood));
+            yield return (_cube, PieceMaterial(StructureKind.CrudeChargeSet, BuildTier.Wood));
             yield return (_cube, PieceMaterial(StructureKind.ClaimPost, BuildTier.Wood));
-            yield return (_cube, PieceMaterial(StructureKind.Campfire, BuildTier.Wood));
+            yield return (_cube, PieceMaterial(StructureKind.CampfireLit, BuildTier.Wood));
             yield return (_lootBox.Mesh, _lootBox.Material);
             yield return (_cube, _fallbackMaterial);
         }
@@ -238,7 +238,7 @@ namespace Quavolio.Client
                     var at = new Vector3(p.X, p.Y, p.Z);
                     // Relies on the order of StructureKind: every kind up to Floor counts as a
                     // deck piece.
-                    if (p.Kind != StructureKind.Foundation && p.Kind <= StructureKind.Floor)
+                    if (p.Kind != StructureKind.WoodFoundation && p.Kind <= StructureKind.WoodFloor)
                         at.y += Deck;
                     insts.Add(new CombineInstance { mesh = placed.Mesh,
                         transform = Matrix4x4.TRS(at, rot, Vector3.one) * placed.Local });

@@ -159,11 +159,11 @@ public sealed class WarmUp
             b.transform.SetParent(_shelf.transform, false);
             foreach (var r in b.GetComponentsInChildren<Renderer>()) r.enabled = true;
         }
-        // The guns and torches in the hand, attached to the camera and removed
+        // The guns, tools and torch in the hand, attached to the camera and removed
         // when the tour ends.
-        foreach (var whole in new[] { StructureKind.HardgunMedieval, StructureKind.HardgunSci, StructureKind.HardgunWestern,
-                                      StructureKind.TorchMedieval, StructureKind.TorchSci, StructureKind.TorchWestern,
-                                      StructureKind.TorchPortable })
+        foreach (var whole in new[] { StructureKind.Shotgun, StructureKind.Pistol, StructureKind.FireAxe,
+                                      StructureKind.Hatchet, StructureKind.Pickaxe, StructureKind.Hammer,
+                                      StructureKind.Torch })
         {
             var t = HeldGun.Attach(cam, whole);
             // Kinds that attach nothing are skipped.

@@ -85,7 +85,7 @@ namespace Quavolio.Client
                 string why = "there's no world file for this seed";
                 // Any failure while reading falls back to building the world here. WorldFile.Read
                 // can also give its reason through why.
-                try { if (File.Exists(path)) using (var s = File.OpenRead(path)) file = WorldFile.Read(s, seed, ref why); }
+                try { if (File.Exists(path)) using (var s = File.OpenRead(path)) file = WorldFile.Read(s, seed, out why); }
                 catch (Exception e) { why = e.Message; file = null; }
                 bool read = file != null;
                 if (file == null)
@@ -333,7 +333,7 @@ namespace Quavolio.Client
             }
 
             // Around a lake the same, with a wider wet margin on flat ground.
-            if (land.LakeLevelNear(x, z, out var lake))
+            if (land.LakeShore(x, z, out var lake))
             {
                 float reach = (0.3f + 0.6f * Noise.Smoothstep(-0.2f, 0.4f, Noise.Fbm(x / 90f, z / 90f, s + 47, 2, 0.5f, 2.03f))) * Noise.Smoothstep(0.42f, 0.2f, slope);
                 float tide = Noise.Smoothstep(lake - 0.5f, lake - 1.3f, height + wobble * 1.5f);

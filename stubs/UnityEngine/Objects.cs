@@ -196,6 +196,7 @@ namespace UnityEngine
     public class MonoBehaviour : Behaviour
     {
         internal bool Awoken, Started;
+        internal int GuiDepth;
 
         /// <summary>Runs the routine up to its first yield now, then once per frame as it asks.</summary>
         public Coroutine StartCoroutine(IEnumerator routine) => Engine.StartCoroutine(this, routine);
@@ -341,7 +342,7 @@ namespace UnityEngine
         // Copies this object, its components and its children; the copy is not yet woken.
         internal GameObject Clone(Transform parent)
         {
-            var copy = new GameObject(name + (parent is null && transform.parent is null ? "(Clone)" : "(Clone)"));
+            var copy = new GameObject(name + "(Clone)");
             copy.tag = tag;
             copy._active = _active;
             copy.transform.SetParent(parent, false);
@@ -415,6 +416,7 @@ namespace UnityEngine
         internal readonly MonoBehaviour Owner;
         internal readonly Stack<IEnumerator> Stack = new Stack<IEnumerator>();
         internal bool AtEndOfFrame, Done;
+        internal int WaitFrame;
 
         internal Coroutine(MonoBehaviour owner, IEnumerator routine)
         {
