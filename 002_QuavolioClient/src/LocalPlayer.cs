@@ -52,20 +52,22 @@ public sealed class LocalPlayer
     /// correction only carries the rounding difference rather than the answer.
     public void Predict(in InputMessage input)
     {
-        // A slot is reused every 64 inputs. Readers therefore accept an entry only when its stored
-        // Seq equals the one they look up.
-        _history[input.Seq % History] = input;
         // Keep the two previous positions before stepping, so Render can blend across the last two
         // ticks.
         _prev2X = _prevX; _prev2Y = _prevY; _prev2Z = _prevZ;
         _prevX = X; _prevY = Y; _prevZ = Z;
 
         float vx = 0, vz = 0;
-        // Until the first server answer, and while dead, the position stays put but the input and
-        // sample are still recorded.
+        // Until the first server answer, and while dead, the position stays put and the input is
+        // not recorded: its sample is no prediction, so the server's answer to it is taken whole.
+        // A slot is reused every 64 inputs. Readers therefore accept an entry only when its stored
+        // Seq equals the one they look up.
         if (HasServerPosition && Health > 0)           // The dead do not slide around.
+        {
+            _history[input.Seq % History] = input;
             Movement.Step(ref X, ref Z, ref Y, out vx, out vz, in input,
                 1f / 30f, Land);
+        }
         _predicted[input.Seq % History] = new Vector3(X, Y, Z);
         Seq = input.Seq;
     }

@@ -95,6 +95,12 @@ namespace Quavolio.Player
                     var until = Time.realtimeSinceStartup + Number(parts, 1);
                     while (Time.realtimeSinceStartup < until) yield return true;
                     break;
+                case "until":
+                    // Waits (5 minutes at most) until the last Repaint drew something holding the text,
+                    // so a script can wait for the world however long it takes to build.
+                    var limit = Time.realtimeSinceStartup + 300f;
+                    while (Time.realtimeSinceStartup < limit && !Array.Exists(Engine.ScreenLines(), s => s.Contains(rest))) yield return true;
+                    break;
                 case "frames":
                     for (int i = (int)Number(parts, 1); i > 0; i--) yield return true;
                     break;

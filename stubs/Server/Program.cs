@@ -8,6 +8,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
+using System.Runtime.InteropServices;
 using System.Threading;
 using Quavolio.Net;
 
@@ -16,17 +17,22 @@ namespace Quavolio.Server;
 /// <summary>Starts the stand-in server from the command line.</summary>
 public static class Program
 {
-    /// <summary>Reads -port and -seed, builds the world and runs until Ctrl+C.</summary>
+    /// <summary>Reads -port, -seed, -max and -version, builds the world and runs until Ctrl+C.</summary>
     public static void Main(string[] args)
     {
-        int port = Protocol.DefaultPort, seed = 1;
+        int port = Protocol.DefaultPort, seed = 1, max = 8;
+        byte version = Protocol.Version;
         for (int i = 0; i + 1 < args.Length; i++)
         {
             if (args[i] == "-port") port = int.Parse(args[++i]);
             else if (args[i] == "-seed") seed = int.Parse(args[++i]);
+            else if (args[i] == "-max") max = int.Parse(args[++i]);
+            else if (args[i] == "-version") version = byte.Parse(args[++i]);
         }
-        using var server = new Server(port, seed);
+        using var server = new Server(port, seed) { MaxPlayers = max, Version = version, Kit = Array.IndexOf(args, "-kit") >= 0 };
         Console.CancelKeyPress += (_, e) => { e.Cancel = true; server.Stop(); };
+        // kill (SIGTERM) stops it the same way, so the players are told.
+        using var term = PosixSignalRegistration.Create(PosixSignal.SIGTERM, c => { c.Cancel = true; server.Stop(); });
         server.Run();
     }
 }
@@ -34,8 +40,13 @@ public static class Program
 /// <summary>The whole server: one world, one socket and one loop at the tick rate.</summary>
 public sealed partial class Server : IDisposable
 {
+    /// <summary>Players let in at once (-max; 0 makes a server that is always full).</summary>
+    public int MaxPlayers = 8;
+    /// <summary>The version byte this server speaks (-version): another than the library's makes it
+    /// refuse every client as another build would.</summary>
+    public byte Version = Protocol.Version;
+
     // Rates and sizes the library leaves to the server.
-    const int MaxPlayers = 8;
     const float InterestRadius = 150f;      // entities sent in snapshots
     const int CellRadius = 2;               // 5 by 5 cells of 64 m round the player
     const float CellResend = 1f;            // seconds before an unacked cell goes again
@@ -55,6 +66,13 @@ public sealed partial class Server : IDisposable
     uint _nextEntity = 1;
     float _now;
     volatile bool _running = true;
+
+    /// <summary>
+    /// For scripted runs (-kit): every spawn is at one open spot just out of the first town, where building is allowed, so two players meet,
+    /// carrying what the Hammer and Claim post recipes take and a foundation's cost, so building is
+    /// reached without a long gather.
+    /// </summary>
+    public bool Kit;
 
     /// <summary>The port the socket is bound to (useful when asked for port 0).</summary>
     public int Port => ((IPEndPoint)_socket.LocalEndPoint).Port;
@@ -102,16 +120,18 @@ public sealed partial class Server : IDisposable
             next += Protocol.TickSeconds;
             while (_running && _clock.Elapsed.TotalSeconds < next) Thread.Sleep(1);
         }
+        // Stopping says so, so the players see the server shutting down rather than silence.
+        foreach (var p in _players.Values) SendDisconnect(p.End, DisconnectReason.Stopping);
     }
 
     void Handle(ReadOnlySpan<byte> data, EndPoint from)
     {
         var r = new PacketReader(data);
-        if (!r.Header(out var type))
+        if (!r.Header(out var type) || Version != Protocol.Version)
         {
             // Another build knocking: say goodbye in our own version with the reason, which the
             // client reads as a version refusal (protocol.md 3.4).
-            if (data.Length >= 3 && data[0] == 'M' && data[1] == 'W' && data[2] != Protocol.Version)
+            if (data.Length >= 3 && data[0] == 'M' && data[1] == 'W' && data[2] != Version)
                 SendDisconnect(from, DisconnectReason.OtherVersion);
             return;
         }
@@ -184,6 +204,7 @@ public sealed partial class Server : IDisposable
     {
         var w = new PacketWriter(_out);
         w.Header(PacketType.Disconnect);
+        _out[2] = Version;      // PacketWriter always writes the library's version
         w.U8((byte)reason);
         _socket.SendTo(w.Written, SocketFlags.None, to);
     }
