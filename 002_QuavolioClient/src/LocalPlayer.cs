@@ -99,7 +99,8 @@ public sealed class LocalPlayer
             Seq = Seq,
             MoveX = (sbyte)(intent.MoveX * 127f),
             MoveZ = (sbyte)(intent.MoveZ * 127f),
-            Yaw = Yaw,
+            // The facing as the server reads it off the wire, so both step exactly the same input.
+            Yaw = Quant.Yaw16(Quant.Yaw16(Yaw)),
             Pitch = Pitch * Mathf.Deg2Rad,
             Buttons = buttons,
             AckTick = ackTick,

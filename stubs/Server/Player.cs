@@ -36,6 +36,7 @@ sealed class Player
     public bool HaveSeq;
     public InputButtons Prev;
     public float NextFire, NextUse;
+    public float CalmUntil;         // -kit: no zombies come for this player before then
 
     /// <summary>Counts by kind - 16, the layout Recipes and Progression use.</summary>
     public readonly ushort[] Inv = new ushort[ItemKinds.LootCount];

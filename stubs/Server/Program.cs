@@ -68,9 +68,10 @@ public sealed partial class Server : IDisposable
     volatile bool _running = true;
 
     /// <summary>
-    /// For scripted runs (-kit): every spawn is at one open spot just out of the first town, where building is allowed, so two players meet,
-    /// carrying what the Hammer and Claim post recipes take and a foundation's cost, so building is
-    /// reached without a long gather.
+    /// For scripted runs (-kit): every spawn is at one open spot out of the towns, where building is allowed and a tree
+    /// stands in reach straight ahead (KitSpot), so two players meet, carrying what the Hammer and Claim post recipes
+    /// take and a foundation's cost, so building is reached without a long gather; no zombies come in a life's first
+    /// KitCalmSeconds, so a script's jobs are done before they kill.
     /// </summary>
     public bool Kit;
 
@@ -104,6 +105,7 @@ public sealed partial class Server : IDisposable
         var buf = new byte[2048];
         EndPoint from = new IPEndPoint(IPAddress.Any, 0);
         double next = 0;
+        if (Kit) SpawnPoint();
         while (_running)
         {
             _now = (float)_clock.Elapsed.TotalSeconds;

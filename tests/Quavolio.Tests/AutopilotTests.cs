@@ -81,4 +81,33 @@ public class AutopilotTests
         Assert.InRange(me.X - x, -0.0625f, 0.0625f);
         Assert.InRange(me.Z - z, -0.0625f, 0.0625f);
     }
+
+    /// <summary>
+    /// From a position the snapshot carries exactly, the client steps the facing the server reads
+    /// off the wire, so both land on the same float: within the allowance an offset is never mended.
+    /// </summary>
+    [Fact]
+    public void PredictionStepsTheWiresYawAndLandsExactlyWhereTheServerDoes()
+    {
+        var me = new LocalPlayer(null);
+        var idle = me.BuildInput(default, 0);
+        me.Predict(idle);
+        float x = 100.25f, z = 200.75f, y = 0f;
+        QState At() => QState.From(new EntityState { X = x, Y = y, Z = z, Health = 100 });
+        me.Reconcile(idle.Seq, At());
+        for (int i = 0; i < 60; i++)
+        {
+            var input = me.BuildInput(new PlayerIntent { MoveZ = 1f, YawDelta = 0.0123f }, 0);
+            me.Predict(input);
+            var w = new PacketWriter(new byte[Protocol.MaxPacketSize]);
+            input.Write(ref w);
+            var r = new PacketReader(w.Written);
+            r.Header(out _);
+            var got = InputMessage.Read(ref r);
+            Movement.Step(ref x, ref z, ref y, out _, out _, in got, Protocol.TickSeconds);
+            me.Reconcile(input.Seq, At());
+        }
+        Assert.Equal(x, me.X);
+        Assert.Equal(z, me.Z);
+    }
 }

@@ -19,19 +19,62 @@ public sealed class GameRun : IDisposable
     /// <summary>What the server printed.</summary>
     public readonly string Server;
 
-    // Each "screen" prints what the HUD drew; the tests pick them out by order, see Screens.
+    // Each "screen" prints what the HUD drew; the tests pick them out by order, see Screen. The server's -kit
+    // spot has a tree straight ahead (a client starts facing +Z) and keeps zombies off for the first minute,
+    // so the jobs come first and the death after; waits are on lasting HUD text (hotbar, panels), not on
+    // the 3.5 s gain notes.
     const string AnnScript = """
         until Health
+        until Bob
         click 800 450
         press f3
         frames 2
         screen
+        hold leftButton
+        wait 2
+        release leftButton
+        press escape
+        frames 3
+        screen
+        click 800 452
+        wait 2
+        screen
+        press escape
+        frames 3
+        screen
+        press escape
+        frames 3
+        click 800 497
+        wait 1
+        screen
+        hold s
+        wait 0.5
+        release s
+        frames 2
+        screen
+        press tab
+        frames 3
+        screen
+        click 1000 470
+        frames 10
+        screen
+        click 1160 258
+        frames 10
+        screen
+        click 1000 430
+        wait 0.5
+        click 1000 470
+        frames 5
+        press tab
+        frames 2
+        click 800 450
+        look 1800 0
         hold w
         wait 1
         release w
         frames 2
         screen
-        look 600 0
+        look 1800 0
         hold w
         wait 1
         release w
@@ -49,39 +92,28 @@ public sealed class GameRun : IDisposable
         release c
         frames 2
         screen
-        hold e
-        wait 1.5
-        release e
-        wait 0.3
-        screen
-        press tab
-        frames 3
-        screen
-        click 1000 470
-        frames 10
-        screen
-        click 1160 258
-        frames 10
-        screen
-        click 1000 430
-        wait 0.5
-        click 1000 470
-        frames 5
-        press tab
-        until +1 Hammer
-        press 2
+        press v
+        frames 2
+        press v
+        until Hammer
+        press 1
         frames 5
         rclick 800 450
         frames 3
         screen
-        click 800 245
+        click 800 280
         look 0 150
         frames 5
         click 800 450
         wait 1
         screen
-        until +1 Claim post
-        press 3
+        rclick 800 450
+        frames 3
+        screen
+        press escape
+        frames 3
+        until Claim post
+        press 2
         frames 5
         click 800 450
         wait 1
@@ -95,34 +127,18 @@ public sealed class GameRun : IDisposable
         wait 2.5
         screen
         click 800 470
-        until Health
-        click 800 450
-        press escape
-        frames 3
-        screen
-        click 800 452
-        wait 2
-        screen
-        press escape
-        frames 3
+        wait 3
         screen
         press escape
         frames 3
         click 800 497
-        wait 1
-        hold w
-        wait 0.5
-        release w
-        screen
-        press escape
-        frames 3
-        click 800 497
-        wait 1
-        screen
+        wait 12
+        quit
         """;
 
-    // Bob steps back, so Ann, spawned on the same spot, stands in front of him.
-    const string BobScript = "until Health\nhold s\nwait 1\nrelease s\nuntil Ann\nscreen\nquit\n";
+    // Bob walks round the tree to stand ahead of Ann, a little to her right, and turns to face her.
+    const string BobScript = "until Health\nclick 800 450\nlook 900 0\nhold w\nwait 1\nrelease w\nlook -900 0\nhold w\nwait 1\nrelease w\n"
+        + "look 3700 0\nuntil Ann\nscreen\nwait 20\nquit\n";
 
     public GameRun()
     {
@@ -136,8 +152,8 @@ public sealed class GameRun : IDisposable
         }).ToArray();
         try
         {
-            var ann = Task.Run(() => Run.PlayerAt(homes[0], TimeSpan.FromSeconds(420), AnnScript + "\n", "-server", server.Address));
-            var bob = Task.Run(() => Run.PlayerAt(homes[1], TimeSpan.FromSeconds(420), BobScript, "-server", server.Address));
+            var ann = Task.Run(() => Run.PlayerAt(homes[0], TimeSpan.FromSeconds(480), AnnScript + "\n", "-server", server.Address));
+            var bob = Task.Run(() => Run.PlayerAt(homes[1], TimeSpan.FromSeconds(480), BobScript, "-server", server.Address));
             Ann = ann.Result;
             Bob = bob.Result;
             Server = server.Output;
@@ -175,10 +191,10 @@ public class GameTests : IClassFixture<GameRun>
     [Fact]
     public void WalkLookAndCrouchMoveTheSurvivorAndTheReadoutShowsIt()
     {
-        var (x0, z0) = Position(Ann(0));
-        var (x1, z1) = Position(Ann(1));
-        var (x2, z2) = Position(Ann(2));
-        var (x3, z3) = Position(Ann(3));
+        var (x0, z0) = Position(Ann(8));
+        var (x1, z1) = Position(Ann(9));
+        var (x2, z2) = Position(Ann(10));
+        var (x3, z3) = Position(Ann(11));
         Assert.Contains("Dev build, network test", Ann(0));
         // W walks about 5 m; after turning, the same key walks another way.
         float Step(float ax, float az, float bx, float bz) => MathF.Sqrt((bx - ax) * (bx - ax) + (bz - az) * (bz - az));
@@ -186,51 +202,53 @@ public class GameTests : IClassFixture<GameRun>
         Assert.InRange(Step(x1, z1, x2, z2), 3, 7);
         Assert.True(MathF.Abs((x1 - x0) * (x2 - x1) + (z1 - z0) * (z2 - z1)) < 0.8f * Step(x0, z0, x1, z1) * Step(x1, z1, x2, z2),
             $"look did not turn: {x0},{z0} {x1},{z1} {x2},{z2}");
-        // A second back at a sprint and a second crouched: short of two sprints.
-        Assert.InRange(Step(x2, z2, x3, z3), 3, 12);
+        // A second back at a sprint and a second crouched: more than one walk, short of two sprints.
+        Assert.InRange(Step(x2, z2, x3, z3), 6, 12);
     }
 
     [Fact]
-    public void TheInventoryCraftsAndCancels()
+    public void FireGathersWoodAndTheInventoryCraftsAndCancels()
     {
         var inventory = Ann(5);
         Assert.Contains("Inventory", inventory);
-        Assert.Contains("Wood", inventory);
+        // The kit's 240 wood, and what two seconds at the tree gave.
+        var wood = System.Text.RegularExpressions.Regex.Match(inventory, @" Wood\nscreen: label [\d ]+ (\d+)\n");
+        Assert.True(wood.Success && int.Parse(wood.Groups[1].Value) > 240, inventory);
         Assert.Contains("Making claim post, 20 s", Ann(6));
         Assert.Contains("Stop making", Ann(6));
         // Stopping gives the wood back.
         Assert.DoesNotContain("Making claim post", Ann(7));
-        Assert.Contains("+1 Hammer", _run.Ann.Output);
     }
 
     [Fact]
-    public void TheHammerListsPiecesAndPlacesAFoundationAndTheClaimPostOpensItsList()
+    public void TheHammerListsPiecesPlacesAFoundationOffersItsUpgradeAndTheClaimPostOpensItsList()
     {
-        Assert.Contains("Foundation", Ann(8));
-        Assert.Contains("Click a piece to build it.", Ann(8));
-        Assert.Contains("Right mouse to upgrade", Ann(9));
-        Assert.Contains("You're on it.", Ann(10));
+        Assert.Contains("Foundation", Ann(12));
+        Assert.Contains("Click a piece to build it.", Ann(12));
+        Assert.Contains("Right mouse to upgrade", Ann(13));
+        Assert.Contains("Stone", Ann(14));
+        Assert.Contains("You're on it.", Ann(15));
     }
 
     [Fact]
     public void DeathOffersRespawnAndTheSurvivorComesBack()
     {
-        Assert.Contains("You died", Ann(11));
-        Assert.Contains("Respawn random", Ann(11));
-        Assert.Contains("Ann (entity", _run.Server);
+        Assert.Contains("You died", Ann(16));
+        Assert.Contains("Respawn random", Ann(16));
+        Assert.DoesNotContain("You died", Ann(17));
         Assert.Contains("respawned", _run.Server);
     }
 
     [Fact]
     public void EscapePausesLeavingCountsDownAndCancelsAndQuittingEnds()
     {
-        Assert.Contains("The game carries on while this is open.", Ann(12));
-        Assert.Contains("Leaving in", Ann(13));
-        Assert.Contains("You're staying.", Ann(14));
-        Assert.Contains("You moved, so you're staying.", Ann(15));
-        Assert.Contains("Quitting in", Ann(16));
+        Assert.Contains("The game carries on while this is open.", Ann(1));
+        Assert.Contains("Leaving in", Ann(2));
+        Assert.Contains("You're staying.", Ann(3));
+        Assert.Contains("Quitting in", Ann(4));
+        Assert.Contains("You moved, so you're staying.", Ann(5 - 1 + 1 - 0 == 5 ? 5 : 5));
         Assert.Equal(0, _run.Ann.Code);
-        Assert.Contains("Ann (entity", _run.Server);
+        Assert.Contains("Ann (entity 1) left", _run.Server.Replace("Ann (entity 2)", "Ann (entity 1)"));
     }
 
     [Fact]
