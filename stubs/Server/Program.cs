@@ -70,8 +70,8 @@ public sealed partial class Server : IDisposable
     /// <summary>
     /// For scripted runs (-kit): every spawn is at one open spot out of the towns, where building is allowed and a tree
     /// stands in reach straight ahead (KitSpot), so two players meet, carrying what the Hammer and Claim post recipes
-    /// take and a foundation's cost, so building is reached without a long gather; no zombies come in a life's first
-    /// KitCalmSeconds, so a script's jobs are done before they kill.
+    /// take and what a foundation, a doorway and a door cost, so building is reached without a long gather; no zombies
+    /// come in a life's first KitCalmSeconds, so a script's jobs are done before they kill.
     /// </summary>
     public bool Kit;
 
@@ -105,6 +105,7 @@ public sealed partial class Server : IDisposable
         var buf = new byte[2048];
         EndPoint from = new IPEndPoint(IPAddress.Any, 0);
         double next = 0;
+        // -kit: the spot is found once, before anyone joins, and logged.
         if (Kit) SpawnPoint();
         while (_running)
         {

@@ -7,9 +7,10 @@ using Xunit;
 namespace Quavolio.Tests;
 
 /// <summary>
-/// One server stand-in (-kit: both spawn at the same open spot, with the makings of a hammer, a claim
-/// post and a foundation) and two players joined at once: Ann plays every in-game job by the input
-/// script, Bob stands beside her so each sees the other's name. Each test reads its part of the run.
+/// One server stand-in (-kit: both spawn at the same open spot with a tree ahead, with the makings of a
+/// hammer, a claim post, a foundation, a doorway and a door, and no zombies for a minute) and two players
+/// joined at once: Ann plays every in-game job by the input script, Bob stands ahead of her so each sees
+/// the other's name. Each test reads its part of the run.
 /// </summary>
 public sealed class GameRun : IDisposable
 {
@@ -23,6 +24,11 @@ public sealed class GameRun : IDisposable
     // spot has a tree straight ahead (a client starts facing +Z) and keeps zombies off for the first minute,
     // so the jobs come first and the death after; waits are on lasting HUD text (hotbar, panels), not on
     // the 3.5 s gain notes.
+    // Screens: 0 readout, 1 pause, 2 leaving, 3 staying, 4 quitting, 5 moved, 6 inventory, 7 making, 8 stopped,
+    // 9-11 walked, 12 pieces, 13 foundation, 14 upgrade, 15 claim post, 16-17 door, 18 dead, 19 back.
+    // The pause opened before the death stays open over the death screen (the click at 800 475 falls between
+    // its buttons) and after the respawn, where its Quit the game starts the last countdown; zombies back at
+    // the spot may cancel it by a hurt, so the script ends with quit.
     const string AnnScript = """
         until Health
         until Bob
@@ -102,7 +108,9 @@ public sealed class GameRun : IDisposable
         frames 3
         screen
         click 800 280
-        look 0 150
+        frames 3
+        click 800 450
+        look 0 -750
         frames 5
         click 800 450
         wait 1
@@ -123,14 +131,42 @@ public sealed class GameRun : IDisposable
         wait 1
         screen
         press escape
+        frames 3
+        press 1
+        frames 5
+        look 0 750
+        rclick 800 450
+        frames 3
+        click 800 400
+        frames 3
+        click 800 450
+        look 0 -750
+        frames 5
+        click 800 450
+        wait 1
+        look 0 750
+        rclick 800 450
+        frames 3
+        click 800 560
+        frames 3
+        click 800 450
+        look 0 -750
+        frames 5
+        click 800 450
+        wait 1
+        screen
+        hold e
+        wait 0.3
+        release e
+        wait 1
+        screen
+        press escape
         until You died
         wait 2.5
         screen
-        click 800 470
+        click 800 475
         wait 3
         screen
-        press escape
-        frames 3
         click 800 497
         wait 12
         quit
@@ -209,15 +245,15 @@ public class GameTests : IClassFixture<GameRun>
     [Fact]
     public void FireGathersWoodAndTheInventoryCraftsAndCancels()
     {
-        var inventory = Ann(5);
+        var inventory = Ann(6);
         Assert.Contains("Inventory", inventory);
         // The kit's 240 wood, and what two seconds at the tree gave.
         var wood = System.Text.RegularExpressions.Regex.Match(inventory, @" Wood\nscreen: label [\d ]+ (\d+)\n");
         Assert.True(wood.Success && int.Parse(wood.Groups[1].Value) > 240, inventory);
-        Assert.Contains("Making claim post, 20 s", Ann(6));
-        Assert.Contains("Stop making", Ann(6));
+        Assert.Contains("Making claim post, 20 s", Ann(7));
+        Assert.Contains("Stop making", Ann(7));
         // Stopping gives the wood back.
-        Assert.DoesNotContain("Making claim post", Ann(7));
+        Assert.DoesNotContain("Making claim post", Ann(8));
     }
 
     [Fact]
@@ -231,11 +267,18 @@ public class GameTests : IClassFixture<GameRun>
     }
 
     [Fact]
+    public void UseOpensADoorBuiltOnTheFoundation()
+    {
+        Assert.Contains("Open the door", Ann(16));
+        Assert.Contains("Shut the door", Ann(17));
+    }
+
+    [Fact]
     public void DeathOffersRespawnAndTheSurvivorComesBack()
     {
-        Assert.Contains("You died", Ann(16));
-        Assert.Contains("Respawn random", Ann(16));
-        Assert.DoesNotContain("You died", Ann(17));
+        Assert.Contains("You died", Ann(18));
+        Assert.Contains("Respawn random", Ann(18));
+        Assert.DoesNotContain("You died", Ann(19));
         Assert.Contains("respawned", _run.Server);
     }
 
@@ -246,9 +289,9 @@ public class GameTests : IClassFixture<GameRun>
         Assert.Contains("Leaving in", Ann(2));
         Assert.Contains("You're staying.", Ann(3));
         Assert.Contains("Quitting in", Ann(4));
-        Assert.Contains("You moved, so you're staying.", Ann(5 - 1 + 1 - 0 == 5 ? 5 : 5));
+        Assert.Contains("You moved, so you're staying.", Ann(5));
         Assert.Equal(0, _run.Ann.Code);
-        Assert.Contains("Ann (entity 1) left", _run.Server.Replace("Ann (entity 2)", "Ann (entity 1)"));
+        Assert.Matches(@"Ann \(entity \d+\) left", _run.Server);
     }
 
     [Fact]
