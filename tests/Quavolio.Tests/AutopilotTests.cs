@@ -48,43 +48,9 @@ public class AutopilotTests
 
     /// <summary>
     /// Inputs sent before the first server position are not predictions: the server's answer to them
-    /// is taken whole, and from then on replaying the wire's inputs agrees with the server's steps.
-    /// </summary>
-    [Fact]
-    public void PredictionAgreesWithTheServersStepsFromTheFirstPosition()
-    {
-        var me = new LocalPlayer(null);
-        // While loading: an idle input, with no position yet.
-        var idle = me.BuildInput(default, 0);
-        me.Predict(idle);
-        float x = 100.3f, z = 200.7f, y = 0f;
-        QState At() => QState.From(new EntityState { X = x, Y = y, Z = z, Health = 100 });
-        me.Reconcile(idle.Seq, At());
-        // The same answer again, still for the idle input.
-        me.Reconcile(idle.Seq, At());
-        Assert.Equal(0, me.Corrections);
-
-        for (int i = 0; i < 90; i++)
-        {
-            var input = me.BuildInput(new PlayerIntent { MoveZ = 1f, MoveX = 0.3f, YawDelta = 0.01f, Sprint = i < 40 }, 0);
-            me.Predict(input);
-            // The server steps what came over the wire.
-            var w = new PacketWriter(new byte[Protocol.MaxPacketSize]);
-            input.Write(ref w);
-            var r = new PacketReader(w.Written);
-            r.Header(out _);
-            var got = InputMessage.Read(ref r);
-            Movement.Step(ref x, ref z, ref y, out _, out _, in got, Protocol.TickSeconds);
-            me.Reconcile(input.Seq, At());
-        }
-        Assert.Equal(0, me.Corrections);
-        Assert.InRange(me.X - x, -0.0625f, 0.0625f);
-        Assert.InRange(me.Z - z, -0.0625f, 0.0625f);
-    }
-
-    /// <summary>
-    /// From a position the snapshot carries exactly, the client steps the facing the server reads
-    /// off the wire, so both land on the same float: within the allowance an offset is never mended.
+    /// is taken whole. From a position the snapshot carries exactly, the client then steps the facing
+    /// the server reads off the wire, so both land on the same float: within the allowance an offset
+    /// is never mended.
     /// </summary>
     [Fact]
     public void PredictionStepsTheWiresYawAndLandsExactlyWhereTheServerDoes()
@@ -95,9 +61,12 @@ public class AutopilotTests
         float x = 100.25f, z = 200.75f, y = 0f;
         QState At() => QState.From(new EntityState { X = x, Y = y, Z = z, Health = 100 });
         me.Reconcile(idle.Seq, At());
+        // The same answer again, still for the idle input.
+        me.Reconcile(idle.Seq, At());
+        Assert.Equal(0, me.Corrections);
         for (int i = 0; i < 60; i++)
         {
-            var input = me.BuildInput(new PlayerIntent { MoveZ = 1f, YawDelta = 0.0123f }, 0);
+            var input = me.BuildInput(new PlayerIntent { MoveZ = 1f, MoveX = 0.3f, YawDelta = 0.0123f, Sprint = i < 30 }, 0);
             me.Predict(input);
             var w = new PacketWriter(new byte[Protocol.MaxPacketSize]);
             input.Write(ref w);
@@ -107,6 +76,7 @@ public class AutopilotTests
             Movement.Step(ref x, ref z, ref y, out _, out _, in got, Protocol.TickSeconds);
             me.Reconcile(input.Seq, At());
         }
+        Assert.Equal(0, me.Corrections);
         Assert.Equal(x, me.X);
         Assert.Equal(z, me.Z);
     }
