@@ -132,6 +132,10 @@ namespace Quavolio.Player
                     Engine.AddMouseDelta(Number(parts, 1), Number(parts, 2));
                     yield return true;
                     break;
+                case "wheel":
+                    Engine.Wheel((int)Number(parts, 1));
+                    yield return true;
+                    break;
                 case "screen":
                     foreach (var s in Engine.ScreenLines()) Console.Out.WriteLine("screen: " + s);
                     Console.Out.WriteLine("screen: end");

@@ -20,6 +20,8 @@ public sealed partial class Server
     readonly Dictionary<uint, ushort[]> _bags = new();
     readonly Dictionary<uint, List<uint>> _claims = new();          // post id -> entity ids on its list
     readonly Dictionary<uint, float> _burnsUntil = new();
+    readonly Dictionary<uint, float> _health = new();              // built piece id -> health left
+    readonly List<(float At, StructureState Set)> _fuses = new();   // set charges and when each goes off
 
     // Magazine, ammunition, damage, seconds between shots and sound of each gun.
     static (int Mag, StructureKind Ammo, float Damage, float Every, SoundKind Sound) Gun(StructureKind k) => k switch
@@ -58,6 +60,7 @@ public sealed partial class Server
         var b = p.Body;
         Movement.Step(ref b.X, ref b.Z, ref b.Y, out b.VX, out b.VZ, in msg, Protocol.TickSeconds, _land);
         b.Yaw = msg.Yaw;
+        b.Pitch = msg.Pitch;
 
         var pressed = msg.Buttons & ~p.Prev;
         p.Prev = msg.Buttons;
@@ -164,6 +167,7 @@ public sealed partial class Server
             return;
         }
         p.NextFire = _now + MeleeEvery;
+        if (p.Held is StructureKind.CrudeCharge or StructureKind.StrongCharge) { StickCharge(p); return; }
         if (Aimed(b, MeleeReach, 1f) is { } struck)
         {
             Sound(SoundKind.MeleeHit, struck.X, struck.Y, struck.Z, b.Id);
@@ -190,6 +194,52 @@ public sealed partial class Server
         }
         uint piece = _land.Obstacles?.PieceOnLine(b.X, b.Y + 1.5f, b.Z, b.X + sx * MeleeReach, b.Y + 1.5f, b.Z + sz * MeleeReach, out _) ?? 0;
         if (piece != 0) Sound(SoundKind.MeleeHitPiece, b.X + sx, b.Y, b.Z + sz, b.Id);
+    }
+
+    /// <summary>Sticks the held charge on the piece along the view within reach, where the view meets it.</summary>
+    void StickCharge(Player p)
+    {
+        var b = p.Body;
+        float eye = b.Y + 1.65f, level = MathF.Cos(b.Pitch), r = Progression.ChargeReach;
+        float dx = MathF.Sin(b.Yaw) * level, dy = -MathF.Sin(b.Pitch), dz = MathF.Cos(b.Yaw) * level;
+        float along = 0;
+        uint piece = _land.Obstacles?.PieceOnLine(b.X, eye, b.Z, b.X + dx * r, eye + dy * r, b.Z + dz * r, out along) ?? 0;
+        if (piece == 0 || !_health.ContainsKey(piece)) return;
+        p.Inv[(byte)p.Held - 16]--;
+        var set = Add(new StructureState { Kind = Progression.ChargeSet(p.Held), X = b.X + dx * along, Y = eye + dy * along, Z = b.Z + dz * along, Yaw = b.Yaw });
+        _fuses.Add((_now + Progression.FuseSeconds, set));
+        if (p.Count(p.Held) == 0) { p.Held = 0; b.Type = 0; p.WeaponDirty = true; }
+        p.InvDirty = true;
+    }
+
+    /// <summary>Charges whose fuse has burnt go off: each piece in the blast loses the charge's damage for its tier and
+    /// comes down at 0, and each body in it takes the blast's damage.</summary>
+    void Blasts()
+    {
+        for (int i = _fuses.Count - 1; i >= 0; i--)
+        {
+            var (at, set) = _fuses[i];
+            if (_now < at) continue;
+            _fuses.RemoveAt(i);
+            Remove(set);
+            var (damage, radius) = Progression.ChargeBlast(set.Kind);
+            foreach (var s in new List<StructureState>(Around(set.X, set.Z)))
+            {
+                if (!_health.TryGetValue(s.Id, out float left) || Far(s.X, s.Y, s.Z)) continue;
+                _health[s.Id] = left -= Progression.ChargeDamage(set.Kind, s.Kind, s.Tier);
+                if (left > 0) continue;
+                _health.Remove(s.Id);
+                Remove(s);
+            }
+            foreach (var e in new List<Entity>(_entities.Values))
+            {
+                if (e.Health <= 0 || Far(e.X, e.Y, e.Z)) continue;
+                if (e.Owner != null) Hurt(e.Owner, damage);
+                else if ((e.Health = MathF.Max(0, e.Health - damage)) <= 0) e.DiedAt = _now;
+            }
+            Sound(SoundKind.Explosion, set.X, set.Y, set.Z, 0);
+            bool Far(float x, float y, float z) => (x - set.X) * (x - set.X) + (y - set.Y) * (y - set.Y) + (z - set.Z) * (z - set.Z) > radius * radius;
+        }
     }
 
     /// <summary>Takes up to <paramref name="want"/> off a node, which comes back whole once it has had time to regrow.</summary>
@@ -423,6 +473,7 @@ public sealed partial class Server
         if (why != null) { Console.WriteLine($"{p.Name}: {ItemKinds.Name(kind)} refused: {why}"); return; }
         foreach (var (item, n) in BuildKit.Cost(kind)) p.Inv[(byte)item - 16] -= (ushort)n;
         var placed = Add(piece);
+        _health[placed.Id] = Progression.MaxHealth(placed.Kind, placed.Tier);
         if (kind == StructureKind.ClaimPost) _claims[placed.Id] = [b.Id];
         if (p.Count(p.Held) == 0) { p.Held = 0; b.Type = 0; p.WeaponDirty = true; }
         p.InvDirty = true;
@@ -479,6 +530,7 @@ public sealed partial class Server
         foreach (var (item, n) in Progression.UpgradeCost(piece.Kind, to)) p.Inv[(byte)item - 16] -= (ushort)n;
         piece.Tier = to;
         Replace(piece);
+        _health[piece.Id] = Progression.MaxHealth(piece.Kind, to);
         p.InvDirty = true;
     }
 }

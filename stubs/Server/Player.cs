@@ -14,6 +14,8 @@ sealed class Entity
     /// <summary>The held item for a player, the ZombieType or the AnimalSpecies otherwise.</summary>
     public byte Type;
     public float X, Y, Z, Yaw, VX, VZ;
+    /// <summary>The camera's pitch, radians down, a player's as its last input gave it.</summary>
+    public float Pitch;
     public float Health = 100;
     /// <summary>The player this body belongs to, or null for a zombie or animal.</summary>
     public Player Owner;

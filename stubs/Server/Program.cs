@@ -232,6 +232,7 @@ public sealed partial class Server : IDisposable
             Refill();
             BurnDown();
         }
+        Blasts();
     }
 
     // ----- what goes out each tick -----

@@ -294,6 +294,14 @@ namespace UnityEngine.StandIn
             GUI.Queue(new Event { type = down ? EventType.MouseDown : EventType.MouseUp, button = button, mousePosition = new Vector2(x, y) });
         }
 
+        /// <summary>Turns the mouse wheel by notches (negative up) at the pointer: one IMGUI ScrollWheel event a
+        /// notch, with delta.y 3 down or -3 up, as the engine gives a notch.</summary>
+        public static void Wheel(int notches)
+        {
+            for (int i = 0; i < Math.Abs(notches); i++)
+                GUI.Queue(new Event { type = EventType.ScrollWheel, delta = new Vector2(0, 3 * Math.Sign(notches)), mousePosition = GUI.RawMouse });
+        }
+
         /// <summary>Adds mouse movement for the next frame.</summary>
         public static void AddMouseDelta(float dx, float dy) => InputHub.AddDelta(new Vector2(dx, dy));
 
