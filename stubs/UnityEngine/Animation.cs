@@ -53,7 +53,7 @@ namespace UnityEngine
     /// <summary>Plays animation states; here it only keeps each layer's state and time.</summary>
     public class Animator : Behaviour
     {
-        readonly Dictionary<int, AnimatorStateInfo> _layers = new Dictionary<int, AnimatorStateInfo>();
+        Dictionary<int, AnimatorStateInfo> _layers = new Dictionary<int, AnimatorStateInfo>();
 
         /// <summary>Kept only.</summary>
         public bool applyRootMotion { get; set; }
@@ -104,6 +104,14 @@ namespace UnityEngine
 
         /// <summary>No rig here: null.</summary>
         public Transform GetBoneTransform(HumanBodyBones humanBoneId) => null;
+
+        // A copy keeps its own states, apart from the original's.
+        internal override Object CloneShallow()
+        {
+            var copy = (Animator)base.CloneShallow();
+            copy._layers = new Dictionary<int, AnimatorStateInfo>(_layers);
+            return copy;
+        }
 
         /// <summary>Only an animator with a controller has states; any name is taken then.</summary>
         public bool HasState(int layerIndex, int stateID) => runtimeAnimatorController != null;

@@ -135,13 +135,13 @@ namespace UnityEngine
         public bool isDone => true;
     }
 
-    /// <summary>Asset lookup: no assets ship, so Load gives null and LoadAll nothing.</summary>
+    /// <summary>Asset lookup in the blank placeholder files of the Resources folder beside the program.</summary>
     public static class Resources
     {
-        /// <summary>Null: there are no assets.</summary>
-        public static T Load<T>(string path) where T : Object => null;
-        /// <summary>An empty array: there are no assets.</summary>
-        public static T[] LoadAll<T>(string path) where T : Object => Array.Empty<T>();
+        /// <summary>A blank T for the file at the path (no extension), the same object each time; null where there is none.</summary>
+        public static T Load<T>(string path) where T : Object => Placeholders.Load<T>(path);
+        /// <summary>A blank T for each fitting file in the folder at the path and its subfolders; empty where there are none.</summary>
+        public static T[] LoadAll<T>(string path) where T : Object => Placeholders.LoadAll<T>(path);
         /// <summary>The built-in meshes ("Sphere.fbx", "Cylinder.fbx", "Cube.fbx", "Capsule.fbx").</summary>
         public static T GetBuiltinResource<T>(string path) where T : Object
             => Enum.TryParse(Path.GetFileNameWithoutExtension(path), out PrimitiveType type) ? Primitives.Get(type) as T : null;

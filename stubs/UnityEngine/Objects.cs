@@ -124,7 +124,7 @@ namespace UnityEngine
             return (T)(Object)Engine.Activated(copy);
         }
 
-        internal Object CloneShallow()
+        internal virtual Object CloneShallow()
         {
             var o = (Object)MemberwiseClone();
             o.Destroyed = o.DestroyQueued = false;
