@@ -295,6 +295,16 @@ public class GameTests : IClassFixture<GameRun>
     }
 
     [Fact]
+    public void TheJoinedWorldPlacesBuildingsAndRocksFromThePlaceholderArt()
+    {
+        foreach (var what in new[] { "buildings", "rocks" })
+        {
+            var m = System.Text.RegularExpressions.Regex.Match(_run.Ann.Output, @"Placed (\d+) " + what + @"\b");
+            Assert.True(m.Success && int.Parse(m.Groups[1].Value) > 0, what + ":\n" + _run.Ann.Output);
+        }
+    }
+
+    [Fact]
     public void EachSeesTheOthersNameOverTheirHead()
     {
         Assert.Contains(" Ann", GameRun.Screen(_run.Bob.Output, 0));

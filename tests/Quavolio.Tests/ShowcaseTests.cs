@@ -48,13 +48,25 @@ public class ShowcaseTests
 
     [Theory]
     [InlineData("NoSuchModel", 2, "SHOWCASE missing art for NoSuchModel (model False, material False)")]
-    [InlineData("Zombies", 0, "SHOWCASE Zombies: no zombie art in the build")]
-    [InlineData("Survivors", 0, "SHOWCASE Survivors: no survivor art in the build")]
     public void SceneWithoutItsArtSaysSoAndQuitsWithItsCode(string what, int exit, string line)
     {
         var (code, output, shots) = Showcase(what, 120);
         Assert.True(code == exit, output);
         Assert.Contains(line, output);
         if (Directory.Exists(shots)) Directory.Delete(shots, true);
+    }
+
+    [Theory]
+    [InlineData("Zombies", 28)]
+    [InlineData("Survivors", 12)]
+    public void BodiesOnThePlaceholderArtTakeTheirShotsAndQuit(string what, int count)
+    {
+        var (code, output, shots) = Showcase(what, 120);
+        try
+        {
+            Assert.True(code == 0, output);
+            Assert.Equal(count, Directory.GetFiles(shots, what + "-*.png").Length);
+        }
+        finally { if (Directory.Exists(shots)) Directory.Delete(shots, true); }
     }
 }
