@@ -8,7 +8,7 @@ namespace Quavolio.Tests;
 
 /// <summary>
 /// One server stand-in (-kit: both spawn at the same open spot with a tree ahead, with the makings of a
-/// hammer, a claim post, a foundation, a doorway and a door, and no zombies for a minute) and two players
+/// hammer, a claim post, a foundation, a doorway and a door among the rest, and no zombies for 150 s) and two players
 /// joined at once: Ann plays every in-game job by the input script, Bob stands ahead of her so each sees
 /// the other's name. Each test reads its part of the run.
 /// </summary>
@@ -21,7 +21,7 @@ public sealed class GameRun : IDisposable
     public readonly string Server;
 
     // Each "screen" prints what the HUD drew; the tests pick them out by order, see Screen. The server's -kit
-    // spot has a tree straight ahead (a client starts facing +Z) and keeps zombies off for the first minute,
+    // spot has a tree straight ahead (a client starts facing +Z) and keeps zombies off for the first 150 s,
     // so the jobs come first and the death after; waits are on lasting HUD text (hotbar, panels), not on
     // the 3.5 s gain notes.
     // Screens: 0 readout, 1 pause, 2 leaving, 3 staying, 4 quitting, 5 moved, 6 inventory, 7 making, 8 stopped,
@@ -102,7 +102,7 @@ public sealed class GameRun : IDisposable
         frames 2
         press v
         until Hammer
-        press 1
+        press 2
         frames 5
         rclick 800 450
         frames 3
@@ -121,7 +121,7 @@ public sealed class GameRun : IDisposable
         press escape
         frames 3
         until Claim post
-        press 2
+        press 3
         frames 5
         click 800 450
         wait 1
@@ -132,7 +132,7 @@ public sealed class GameRun : IDisposable
         screen
         press escape
         frames 3
-        press 1
+        press 2
         frames 5
         look 0 750
         rclick 800 450
@@ -247,9 +247,9 @@ public class GameTests : IClassFixture<GameRun>
     {
         var inventory = Ann(6);
         Assert.Contains("Inventory", inventory);
-        // The kit's 240 wood, and what two seconds at the tree gave.
+        // The kit's 662 wood, and what two seconds at the tree gave.
         var wood = System.Text.RegularExpressions.Regex.Match(inventory, @" Wood\nscreen: label [\d ]+ (\d+)\n");
-        Assert.True(wood.Success && int.Parse(wood.Groups[1].Value) > 240, inventory);
+        Assert.True(wood.Success && int.Parse(wood.Groups[1].Value) > 662, inventory);
         Assert.Contains("Making claim post, 20 s", Ann(7));
         Assert.Contains("Stop making", Ann(7));
         // Stopping gives the wood back.

@@ -52,12 +52,14 @@ public class MenuTests
         try
         {
             // Mouse and view: sensitivity half way, Inverted; Picture: Low, Full screen; Sound: Everything a
-            // quarter; Keys: Inventory's key clicked, then I pressed; Done.
+            // quarter; Keys: Inventory's key clicked, then I pressed, and the wheel over the list down to its last
+            // row, Network readout, whose key is clicked, then N pressed; Done.
             var (code, output) = Run.PlayerAt(home, TimeSpan.FromSeconds(60),
                 "frames 3\n" + Settings + "frames 2\nclick 880 260\nclick 780 382\n"
                 + "click 545 281\nframes 2\nclick 650 265\nclick 780 362\n"
                 + "click 545 320\nframes 2\nclick 758 260\n"
                 + "click 545 358\nframes 2\nclick 1020 559\nframes 2\nscreen\npress i\nframes 2\n"
+                + "click 700 590\nwheel 20\nframes 2\nclick 1020 609\nframes 2\npress n\nframes 2\n"
                 + "click 545 655\nframes 2\nscreen\nquit\n");
             Assert.True(code == 0, output);
             Assert.Contains("button 955 546 142 27 Press a key", output);
@@ -69,7 +71,7 @@ public class MenuTests
                 Assert.Equal(0, s.GetProperty("Quality").GetInt32());
                 Assert.True(s.GetProperty("Fullscreen").GetBoolean());
                 Assert.InRange(s.GetProperty("MasterVolume").GetSingle(), 0.2f, 0.3f);
-                Assert.Equal(new[] { "Inventory=Keyboard/i" }, s.GetProperty("Bindings").EnumerateArray().Select(b => b.GetString()));
+                Assert.Equal(new[] { "Inventory=Keyboard/i", "DevReadout=Keyboard/n" }, s.GetProperty("Bindings").EnumerateArray().Select(b => b.GetString()));
             }
 
             // The next launch reads the key back: the Keys tab shows I for Inventory.

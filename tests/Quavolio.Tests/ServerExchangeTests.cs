@@ -166,6 +166,14 @@ public sealed class ServerExchangeTests : IClassFixture<ServerFixture>, IDisposa
     }
 
     [Fact]
+    public void ACrudeChargeLeavesAReinforcedPieceStandingWhereStrongOnesBringItDown()
+    {
+        Assert.Equal(0, Progression.ChargeDamage(StructureKind.CrudeChargeSet, StructureKind.WoodWall, BuildTier.Reinforced));
+        float health = Progression.MaxHealth(StructureKind.WoodWall, BuildTier.Reinforced);
+        Assert.Equal(8, (int)MathF.Ceiling(health / Progression.ChargeDamage(StructureKind.StrongChargeSet, StructureKind.WoodWall, BuildTier.Reinforced)));
+    }
+
+    [Fact]
     public void APlacementIsRefusedByKindOrNearSomeoneElsesClaim()
     {
         var wall = new StructureState { Kind = StructureKind.WoodWall, X = 100, Z = 100 };
