@@ -204,7 +204,7 @@ public sealed partial class Server
         float dx = MathF.Sin(b.Yaw) * level, dy = -MathF.Sin(b.Pitch), dz = MathF.Cos(b.Yaw) * level;
         float along = 0;
         uint piece = _land.Obstacles?.PieceOnLine(b.X, eye, b.Z, b.X + dx * r, eye + dy * r, b.Z + dz * r, out along) ?? 0;
-        if (piece == 0 || !_health.ContainsKey(piece)) return;
+        if (piece == 0) return;
         p.Inv[(byte)p.Held - 16]--;
         var set = Add(new StructureState { Kind = Progression.ChargeSet(p.Held), X = b.X + dx * along, Y = eye + dy * along, Z = b.Z + dz * along, Yaw = b.Yaw });
         _fuses.Add((_now + Progression.FuseSeconds, set));

@@ -69,9 +69,11 @@ public sealed partial class Server : IDisposable
 
     /// <summary>
     /// For scripted runs (-kit): every spawn is at one open spot out of the towns, where building is allowed and a tree
-    /// stands in reach straight ahead (KitSpot), so two players meet, carrying what the Hammer and Claim post recipes
-    /// take and what a foundation, a doorway and a door cost, so building is reached without a long gather; no zombies
-    /// come in a life's first KitCalmSeconds, so a script's jobs are done before they kill.
+    /// stands in reach straight ahead (KitSpot), so two players meet, carrying what the Hammer, Claim post, Workbench
+    /// level 1 and Research bench recipes take, what a foundation, a doorway and a door cost, the stone to upgrade
+    /// that foundation, a revolver with a batch of rounds and the scrap to research it, and the makings of enough
+    /// crude charges to bring a wood wall down, so these jobs are reached without a long gather; no zombies come in a
+    /// life's first KitCalmSeconds, so a script's jobs are done before they kill.
     /// </summary>
     public bool Kit;
 
