@@ -231,7 +231,7 @@ public sealed partial class Server
                 _health.Remove(s.Id);
                 Remove(s);
             }
-            foreach (var e in new List<Entity>(_entities.Values))
+            foreach (var e in _entities.Values)
             {
                 if (e.Health <= 0 || Far(e.X, e.Y, e.Z)) continue;
                 if (e.Owner != null) Hurt(e.Owner, damage);
