@@ -372,7 +372,8 @@ public sealed partial class Server
             return;
         }
         if (!FreshWater.InReach(_land, b.X, b.Z, b.Yaw)) return;
-        if (p.Water < Items.MaxVital) { p.Water = MathF.Min(Items.MaxVital, p.Water + FreshWater.DrinkWater); p.VitalsDirty = true; }
+        // Full as the client is sent it, which rounds up, so a prompt to fill a bottle fills one.
+        if (VitalsMessage.ToWire(p.Water) < Items.MaxVital) { p.Water = MathF.Min(Items.MaxVital, p.Water + FreshWater.DrinkWater); p.VitalsDirty = true; }
         else if (p.Count(StructureKind.EmptyBottle) > 0) Swap(p, StructureKind.EmptyBottle, StructureKind.DirtyWater);
         else if (p.Count(StructureKind.EmptyJerryCan) > 0) Swap(p, StructureKind.EmptyJerryCan, StructureKind.DirtyJerryCan);
     }

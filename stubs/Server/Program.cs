@@ -69,11 +69,13 @@ public sealed partial class Server : IDisposable
 
     /// <summary>
     /// For scripted runs (-kit): every spawn is at one open spot out of the towns, where building is allowed and a tree
-    /// stands in reach straight ahead (KitSpot), so two players meet, carrying what the Hammer, Claim post, Workbench
+    /// stands in reach straight ahead, with loot, water and herbs near where the seed has such a spot (KitSpot), and a
+    /// deer stands behind it until hurt, so two players meet, carrying what the Hammer, Claim post, Workbench
     /// level 1 and Research bench recipes take, what a foundation, a doorway and a door cost, the stone to upgrade
     /// that foundation, a revolver with a batch of rounds and the scrap to research it, and the makings of enough
-    /// crude charges to bring a wood wall down, so these jobs are reached without a long gather; no zombies come in a
-    /// life's first KitCalmSeconds, so a script's jobs are done before they kill.
+    /// crude charges to bring a wood wall down, and an empty bottle, so these jobs are reached without a long gather; no
+    /// zombies come in a life's first KitCalmSeconds, so a script's jobs are done before they kill, and then they come
+    /// from straight ahead.
     /// </summary>
     public bool Kit;
 

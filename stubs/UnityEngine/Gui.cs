@@ -143,8 +143,11 @@ namespace UnityEngine
         /// <summary>Draws text.</summary>
         public static void Label(Rect position, string text, GUIStyle style) => Record("label", position, text);
 
-        /// <summary>Draws a texture (nothing is drawn here).</summary>
-        public static void DrawTexture(Rect position, Texture image) { }
+        /// <summary>Draws a texture (nothing is drawn here); recorded with the colour it is tinted, as #RRGGBBAA.</summary>
+        public static void DrawTexture(Rect position, Texture image) =>
+            Record("texture", position, string.Format("#{0:X2}{1:X2}{2:X2}{3:X2}", Byte(color.r), Byte(color.g), Byte(color.b), Byte(color.a)));
+
+        static int Byte(float c) => (int)MathF.Round(Math.Clamp(c, 0f, 1f) * 255);
 
         /// <summary>A button: true on the left-button MouseUp inside it.</summary>
         public static bool Button(Rect position, string text, GUIStyle style)
@@ -334,7 +337,7 @@ namespace UnityEngine.StandIn
     public static partial class Engine
     {
         /// <summary>What the last Repaint drew: one "kind x y width height text" line per label, button,
-        /// field and slider, in GUI pixels (top left is 0 0).</summary>
+        /// field, slider and texture (its tint for text), in GUI pixels (top left is 0 0).</summary>
         public static string[] ScreenLines()
         {
             var lines = new List<string>();

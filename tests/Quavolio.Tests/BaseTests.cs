@@ -65,12 +65,11 @@ public sealed class BaseRun : IDisposable
         frames 3
         click 800 280
         frames 3
-        click 800 450
-        look 0 -750
+        look 0 -600
         frames 5
         click 800 450
         wait 1
-        look 0 750
+        look 0 600
         rclick 800 450
         frames 3
         click 800 360

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
@@ -25,7 +26,9 @@ public sealed class GameRun : IDisposable
     // so the jobs come first and the death after; waits are on lasting HUD text (hotbar, panels), not on
     // the 3.5 s gain notes.
     // Screens: 0 readout, 1 pause, 2 leaving, 3 staying, 4 quitting, 5 moved, 6 inventory, 7 making, 8 stopped,
-    // 9-11 walked, 12 pieces, 13 foundation, 14 upgrade, 15 claim post, 16-17 door, 18 dead, 19 back.
+    // 9-11 walked, 12 pieces, 13 foundation, 14 upgrade, 15 claim post, 16-17 door, 18 carried, 19 dead, 20 back,
+    // 21 kit again, 22 at the bag, 23 bag taken. Before the zombies come Ann walks back to the spot where every spawn is, so
+    // the bag she leaves when she dies lies where she comes back.
     // The pause opened before the death stays open over the death screen (the click at 800 475 falls between
     // its buttons) and after the respawn, where its Quit the game starts the last countdown; zombies back at
     // the spot may cancel it by a hurt, so the script ends with quit.
@@ -109,7 +112,6 @@ public sealed class GameRun : IDisposable
         screen
         click 800 280
         frames 3
-        click 800 450
         look 0 -750
         frames 5
         click 800 450
@@ -123,8 +125,11 @@ public sealed class GameRun : IDisposable
         until Claim post
         press 3
         frames 5
+        look 0 200
+        frames 5
         click 800 450
         wait 1
+        look 0 -200
         hold e
         wait 1
         release e
@@ -139,7 +144,6 @@ public sealed class GameRun : IDisposable
         frames 3
         click 800 400
         frames 3
-        click 800 450
         look 0 -750
         frames 5
         click 800 450
@@ -149,7 +153,6 @@ public sealed class GameRun : IDisposable
         frames 3
         click 800 560
         frames 3
-        click 800 450
         look 0 -750
         frames 5
         click 800 450
@@ -160,13 +163,46 @@ public sealed class GameRun : IDisposable
         release e
         wait 1
         screen
+        hold s
+        wait 0.3
+        release s
+        look 1176 0
+        hold w
+        wait 1.2
+        release w
+        press tab
+        frames 3
+        screen
+        press tab
+        frames 3
         press escape
         until You died
         wait 2.5
         screen
         click 800 475
-        wait 3
+        wait 2
         screen
+        press escape
+        frames 3
+        press tab
+        frames 3
+        screen
+        press tab
+        frames 3
+        click 800 450
+        until Take the bag
+        screen
+        hold e
+        wait 0.3
+        release e
+        wait 0.5
+        press tab
+        frames 3
+        screen
+        press tab
+        frames 3
+        press escape
+        frames 3
         click 800 497
         wait 12
         quit
@@ -276,10 +312,22 @@ public class GameTests : IClassFixture<GameRun>
     [Fact]
     public void DeathOffersRespawnAndTheSurvivorComesBack()
     {
-        Assert.Contains("You died", Ann(18));
-        Assert.Contains("Respawn random", Ann(18));
-        Assert.DoesNotContain("You died", Ann(19));
+        Assert.Contains("You died", Ann(19));
+        Assert.Contains("Respawn random", Ann(19));
+        Assert.DoesNotContain("You died", Ann(20));
         Assert.Contains("respawned", _run.Server);
+    }
+
+    [Fact]
+    public void TheBagLeftWhereTheSurvivorDiedGivesBackWhatWasCarried()
+    {
+        // What the inventory held before the death comes on top of the fresh kit of the respawn.
+        Dictionary<string, int> Counts(string inventory) => System.Text.RegularExpressions.Regex
+            .Matches(inventory, @" 55 43 (.+)\nscreen: label \d+ \d+ 58 60 (\d+)").ToDictionary(m => m.Groups[1].Value, m => int.Parse(m.Groups[2].Value));
+        var (carried, fresh, after) = (Counts(Ann(18)), Counts(Ann(21)), Counts(Ann(23)));
+        Assert.Contains("E  Take the bag", Ann(22));
+        Assert.Contains("Wood", carried.Keys);
+        foreach (var (item, n) in carried) Assert.Equal(fresh.GetValueOrDefault(item) + n, after.GetValueOrDefault(item));
     }
 
     [Fact]
