@@ -180,7 +180,7 @@ public sealed class GameRun : IDisposable
         wait 2.5
         screen
         click 800 475
-        wait 2
+        wait 1
         screen
         press escape
         frames 3
