@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Text.RegularExpressions;
 using Xunit;
 
@@ -153,11 +152,7 @@ public sealed class BaseRun : IDisposable
     public BaseRun()
     {
         using var server = Run.Server("-seed", "1", "-kit");
-        var home = Path.Combine(Path.GetTempPath(), "quavolio-base-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(Path.Combine(home, "Quavolio"));
-        File.WriteAllText(Path.Combine(home, "Quavolio", "settings.json"), "{\"Name\":\"Cy\"}");
-        try { Cy = Run.PlayerAt(home, TimeSpan.FromSeconds(480), Script + "\n", "-server", server.Address); }
-        finally { Directory.Delete(home, true); }
+        Cy = Run.Named("Cy", Script + "\n", server.Address);
     }
 
     public void Dispose() { }

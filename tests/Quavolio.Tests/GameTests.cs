@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using Xunit;
@@ -215,22 +214,11 @@ public sealed class GameRun : IDisposable
     public GameRun()
     {
         using var server = Run.Server("-seed", "1", "-kit");
-        var homes = new[] { "Ann", "Bob" }.Select(n =>
-        {
-            var home = Path.Combine(Path.GetTempPath(), "quavolio-game-" + n + "-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(Path.Combine(home, "Quavolio"));
-            File.WriteAllText(Path.Combine(home, "Quavolio", "settings.json"), "{\"Name\":\"" + n + "\"}");
-            return home;
-        }).ToArray();
-        try
-        {
-            var ann = Task.Run(() => Run.PlayerAt(homes[0], TimeSpan.FromSeconds(480), AnnScript + "\n", "-server", server.Address));
-            var bob = Task.Run(() => Run.PlayerAt(homes[1], TimeSpan.FromSeconds(480), BobScript, "-server", server.Address));
-            Ann = ann.Result;
-            Bob = bob.Result;
-            Server = server.Output;
-        }
-        finally { foreach (var h in homes) Directory.Delete(h, true); }
+        var ann = Task.Run(() => Run.Named("Ann", AnnScript + "\n", server.Address));
+        var bob = Task.Run(() => Run.Named("Bob", BobScript, server.Address));
+        Ann = ann.Result;
+        Bob = bob.Result;
+        Server = server.Output;
     }
 
     /// <summary>The n-th "screen" dump of a run (from 0), one string of its lines.</summary>

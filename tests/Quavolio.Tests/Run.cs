@@ -56,6 +56,17 @@ public static class Run
         return (p.ExitCode, output.Result + errors.Result);
     }
 
+    /// <summary>As PlayerAt, joined to the server at <paramref name="address"/> under a fresh data folder whose
+    /// settings name the survivor <paramref name="name"/>; the folder goes when the run ends.</summary>
+    public static (int Code, string Output) Named(string name, string script, string address)
+    {
+        var home = Path.Combine(Path.GetTempPath(), "quavolio-" + name + "-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(Path.Combine(home, "Quavolio"));
+        File.WriteAllText(Path.Combine(home, "Quavolio", "settings.json"), "{\"Name\":\"" + name + "\"}");
+        try { return PlayerAt(home, TimeSpan.FromSeconds(480), script, "-server", address); }
+        finally { Directory.Delete(home, true); }
+    }
+
     /// <summary>Starts the server stand-in on a free loopback port with these extra switches and waits
     /// until its world is built and its socket bound.</summary>
     public static ServerRun Server(params string[] args) => new ServerRun(args);

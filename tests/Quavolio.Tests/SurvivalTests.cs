@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Text.RegularExpressions;
 using Quavolio.Net;
 using Xunit;
@@ -159,11 +158,7 @@ public sealed class SurvivalRun : IDisposable
     public SurvivalRun()
     {
         using var server = Run.Server("-seed", "1", "-kit");
-        var home = Path.Combine(Path.GetTempPath(), "quavolio-survival-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(Path.Combine(home, "Quavolio"));
-        File.WriteAllText(Path.Combine(home, "Quavolio", "settings.json"), "{\"Name\":\"Dee\"}");
-        try { Dee = Run.PlayerAt(home, TimeSpan.FromSeconds(480), Script + "\n", "-server", server.Address); }
-        finally { Directory.Delete(home, true); }
+        Dee = Run.Named("Dee", Script + "\n", server.Address);
     }
 
     public void Dispose() { }
