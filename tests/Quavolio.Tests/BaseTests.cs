@@ -96,7 +96,7 @@ public sealed class BaseRun : IDisposable
         frames 3
         screen
         click 944 436
-        frames 10
+        wait 1
         screen
         press 2
         frames 3
