@@ -56,7 +56,7 @@ public static class BuildKit
    static bool IsEdge(StructureKind k) => k is StructureKind.WoodWall or StructureKind.WoodDoorway;
    static bool IsDoor(StructureKind k) => k is StructureKind.WoodDoor or StructureKind.WoodDoorOpen;
    static bool IsSmall(StructureKind k) => k is StructureKind.ClaimPost or StructureKind.Campfire or StructureKind.CampfireLit || Progression.IsBench(k);
-   static bool IsFurniture(StructureKind k) => k is StructureKind.Campfire || Progression.IsBench(k);
+   static bool IsFurniture(StructureKind k) => k is StructureKind.Campfire or StructureKind.CampfireLit || Progression.IsBench(k);
 
    /// <summary>(widthAlongX, depthAlongZ, height) before yaw.</summary>
    public static (float l, float w, float h) Size(StructureKind k) => k switch
@@ -547,13 +547,13 @@ public static class BuildKit
                if (IsStandOn(q.Kind) && Same(q.X, q.Z, p.X, p.Z, FoundationClear) && MathF.Abs(q.Y - p.Y) < Tol) return null;
             return "Needs a foundation or floor under it";
 
-         // A door in a doorway, and nowhere else.
-         case StructureKind.WoodDoor:
+         // A door in a doorway, and nowhere else, shut or open.
+         case StructureKind.WoodDoor or StructureKind.WoodDoorOpen:
             foreach (var q in nearby) if (q.Kind == StructureKind.WoodDoorway && Same(q.X, q.Z, p.X, p.Z, FoundationClear) && MathF.Abs(q.Y - p.Y) < Tol) return null;
             return "Needs a doorway";
 
          // Something one puts down: a bench, the fire, the claim post: on a foundation or floor, or, but for the post, level ground. Not snapped to anything.
-         case StructureKind.ClaimPost or StructureKind.Campfire or StructureKind.Workbench1 or StructureKind.Workbench2 or StructureKind.Workbench3 or StructureKind.ResearchBench:
+         case StructureKind.ClaimPost or StructureKind.Campfire or StructureKind.CampfireLit or StructureKind.Workbench1 or StructureKind.Workbench2 or StructureKind.Workbench3 or StructureKind.ResearchBench:
             foreach (var q in nearby) if (IsStandOn(q.Kind) && MathF.Abs(q.Y - p.Y) <= Tol)
                {
                   var (x, z) = ToLocal(q, p.X, p.Z);

@@ -433,10 +433,12 @@ public static class Farmland
         }
     }
 
-    /// <summary>A bale where the ground is free; it is taken.</summary>
+    /// <summary>A bale where the ground is free; it is taken. It is tried as a circle of its half
+    /// length, 0.6 m, so a partner 1.6 or 1.75 m off and the next bale of a row 1.7 m on can rest
+    /// against it.</summary>
     static bool TryBale(Context c, float x, float z, float yaw, List<HayBale> bales)
     {
-        if (!c.Free(x, z, 0.95f, roadGap: 2f, slope: 0.3f)) return false;
+        if (!c.Free(x, z, 0.6f, roadGap: 2f, slope: 0.3f)) return false;
         bales.Add(new HayBale { X = x, Z = z, Y = c.Land.Height(x, z), Yaw = yaw });
         c.Take(new Solid { X = x, Z = z, Yaw = yaw, L = 1.2f, W = 1.5f });
         return true;

@@ -75,7 +75,6 @@ namespace Quavolio.Net
             if (length > MaxBytes || length > r.Remaining)
             {
                 while (r.Remaining > 0) r.U8();
-                r.U8();
                 return Default;
             }
             // The check above keeps length at MaxBytes or less, so this fixed buffer always holds

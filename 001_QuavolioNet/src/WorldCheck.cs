@@ -62,7 +62,7 @@ public static class WorldCheck
         }
 
         h = Start;
-        foreach (var w in walls) { h = Add(h, w.X); h = Add(h, w.Z); h = Add(h, w.Yaw); }
+        foreach (var w in walls) { h = Add(h, w.X); h = Add(h, w.Z); h = Add(h, w.Y); h = Add(h, w.Yaw); }
         Part("village walls", walls.Length, h);
 
         // The moor and the farmland, when given.

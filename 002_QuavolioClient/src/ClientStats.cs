@@ -116,8 +116,7 @@ namespace Quavolio.Client
             // divide by its actual length.
             if (_window < 1f) return;
 
-            // Fps here still holds the previous window's figure.
-            Debug.Log($"PERF {Fps:F0} fps, {entities} entities, main {(TimedFrames > 0 ? CpuMsSum / TimedFrames : 0):F1} ms, GPU {(TimedFrames > 0 ? GpuMsSum / TimedFrames : 0):F1} ms (running averages)");
+            Debug.Log($"PERF {_windowFrames / _window:F0} fps, {entities} entities, main {(TimedFrames > 0 ? CpuMsSum / TimedFrames : 0):F1} ms, GPU {(TimedFrames > 0 ? GpuMsSum / TimedFrames : 0):F1} ms (running averages)");
             Fps = _windowFrames / _window;
             WorstFrameMs = _windowWorst;
             // The counter is 64-bit and read atomically, so the read cannot be torn.

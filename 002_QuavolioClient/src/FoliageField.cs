@@ -673,7 +673,10 @@ namespace Quavolio.Client
             {
                 l.Inst?.Release(); l.Args?.Release();
                 foreach (var v in l.Vis) v?.Release();
+                // A streamed layer's baked meshes are its own; a fixed layer's are its caller's.
+                if (!l.Fixed) foreach (var m in l.Lod) if (m != null) Destroy(m);
             }
+            foreach (var m in _made.Values) Destroy(m);
             if (Instance == this) Instance = null;
         }
     }

@@ -252,6 +252,9 @@ namespace Quavolio.Client
                 return;
 
             var bases = new List<Vector4>[ModelCount];
+            // Every model's levels are made before any goes over, so a pack with one unreadable
+            // model is drawn wholly the old way and no model both ways.
+            var made = new Mesh[ModelCount][];
             foreach (Tree t in trees)
             {
                 int k = (int)t.Kind;
@@ -288,10 +291,11 @@ namespace Quavolio.Client
                     Debug.LogWarning($"Tree model {k} can't go to the GPU, drawn the old way");
                     return;
                 }
-
-                // Sway is looked up by kind through _kindOf, because k here is a model index.
-                f.AddFixed($"tree {k}", parts, m.Mats, Lod0Distance, Lod1Distance, DrawDistance, Sway[_kindOf[k]], true, bases[k].ToArray());
+                made[k] = parts;
             }
+            for (int k = 0; k < ModelCount; k++)
+                // Sway is looked up by kind through _kindOf, because k here is a model index.
+                if (made[k] != null) f.AddFixed($"tree {k}", made[k], _models[k].Mats, Lod0Distance, Lod1Distance, DrawDistance, Sway[_kindOf[k]], true, bases[k].ToArray());
 
             _gpu = true;
         }
@@ -411,6 +415,8 @@ namespace Quavolio.Client
             }
             mesh = new Mesh { indexFormat = IndexFormat.UInt32, name = root.name + " joined" };
             mesh.CombineMeshes(combines, mergeSubMeshes: false, useMatrices: false);
+            // The per-material meshes are copied into the joined one, and go.
+            foreach (var c in combines) Destroy(c.mesh);
             mesh.RecalculateBounds();
             mats = keep.ToArray();
             return true;

@@ -1441,8 +1441,9 @@ public sealed class GameHud
     private void DrawDeath(GameClient c, float now)
     {
         var diedAt = c.DeathPreviewAt >= 0 ? c.DeathPreviewAt : c.Player.DiedAt;
-        // With no death time, t is taken as 2 s, which makes the screen fully dark at once.
-        var t = diedAt >= 0 ? now - diedAt : 2f;
+        // With no death time, t is taken as ButtonsAfter, which makes the screen fully dark and
+        // shows the buttons at once.
+        var t = diedAt >= 0 ? now - diedAt : ButtonsAfter;
         // The screen and the text fade in together after a beat, so dying feels
         // like something happened rather than a label appearing.
         const float Start = 0.4f;

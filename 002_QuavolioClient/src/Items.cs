@@ -26,7 +26,7 @@ namespace Quavolio.Client
         /// </summary>
         static ItemUse Use(StructureKind k) => ItemKinds.IsLoot(k) ? Quavolio.Net.Items.Get(k).Use : ItemUse.None;
 
-        public static bool IsAmmo(StructureKind k) => k == StructureKind.Shells || k == StructureKind.PistolRounds;
+        public static bool IsAmmo(StructureKind k) => k == StructureKind.Shells || k == StructureKind.PistolRounds || k == StructureKind.RevolverRounds || k == StructureKind.RifleRounds;
 
         /// <summary>A gun, or a weapon that is swung.</summary>
         public static bool IsWeapon(StructureKind k) => AmmoFor(k) != 0 || k == StructureKind.FireAxe || k == StructureKind.Machete;

@@ -217,10 +217,11 @@ public sealed partial class MoorRenderer : MonoBehaviour
         var n = c.normals;
         for (int i = 0; i < v.Length; i++)
         {
-            // Swapping x and y lays the height-2 cylinder along X; halving makes it run from -0.5
-            // to 0.5, and adding 0.5 puts its underside at y 0.
-            v[i] = new Vector3(v[i].y * 0.5f, v[i].x + 0.5f, v[i].z);
-            n[i] = new Vector3(n[i].y, n[i].x, n[i].z);
+            // A quarter turn about Z (y to x, x to -y) lays the height-2 cylinder along X and keeps
+            // its faces outward; halving makes it run from -0.5 to 0.5, and adding 0.5 puts its
+            // underside at y 0.
+            v[i] = new Vector3(v[i].y * 0.5f, -v[i].x + 0.5f, v[i].z);
+            n[i] = new Vector3(n[i].y, -n[i].x, n[i].z);
         }
         var mesh = new Mesh { vertices = v, triangles = c.triangles, normals = n };
         mesh.RecalculateBounds();

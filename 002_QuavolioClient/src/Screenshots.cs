@@ -38,7 +38,9 @@ namespace Quavolio.Client
                 // having transparent areas.
                 for (int j = 3; j < pixels.Length; j += 4) pixels[j] = 255;
                 var png = ImageConversion.EncodeArrayToPNG(pixels, GraphicsFormat.R8G8B8A8_SRGB, (uint)width, (uint)height);
-                System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(path));
+                // A plain file name has no folder to make.
+                var dir = System.IO.Path.GetDirectoryName(path);
+                if (!string.IsNullOrEmpty(dir)) System.IO.Directory.CreateDirectory(dir);
                 System.IO.File.WriteAllBytes(path, png);
             });
             while (!task.IsCompleted) yield return null;

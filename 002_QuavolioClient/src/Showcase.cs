@@ -30,10 +30,10 @@ namespace Quavolio.Client
             if (System.Array.IndexOf(args, "-noao") >= 0)
             {
                 var renderer = cam.GetComponent<UniversalAdditionalCameraData>().scriptableRenderer;
-                // The features are reached by reflection. If the property is not found or is not a
-                // list of features, nothing is switched off.
+                // The features are reached by reflection, as the property is not public. If it is
+                // not found or is not a list of features, nothing is switched off.
                 var prop = typeof(ScriptableRenderer).GetProperty("rendererFeatures",
-                    System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance);
+                    System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
                 if (prop?.GetValue(renderer) is List<ScriptableRendererFeature> features)
                     foreach (var f in features)
                     {

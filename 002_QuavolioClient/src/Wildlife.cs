@@ -232,6 +232,7 @@ namespace Quavolio.Client
                     a.Home = pos;
                     a.Until = t + 2f + R() * 3f;
                     a.Speed = 0;
+                    Play(a, "Idle");
                 }
                 else
                 {

@@ -29,4 +29,12 @@ public class ProtocolTests
         Assert.False(old.Header(out _));
         Assert.False(old.Ok);
     }
+
+    [Fact]
+    public void ANameLongerThanThePacketComesBackAsTheDefault()
+    {
+        var r = new PacketReader(new byte[] { 20, (byte)'A', (byte)'n', (byte)'n' });
+        Assert.Equal(PlayerNames.Default, PlayerNames.Read(ref r));
+        Assert.True(r.Ok);
+    }
 }

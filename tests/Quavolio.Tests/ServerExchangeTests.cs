@@ -182,4 +182,13 @@ public sealed class ServerExchangeTests : IClassFixture<ServerFixture>, IDisposa
         var lit = wall with { Kind = StructureKind.CampfireLit };
         Assert.Equal("That can't be built", BuildKit.Check(lit, [], null, _ => true));
     }
+
+    [Fact]
+    public void AnOpenedDoorAndALitFireStillStand()
+    {
+        var doorway = new StructureState { Id = 1, Kind = StructureKind.WoodDoorway, X = 100, Y = 10, Z = 100 };
+        Assert.True(BuildKit.StillSupported(doorway with { Id = 2, Kind = StructureKind.WoodDoorOpen }, [doorway], null));
+        var foundation = doorway with { Kind = StructureKind.WoodFoundation };
+        Assert.True(BuildKit.StillSupported(foundation with { Id = 2, Kind = StructureKind.CampfireLit }, [foundation], null));
+    }
 }

@@ -118,6 +118,16 @@ public class WorldTests
     }
 
     [Fact]
+    public async Task BalesRestAgainstEachOtherInBarnRowsAndMeadowPairs()
+    {
+        var bales = (await One).Farm.Bales;
+        // In centimetres: a row's bales lie 1.7 m apart, and a meadow partner 1.6 m along a bale.
+        var gaps = bales.SelectMany(a => bales.Select(b => (int)MathF.Round(MathF.Sqrt((a.X - b.X) * (a.X - b.X) + (a.Z - b.Z) * (a.Z - b.Z)) * 100))).ToHashSet();
+        Assert.Contains(170, gaps);
+        Assert.Contains(160, gaps);
+    }
+
+    [Fact]
     public async Task NothingIsBuiltInATownOrOnWater()
     {
         var land = (await One).Land;
