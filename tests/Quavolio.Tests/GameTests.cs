@@ -218,6 +218,8 @@ public sealed class GameRun : IDisposable
         var bob = Task.Run(() => Run.Named("Bob", BobScript, server.Address));
         Ann = ann.Result;
         Bob = bob.Result;
+        // Ann's goodbye reaches the server as she exits, so its line can come a moment after.
+        System.Threading.SpinWait.SpinUntil(() => System.Text.RegularExpressions.Regex.IsMatch(server.Output, @"Ann \(entity \d+\) left"), TimeSpan.FromSeconds(10));
         Server = server.Output;
     }
 
