@@ -144,10 +144,11 @@ namespace UnityEngine
         public static void Label(Rect position, string text, GUIStyle style) => Record("label", position, text);
 
         /// <summary>Draws a texture (nothing is drawn here); recorded with the colour it is tinted, as #RRGGBBAA.</summary>
-        public static void DrawTexture(Rect position, Texture image) =>
-            Record("texture", position, string.Format("#{0:X2}{1:X2}{2:X2}{3:X2}", Byte(color.r), Byte(color.g), Byte(color.b), Byte(color.a)));
-
-        static int Byte(float c) => (int)MathF.Round(Math.Clamp(c, 0f, 1f) * 255);
+        public static void DrawTexture(Rect position, Texture image)
+        {
+            Color32 c = color;
+            Record("texture", position, $"#{c.r:X2}{c.g:X2}{c.b:X2}{c.a:X2}");
+        }
 
         /// <summary>A button: true on the left-button MouseUp inside it.</summary>
         public static bool Button(Rect position, string text, GUIStyle style)
