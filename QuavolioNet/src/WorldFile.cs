@@ -112,13 +112,13 @@ public sealed class WorldFile
     public void Write(Stream stream)
     {
         // Not disposed, because disposing a BinaryWriter closes the caller's stream by default.
-        var out_ = new BinaryWriter(stream);
-        out_.Write(Magic);
+        var header = new BinaryWriter(stream);
+        header.Write(Magic);
         // Always 16 bytes, and Read takes exactly 16.
-        out_.Write(Stamp.ToByteArray());
-        out_.Write(Land.Seed);
+        header.Write(Stamp.ToByteArray());
+        header.Write(Land.Seed);
         // Flushed so the plain header reaches the stream before the deflated data follows it.
-        out_.Flush();
+        header.Flush();
 
         // leaveOpen keeps the caller's stream usable. Disposing at the end writes out the last
         // deflate block.
@@ -208,9 +208,9 @@ public sealed class WorldFile
             return null;
         }
 
-        int file = input.ReadInt32();
+        int fileSeed = input.ReadInt32();
         // For example, a file made for seed 7 and asked for as seed 9 gives "for seed 7".
-        if (file != seed) { why = $"for seed {file}"; return null; }
+        if (fileSeed != seed) { why = $"for seed {fileSeed}"; return null; }
 
         using var zip = new DeflateStream(stream, CompressionMode.Decompress, true);
         // A 1 MiB buffer (1 << 20 = 1,048,576 bytes) turns the many four-byte reads into a few
