@@ -44,9 +44,9 @@ public ref struct PacketReader
     {
         type = 0;
         // The header is 4 bytes: magic (2), version (1), type (1).
-        if (_buf.Length < 4) { _ok = false; return false; }
+        if (_buf.Length < Protocol.HeaderSize) { _ok = false; return false; }
         // Short-circuiting means the version byte is never read when the magic is wrong.
-        if (U16() != 22349 || U8() != 11) { _ok = false; return false; }
+        if (U16() != Protocol.Magic || U8() != Protocol.Version) { _ok = false; return false; }
         // The result is _ok, so any failure during the header reads shows here.
         type = (PacketType)U8();
         return _ok;
