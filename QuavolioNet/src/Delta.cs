@@ -92,7 +92,7 @@ namespace Quavolio.Net
             // jump look small.
             int dx = cur.X - bas.X, dz = cur.Z - bas.Z;
             if (dx != 0 || dz != 0)
-                f |= (byte)(dx is >= -128 and <= 127 && dz is >= -128 and <= 127 ? PosSmall : PosAbs);
+                f |= dx is >= -128 and <= 127 && dz is >= -128 and <= 127 ? PosSmall : PosAbs;
             if (cur.Y != bas.Y) f |= Height;
             if (cur.Yaw != bas.Yaw) f |= Yaw;
             if (cur.VX != bas.VX || cur.VZ != bas.VZ) f |= Vel;
