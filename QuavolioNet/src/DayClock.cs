@@ -33,13 +33,13 @@ namespace Quavolio.Net
         public const float Twilight = 1f;
 
         /// <summary>The whole cycle, in server ticks (108,000).</summary>
-        public static readonly int CycleTicks = (int)Math.Round(CycleMinutes * 60 * 30d);
+        public static readonly int CycleTicks = (int)Math.Round(CycleMinutes * 60 * (double)Protocol.TickRate);
 
         /// <summary>
         /// Daylight takes 45 × 60 × 30 = 81,000 ticks of the 108,000-tick cycle, which leaves
         /// 27,000 ticks for the night.
         /// </summary>
-        private static readonly double DayTicks = DayMinutes * 60 * 30d;
+        private static readonly double DayTicks = DayMinutes * 60 * (double)Protocol.TickRate;
 
         /// <summary>
         /// Fourteen clock hours are spread over 81,000 ticks and the other ten over 27,000. A night
@@ -110,7 +110,7 @@ namespace Quavolio.Net
             double until = TicksFromSunrise(hour) - into;
             if (until < 0) until += CycleTicks;
             // Thirty ticks per second, the same rate CycleTicks is built on.
-            return (float)(until / 30d);
+            return (float)(until / Protocol.TickRate);
         }
 
         private static double TicksFromSunrise(float hour)
