@@ -126,7 +126,7 @@ namespace Quavolio.Net
         /// Loot kinds start at 16 in the inventory, so slot 0 is kind 16. Any other kind counts as
         /// 0, so a check needing one or more of it always fails.
         /// </summary>
-        static int Count(ushort[] inv, StructureKind k) => ItemKinds.IsLoot(k) ? inv[(byte)k - 16] : 0;
+        static int Count(ushort[] inv, StructureKind k) => ItemKinds.IsLoot(k) ? inv[(byte)k - (byte)ItemKinds.FirstLoot] : 0;
 
         /// <summary>which tiers a piece can be built in: the walls, floors and steps in any, the
         /// ceiling and roof in any but stone, everything else only in wood</summary>
