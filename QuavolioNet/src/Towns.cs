@@ -235,23 +235,23 @@ public static class Towns
             float side = Noise.Random01(attempt, 3, s + 520) < 0.5f ? -1 : 1;
             // The yard is set back 30 to 50 m from the lane.
             float away = 30 + Noise.Random01(attempt, 4, s + 520) * 20;
-            float cxx = road[idx].X - dz * side * away, cz = road[idx].Z + dx * side * away;
+            float cx = road[idx].X - dz * side * away, cz = road[idx].Z + dx * side * away;
             // Clear of towns, settlements, other farms and places, and out of the woods.
-            if (!FarFromAll(cxx, cz)) continue;
-            if (Forests.Wood(land.Seed, cxx, cz) > 0.15f) continue;
+            if (!FarFromAll(cx, cz)) continue;
+            if (Forests.Wood(land.Seed, cx, cz) > 0.15f) continue;
             // Up to four buildings: the house by the lane, then the outbuildings round the yard.
             int anchor = list.Count;
             int placed = 0;
             for (int t = 0; t < 40 && placed < 4; t++)
             {
                 float a = Noise.Random01(attempt, 10 + t, s + 521) * MathF.PI * 2, d = 14 + Noise.Random01(attempt, 60 + t, s + 522) * 16;
-                float x = cxx + MathF.Cos(a) * d, z = cz + MathF.Sin(a) * d;
+                float x = cx + MathF.Cos(a) * d, z = cz + MathF.Sin(a) * d;
                 // The house stands 16 m from the yard centre toward the lane, so 14 to 34 m from
                 // the lane.
                 if (placed == 0) { x = road[idx].X - dz * side * (away - 16); z = road[idx].Z + dx * side * (away - 16); }
                 var kind = placed == 0 ? BuildingKind.HouseWhite : placed == 1 ? BuildingKind.Barn : placed == 2 ? BuildingKind.CottageB : BuildingKind.Barn;
                 // The house faces the lane, and every outbuilding the middle of the yard.
-                float yaw = placed == 0 ? Facing(x, z, road[idx].X, road[idx].Z) : Facing(x, z, cxx, cz);
+                float yaw = placed == 0 ? Facing(x, z, road[idx].X, road[idx].Z) : Facing(x, z, cx, cz);
                 if (!Fits(x, z, yaw, kind))
                 {
                     // If the house cannot stand, the whole farm is abandoned.
@@ -284,7 +284,7 @@ public static class Towns
             {
                 for (int i = anchor; i < list.Count; i++) { var b = list[i]; b.Farm = true; list[i] = b; }
                 // Recorded centres keep later yards 250 m apart through FarFromAll.
-                farms.Add((cxx, cz));
+                farms.Add((cx, cz));
             }
         }
         return list.ToArray();
