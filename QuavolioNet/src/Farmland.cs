@@ -319,13 +319,13 @@ public static class Farmland
     static void Paddocks(Context c, List<(float, float, float, float)> fences)
     {
         // Barns within 70 m of a town get no paddock.
-        var pens = TestLayout.Towns(c.Land.Seed);
+        var towns = TestLayout.Towns(c.Land.Seed);
         for (var n = 0; n < c.Buildings.Length; n++)
         {
             var b = c.Buildings[n];
             if (b.Kind != BuildingKind.Barn) continue;
             var inTown = false;
-            foreach (var p in pens)
+            foreach (var p in towns)
                 if (Dist(b.X, b.Z, p.Item1, p.Item2) < 70f) inTown = true;
             if (inTown) continue;
             if (Noise.Random01(n, 0, c.S + 911) > 0.8f) continue;
@@ -389,9 +389,9 @@ public static class Farmland
                 };
                 // Rails three metres apart; the gate is the one rail left out half-way
                 // along the gate side.
-                var pulled = new List<(float, float, float, float)>();
+                var passed = new List<(float, float, float, float)>();
                 var refused = 0;
-                var sides = 0;
+                var rails = 0;
                 for (var k = 0; k < 4; k++)
                 {
                     var (ax, az) = corners[k];
@@ -402,7 +402,7 @@ public static class Farmland
                     for (var i = 0; i < count; i++)
                     {
                         if (k == gate && i == count / 2) continue;
-                        sides++;
+                        rails++;
                         var (x0, z0) = Local(cs, sn, b.X, b.Z,
                             ax + (bx - ax) * i / count, az + (bz - az) * i / count);
                         var (x1, z1) = Local(cs, sn, b.X, b.Z,
@@ -410,19 +410,19 @@ public static class Farmland
                         // Rails are tested here but not taken, so rails of the same pen never
                         // refuse each other. A pen that fails therefore leaves no ground taken for
                         // the next side to trip on.
-                        if (TryFence(c, x0, z0, x1, z1, out var f)) pulled.Add(f);
+                        if (TryFence(c, x0, z0, x1, z1, out var f)) passed.Add(f);
                         else refused++;
                     }
                 }
                 // A paddock with more than a tenth of its rails refused is not built.
-                if (refused > sides / 10) continue;
+                if (refused > rails / 10) continue;
                 // A rail is taken only where a neighbouring rail took, so no orphan
                 // rail stands alone.
-                foreach (var f in pulled)
+                foreach (var f in passed)
                 {
                     // Neighbouring rail centres sit about 3 m apart, or about 2.1 m across a
                     // corner, so 3.5 m finds a neighbour on the same side or round the corner.
-                    var kept = pulled.Any(o => !o.Equals(f) &&
+                    var kept = passed.Any(o => !o.Equals(f) &&
                         Dist(f.Item1, f.Item2, o.Item1, o.Item2) < 3.5f);
                     if (!kept) continue;
                     fences.Add(f);
@@ -460,10 +460,10 @@ public static class Farmland
             var zoff = (Noise.Random01(n, 2, c.S + 921) < 0.5f ? -1 : 1) *
                 (b.Size.Item2 / 2f + 1.6f);
             // Centres the row on the barn: 3 bales sit at -1.7, 0 and 1.7 m along the barn's X.
-            var split = -(count - 1) * 0.85f;
+            var start = -(count - 1) * 0.85f;
             for (var i = 0; i < count; i++)
             {
-                var xoff = split + i * 1.7f;
+                var xoff = start + i * 1.7f;
                 TryBale(c, b.X + xoff * cs + zoff * sn, b.Z - xoff * sn + zoff * cs,
                     b.Yaw + MathF.PI / 2f + (Noise.Random01(n, 10 + i, c.S + 921) - 0.5f) * 0.3f, bales);
             }
@@ -566,21 +566,21 @@ public static class Farmland
                 if (gl < 1e-3f) continue;
                 var sx = -gx / gl; // out of the wood
                 var sz = -gz / gl;
-                var side = new Stand { X = px + sx * 3f, Z = pz + sz * 3f,
+                var stand = new Stand { X = px + sx * 3f, Z = pz + sz * 3f,
                     Yaw = MathF.Atan2(sx, sz) };
                 // Wood holds mean tree counts per 16 m cell, so this asks for at least two trees
                 // per cell on average, 30 m inside.
                 if (c.WoodAt(px - sx * 30f, pz - sz * 30f) < 2f) continue;
-                if (!Fits(c, ref side)) continue;
-                stands.Add(side);
+                if (!Fits(c, ref stand)) continue;
+                stands.Add(stand);
                 var solids = new List<Solid>();
-                side.AddSolids(solids);
+                stand.AddSolids(solids);
                 foreach (var s in solids) c.Take(s);
-                var (fx, fz) = side.Foot;
+                var (fx, fz) = stand.Foot;
                 // Keeps the ladder foot clear, so nothing placed later lands on it.
                 c.Take(fx, fz, 0.5f);
-                (grid.TryGetValue((((int)(side.X / 260f), (int)(side.Z / 260f))), out var l)
-                    ? l : (grid[((int)(side.X / 260f), (int)(side.Z / 260f))] = new())).Add((side.X, side.Z));
+                (grid.TryGetValue((((int)(stand.X / 260f), (int)(stand.Z / 260f))), out var l)
+                    ? l : (grid[((int)(stand.X / 260f), (int)(stand.Z / 260f))] = new())).Add((stand.X, stand.Z));
             }
         }
     }
@@ -637,11 +637,11 @@ public static class Farmland
 
     static void FieldTrees(Context c, List<FieldTree> trees)
     {
-        var hard = new List<(float, float)>();
+        var treeSpots = new List<(float, float)>();
         for (var j = 0; j < TreeDim; j++)
             for (var i = 0; i < TreeDim; i++)
             {
-                // Cells are scanned row by row and each accepted tree joins hard, so where two
+                // Cells are scanned row by row and each accepted tree joins treeSpots, so where two
                 // trees would be under 90 m apart, the earlier cell wins.
                 if (Noise.Random01(i, j, c.S + 951) > 0.16f) continue;
                 var x = (i + Noise.Random01(i, j, c.S + 952)) * 128f;
@@ -649,17 +649,17 @@ public static class Farmland
                 var h = c.Land.Height(x, z);
                 if (h < 8f || h > 200f) continue;
                 // None within 40 m of the wood in any direction.
-                var linear = true;
+                var clearOfWood = true;
                 // Eight probes on a 40 m ring, one every 45 degrees.
-                for (var k = 0; k < 8 && linear; k++)
+                for (var k = 0; k < 8 && clearOfWood; k++)
                 {
                     var a = k * Tau / 8f;
-                    if (c.WoodAt(x + MathF.Cos(a) * 40f, z + MathF.Sin(a) * 40f) > 0.15f) linear = false;
+                    if (c.WoodAt(x + MathF.Cos(a) * 40f, z + MathF.Sin(a) * 40f) > 0.15f) clearOfWood = false;
                 }
-                if (!linear) continue;
+                if (!clearOfWood) continue;
                 if (c.WoodAt(x, z) > 0.02f || !c.Free(x, z, 3f, roadGap: 10f, slope: 0.35f)) continue;
                 var free = true;
-                foreach (var (px, pz) in hard)
+                foreach (var (px, pz) in treeSpots)
                     if (Dist(x, z, px, pz) < 90f) { free = false; break; }
                 foreach (var b in c.Buildings)
                     if (Dist(x, z, b.X, b.Z) < 30f) { free = false; break; }
@@ -673,7 +673,7 @@ public static class Farmland
                     Scale = 0.8f + 0.5f * Noise.Random01(i, j, c.S + 955)
                 };
                 trees.Add(tree);
-                hard.Add((x, z));
+                treeSpots.Add((x, z));
                 c.Take(x, z, tree.TrunkRadius + 0.5f);
             }
     }
