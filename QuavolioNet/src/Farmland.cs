@@ -767,23 +767,23 @@ public static class Farmland
                 {
                     // Step off sideways, toward the target's side of the stand.
                     var zAlong = s.ToLocal(x, z).Item2;
-                    var pastZ = s.ToLocal(tx, tz).Item1;
-                    (rx, rz) = s.ToWorld(pastZ >= 0f ? 1.6f : -1.6f, zAlong);
+                    var targetX = s.ToLocal(tx, tz).Item1;
+                    (rx, rz) = s.ToWorld(targetX >= 0f ? 1.6f : -1.6f, zAlong);
                 }
                 else (rx, rz) = s.Foot;
                 return true;
             }
-            var from2 = DeckAt(x, z, y);
-            if (from2 >= 0 && from2 != to)
+            var fromDeck = DeckAt(x, z, y);
+            if (fromDeck >= 0 && fromDeck != to)
             {
-                var s = Stands[from2];
+                var s = Stands[fromDeck];
                 // Leaving a deck that is not the target: go to the ladder's top first, and once
                 // within 0.35 m of it, to the foot.
                 if (!Near(x, z, s.Top, 0.35f)) (rx, rz) = s.Top;
                 else (rx, rz) = s.Foot;
                 return true;
             }
-            if (to >= 0 && from2 != to)
+            if (to >= 0 && fromDeck != to)
             {
                 var s = Stands[to];
                 // Bound for a deck from the ground: go to the foot first, then the top.
@@ -898,9 +898,9 @@ public static class Farmland
             var tz = Math.Clamp(fz - j, 0f, 1f);
             var a = Wood[j * WoodDim + i];
             var b = Wood[j * WoodDim + i + 1];
-            var cc = Wood[(j + 1) * WoodDim + i];
+            var c = Wood[(j + 1) * WoodDim + i];
             var d = Wood[(j + 1) * WoodDim + i + 1];
-            return (a * (1 - tx) + b * tx) * (1 - tz) + (cc * (1 - tx) + d * tx) * tz;
+            return (a * (1 - tx) + b * tx) * (1 - tz) + (c * (1 - tx) + d * tx) * tz;
         }
 
         public float FarmDistance(float x, float z)
@@ -942,9 +942,9 @@ public static class Farmland
         {
             // Half the diagonal plus 1 m, so every cell the rotated rectangle can touch holds it.
             // A fence section of 3 by 0.15 m reaches about 2.5 m.
-            var rr = MathF.Sqrt(s.L * s.L + s.W * s.W) / 2f + 1f;
-            for (var j = Small(s.Z - rr); j <= Small(s.Z + rr); j++)
-                for (var i = Small(s.X - rr); i <= Small(s.X + rr); i++)
+            var reach = MathF.Sqrt(s.L * s.L + s.W * s.W) / 2f + 1f;
+            for (var j = Small(s.Z - reach); j <= Small(s.Z + reach); j++)
+                for (var i = Small(s.X - reach); i <= Small(s.X + reach); i++)
                     (_mine[j * Dim + i] ?? (_mine[j * Dim + i] = new())).Add(s);
         }
 
