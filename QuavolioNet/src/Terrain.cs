@@ -67,7 +67,7 @@ public sealed class Terrain
     public List<RiverPoint[]> Rivers { get; private set; } = new();
 
     /// <summary>Per river: the river it flows into (-1 none) and the point of that river where it joins.</summary>
-    public (int Into, int Item)[] RiverJoins { get; private set; } = Array.Empty<(int, int)>();
+    public (int Into, int Point)[] RiverJoins { get; private set; } = Array.Empty<(int, int)>();
 
     /// <summary>The water level of each lake, by lake index.</summary>
     public List<float> Lakes { get; private set; } = new();
@@ -301,7 +301,7 @@ public sealed class Terrain
         heads.Sort((a, b) => a.Length != b.Length ? b.Length.CompareTo(a.Length) : a.Cell.CompareTo(b.Cell));
 
         var claim = new int[N];
-        var joins = new List<(int Into, int Item)>();
+        var joins = new List<(int Into, int Point)>();
         var path = new List<int>();
         var ends = new List<int>();
         foreach (var (head, _) in heads)
@@ -358,13 +358,13 @@ public sealed class Terrain
             if (RiverJoins[r].Into < 0) { RiverJoins[r] = (-1, -1); continue; }
             var into = Rivers[RiverJoins[r].Into];
             float ex = ends[r] % Dim * Spacing, ez = ends[r] / Dim * Spacing, bestD = float.MaxValue;
-            int item = 0;
+            int point = 0;
             for (int k = 0; k < into.Length; k++)
             {
                 float d = (into[k].X - ex) * (into[k].X - ex) + (into[k].Z - ez) * (into[k].Z - ez);
-                if (d < bestD) { bestD = d; item = k; }
+                if (d < bestD) { bestD = d; point = k; }
             }
-            RiverJoins[r] = (RiverJoins[r].Into, item);
+            RiverJoins[r] = (RiverJoins[r].Into, point);
         }
 
         // The channel: a bed below the surface within the half width, banks rising beyond it.
@@ -899,7 +899,7 @@ public sealed class Terrain
         w.Write(Rivers.Count);
         for (int r = 0; r < Rivers.Count; r++)
         {
-            w.Write(RiverJoins[r].Into); w.Write(RiverJoins[r].Item);
+            w.Write(RiverJoins[r].Into); w.Write(RiverJoins[r].Point);
             w.Write(Rivers[r].Length);
             foreach (var p in Rivers[r]) { w.Write(p.X); w.Write(p.Z); w.Write(p.Surface); w.Write(p.HalfWidth); w.Write(p.Under); }
         }
