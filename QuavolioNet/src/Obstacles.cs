@@ -398,10 +398,10 @@ namespace Quavolio.Net
         {
             if (_trunks == null) return false;
             int cx = (int)(x / TrunkCell), cz = (int)(z / TrunkCell);
-            for (int dz = Math.Max(0, cz - 1); dz <= Math.Min(TrunkDim - 1, cz + 1); dz++)
-                for (int dx = Math.Max(0, cx - 1); dx <= Math.Min(TrunkDim - 1, cx + 1); dx++)
+            for (int gz = Math.Max(0, cz - 1); gz <= Math.Min(TrunkDim - 1, cz + 1); gz++)
+                for (int gx = Math.Max(0, cx - 1); gx <= Math.Min(TrunkDim - 1, cx + 1); gx++)
                 {
-                    var c = _trunks[dz * TrunkDim + dx];
+                    var c = _trunks[gz * TrunkDim + gx];
                     if (c == null) continue;
                     foreach (var t in c)
                     {
