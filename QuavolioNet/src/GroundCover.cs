@@ -113,22 +113,22 @@ public sealed class GroundCover
         // Capped at 1.5; dry is already zero once moist reaches 1.
         moist = MathF.Min(moist, 1.5f);
         float dry = MathF.Max(0f, 1f - moist);
-        var soak = Noise.Smoothstep(3f, 14f, -shelter);    // > 0 = standing above the surrounding moor
+        var exposed = Noise.Smoothstep(3f, 14f, -shelter);    // > 0 = standing above the surrounding moor
 
         // Steep ground, ragged at its edge.
-        float crumbDry = Noise.Smoothstep(0.42f, 0.62f, slope + wob * 0.3f);
+        float steep = Noise.Smoothstep(0.42f, 0.62f, slope + wob * 0.3f);
 
         // Under thick wood and its thinner fringe; the track and the verge
         // along the roads.
-        float wetWood = Noise.Smoothstep(0.9f, 1.6f, wood);
+        float thickWood = Noise.Smoothstep(0.9f, 1.6f, wood);
         // wood is the smoothed mean of trees per column, so 0.9 is about 44 trees in a 7 × 7 block
         // of columns. The fringe fades as the thicker cover takes over.
-        float driftWood = Noise.Smoothstep(0.06f, 0.35f, wood) * (1f - wetWood);
+        float woodFringe = Noise.Smoothstep(0.06f, 0.35f, wood) * (1f - thickWood);
         float road = land.RoadDistance(x, z);
         // Full within 3.1 m of a road and gone beyond 5.1 m.
-        float wake = Noise.Smoothstep(5.1f, 3.1f, road);
+        float track = Noise.Smoothstep(5.1f, 3.1f, road);
         // A verge band that rises from 4.6 to 7.6 m and falls away from 9 to 18 m.
-        float rushWake = Noise.Smoothstep(4.6f, 7.6f, road) * Noise.Smoothstep(18f, 9f, road);
+        float verge = Noise.Smoothstep(4.6f, 7.6f, road) * Noise.Smoothstep(18f, 9f, road);
 
         // Grass spreads round the towns and the settlements, its edge ragged.
         float nearRing = float.MaxValue;
@@ -150,38 +150,38 @@ public sealed class GroundCover
 
         // The lowest ground and the lake's edge.
         var lowland = Noise.Smoothstep(5f, 1.5f, h + wob * 10f);
-        float window = shore
+        float lakeEdge = shore
             ? Noise.Smoothstep(shoreY + 2.5f, shoreY + 0.8f, h + wob * 8f) : 0f;
         var mistGate = 1f - Noise.Smoothstep(110f, 200f, h);
 
         float rushes = moist * 1.3f * (1f - townland);
         score[(int)CoverKind.Rushes] = rushes > 0f ? rushes * (0.75f + 0.5f * Patch(302u, 160f)) : 0f;
-        float heather = dry * Noise.Smoothstep(8f, 60f, h) * (1f - crumbDry) * (1f - townland);
+        float heather = dry * Noise.Smoothstep(8f, 60f, h) * (1f - steep) * (1f - townland);
         score[(int)CoverKind.Heather] = heather > 0f
-            ? heather * (0.75f + 0.25f * Noise.Smoothstep(60f, 200f, h) + 0.75f * Patch(303u, 300f) + 0.35f * soak)
+            ? heather * (0.75f + 0.25f * Noise.Smoothstep(60f, 200f, h) + 0.75f * Patch(303u, 300f) + 0.35f * exposed)
             : 0f;
         float brackenSlope = Noise.Smoothstep(0.05f, 0.16f, slope) * mistGate;
-        score[(int)CoverKind.Bracken] = dry * (1f - crumbDry) * (1f - townland * 0.7f)
+        score[(int)CoverKind.Bracken] = dry * (1f - steep) * (1f - townland * 0.7f)
             * ((brackenSlope > 0f ? brackenSlope * MathF.Max(0f, 0.75f + 1.1f * Patch(304u, 240f)) : 0f)
-                + driftWood * 2.6f);
-        float gorse = dry * (1f - crumbDry) * (1f - Noise.Smoothstep(120f, 200f, h))
-            * (1.1f + rushWake * 0.8f) * (1f - townland * 0.6f);
+                + woodFringe * 2.6f);
+        float gorse = dry * (1f - steep) * (1f - Noise.Smoothstep(120f, 200f, h))
+            * (1.1f + verge * 0.8f) * (1f - townland * 0.6f);
         score[(int)CoverKind.Gorse] = gorse > 0f ? gorse * Noise.Smoothstep(0.08f, 0.32f, Patch(305u, 200f)) : 0f;
         score[(int)CoverKind.Grass] = 0.3f + 0.4f * mistGate + townland * 1.6f
-                                          + MathF.Max(0f, Patch(306u, 450f)) * 0.55f + rushWake * 0.4f;
+                                          + MathF.Max(0f, Patch(306u, 450f)) * 0.55f + verge * 0.4f;
         var reedPatch = reeds > 0f ? reeds * Noise.Smoothstep(0.3f, 0.5f, Patch(307u, 70f)) : 0f;
 
         // The steepest ground goes to stone.
-        var inScoop = Noise.Smoothstep(0.55f, 0.72f, slope);
-        score[(int)CoverKind.Earth] = wake * 4f + crumbDry * (1f - inScoop) * 0.9f + reedPatch * 1.4f
-                                      + wetWood * 1.5f;
-        var strand = Noise.Smoothstep(190f, 290f, h);
-        var windrow = strand > 0f ? strand * Noise.Smoothstep(0f, 0.3f, Patch(308u, 110f))
-                                         * (0.8f + soak) : 0f;
-        // Taking the larger of window and lowland lets either the lake edge or the lowest ground
+        var steepest = Noise.Smoothstep(0.55f, 0.72f, slope);
+        score[(int)CoverKind.Earth] = track * 4f + steep * (1f - steepest) * 0.9f + reedPatch * 1.4f
+                                      + thickWood * 1.5f;
+        var highGround = Noise.Smoothstep(190f, 290f, h);
+        var highStones = highGround > 0f ? highGround * Noise.Smoothstep(0f, 0.3f, Patch(308u, 110f))
+                                         * (0.8f + exposed) : 0f;
+        // Taking the larger of lakeEdge and lowland lets either the lake edge or the lowest ground
         // carry stone, without doubling where both apply.
-        score[(int)CoverKind.Stone] = windrow * 2.4f + soak * Noise.Smoothstep(180f, 300f, h) * 0.5f
-                                    + inScoop * 2.2f + MathF.Max(window, lowland) * 3f;
+        score[(int)CoverKind.Stone] = highStones * 2.4f + exposed * Noise.Smoothstep(180f, 300f, h) * 0.5f
+                                    + steepest * 2.2f + MathF.Max(lakeEdge, lowland) * 3f;
     }
 
     /// <summary>Plane distance between a known point and the column.</summary>
