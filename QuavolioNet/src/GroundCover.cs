@@ -77,7 +77,7 @@ public sealed class GroundCover
     /// </summary>
     private static void Score(Terrain land, float x, float z, uint s, float wood,
         (float X, float Z)[] towns, (float X, float Z)[] settlements,
-        (float X, float Y, float Cx, float Cz) res, Span<float> score)
+        (float X, float Z, float Radius, float Level) res, Span<float> score)
     {
         // The span still holds the previous column's scores.
         score.Clear();
