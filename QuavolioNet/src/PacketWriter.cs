@@ -47,8 +47,8 @@ public ref struct PacketWriter
     {
         // These values and their order must match what PacketReader.Header checks. Unlike the
         // reader, the writer latches nothing: a write past the span's end throws.
-        U16(22349);
-        U8(11);
+        U16(Protocol.Magic);
+        U8(Protocol.Version);
         U8((byte)type);
     }
 
