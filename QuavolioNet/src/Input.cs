@@ -23,7 +23,7 @@ public struct InputMessage
     /// <summary>
     /// Totals 17 bytes: 4 ahead of the 13 payload bytes that Write puts after the header.
     /// </summary>
-    public const int WireSize = 4 + 2 + 1 + 1 + 2 + 1 + 4 + 2;
+    public const int WireSize = Protocol.HeaderSize + 2 + 1 + 1 + 2 + 1 + 4 + 2;
 
     public void Write(ref PacketWriter w)
     {
