@@ -84,7 +84,7 @@ public static class CellPatch
     /// removed, 3 added gives 18 + 10 + 48 = 76.
     /// </summary>
     public static int Size(int removed, int added) =>
-        FixedSize + removed * 5 + added * 16;
+        FixedSize + removed * 5 + added * StructureState.MaxWireSize;
 
     public static void Write(ref PacketWriter w, int cell, uint from, uint to,
                              List<uint> removed, List<StructureState> added)
