@@ -17,7 +17,7 @@ public static class Injury
     public const float FallDamagePerMetre = 10f;
 
     /// <summary>How much heavier a broken leg makes everything — 0.2 is 20%.</summary>
-    public const float BruteBreaks = 0.2f;
+    public const float BrokenLegBurden = 0.2f;
 
     /// <summary>What coming down is worth.</summary>
     public static float FallDamage(float drop)
