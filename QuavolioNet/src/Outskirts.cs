@@ -156,9 +156,9 @@ public static class Outskirts
         // Draws spots for one kind until enough are placed or the tries run out.
         void PlaceAt(PlaceKind kind, uint salt, Func<float, float, bool> good, int tries = 4000)
         {
-            // Despite its name, tried counts places that were put down. The loop ends at
+            // placed counts places that were put down. The loop ends at
             // Wanted(kind) or after 4000 draws, so a crowded or rough map may end up with fewer.
-            for (int tried = 0, n = 0; n < tries && tried < Wanted(kind); n++)
+            for (int placed = 0, n = 0; n < tries && placed < Wanted(kind); n++)
             {
                 // A draw r maps to 300 + r × 7592, keeping spots FromSettlements in from both
                 // edges; r = 0.5 gives 4096. The +50 and +100 offsets give x, z and yaw separate
@@ -168,7 +168,7 @@ public static class Outskirts
                 var yaw = Noise.Random01(n, (byte)kind + 100, s + salt) * MathF.PI * 2;
                 // Put runs last because it adds to the list; later draws then see this place in
                 // Clear.
-                if (Clear(x, z, 12) && good(x, z) && Put(kind, x, z, yaw)) tried++;
+                if (Clear(x, z, 12) && good(x, z) && Put(kind, x, z, yaw)) placed++;
             }
         }
 
@@ -178,7 +178,7 @@ public static class Outskirts
         void Cut(PlaceKind kind, uint salt)
         {
             // Ends at once when the terrain has no roads.
-            for (int tried = 0, tries = 3000, n = 0; n < tries && tried < Wanted(kind) && land.Roads.Count > 0; n++)
+            for (int placed = 0, tries = 3000, n = 0; n < tries && placed < Wanted(kind) && land.Roads.Count > 0; n++)
             {
                 // The modulo keeps the index below Count, even for a draw of exactly 1.
                 var pts = land.Roads[(int)(Noise.Random01(n, 1, s + salt) * land.Roads.Count) % land.Roads.Count];
@@ -199,7 +199,7 @@ public static class Outskirts
                     if (MathF.Abs(pts[j + 1].Y - pts[j - 1].Y) > 0.5f) continue;
                     // The yaw comes from the reversed road direction, so the block lies along the
                     // road.
-                    if (Clear(mx, mz, 12) && Put(kind, mx, mz, MathF.Atan2(-dx, -dz))) tried++;
+                    if (Clear(mx, mz, 12) && Put(kind, mx, mz, MathF.Atan2(-dx, -dz))) placed++;
                     continue;
                 }
 
@@ -211,7 +211,7 @@ public static class Outskirts
                 // (-dz, dx) is perpendicular to the road; side picks which side.
                 float px = mx - dz * side * off, pz = mz + dx * side * off;
                 // The yaw points from the place back at the road point.
-                if (Clear(px, pz, 12) && Put(kind, px, pz, MathF.Atan2(mx - px, mz - pz))) tried++;
+                if (Clear(px, pz, 12) && Put(kind, px, pz, MathF.Atan2(mx - px, mz - pz))) placed++;
             }
         }
     }
