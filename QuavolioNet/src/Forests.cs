@@ -188,8 +188,8 @@ public static class Forests
         for (int i = 0; i < 9000; i++)
         {
             // This pass draws 9000 uniform candidates over the 8192 m square.
-            float x = Noise.Random01(i, 17, s + 220u) * 8192f;
-            float z = Noise.Random01(i, 19, s + 221u) * 8192f;
+            float x = Noise.Random01(i, 17, s + 220u) * Protocol.MapSize;
+            float z = Noise.Random01(i, 19, s + 221u) * Protocol.MapSize;
             float h = land.Height(x, z);
             if (h < 25f || h > 260f || land.Slope(x, z) > 0.4f) continue;
             if (Noise.Fbm(x / 700f, z / 700f, s + 222u, 3, 0.5f, 2.03f) < -0.05f) continue;
@@ -218,8 +218,8 @@ public static class Forests
         // one to three trees each.
         var copses = new List<(float x, float z)>();
         // Copse sites sit on a 60 m grid inset 200 m from each edge, jittered by up to ±30 m.
-        for (float gz = 200; gz < 8192 - 200; gz += 60)
-            for (float gx = 200; gx < 8192 - 200; gx += 60)
+        for (float gz = 200; gz < Protocol.MapSize - 200; gz += 60)
+            for (float gx = 200; gx < Protocol.MapSize - 200; gx += 60)
             {
                 float x = gx + (Noise.Random01((int)gx, (int)gz, s + 260u) - 0.5f) * 60f;
                 float z = gz + (Noise.Random01((int)gx, (int)gz, s + 261u) - 0.5f) * 60f;
@@ -293,7 +293,7 @@ public static class Forests
         /// <summary>
         /// 1024 cells of 8 m a side.
         /// </summary>
-        private static readonly int Dim = (int)(8192 / Cell);
+        private static readonly int Dim = (int)(Protocol.MapSize / Cell);
         private readonly Dictionary<int, List<(float X, float Z, float R)>> _cells = new();
         /// <summary>
         /// Points off the 8192 m square clamp into the edge cells.

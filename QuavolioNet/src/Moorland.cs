@@ -557,8 +557,8 @@ namespace Quavolio.Net
             for (var n = 0; n < 40000; n++)
             {
                 // Seeds fall uniformly over the 8192 m square.
-                var bx = Noise.Random01(n, 1, s + 810) * 8192f;
-                var bz = Noise.Random01(n, 2, s + 811) * 8192f;
+                var bx = Noise.Random01(n, 1, s + 810) * Protocol.MapSize;
+                var bz = Noise.Random01(n, 2, s + 811) * Protocol.MapSize;
                 var v = gorse(bx, bz);
                 if (v < 0.08f) continue;
                 // Thin gorse (0.08–0.25) gives at most one lone bush, with chance 1.5 × v, so 30%

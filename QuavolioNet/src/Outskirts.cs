@@ -110,7 +110,7 @@ public static class Outskirts
                 if (Dist(x, z, p.X, p.Z) < Apart) return false;
 
             // Never in the margin, a margin of nothing a terrain can stand on.
-            return x > r + 150 && z > r + 150 && x < 8192f - r - 150 && z < 8192f - r - 150;
+            return x > r + 150 && z > r + 150 && x < Protocol.MapSize - r - 150 && z < Protocol.MapSize - r - 150;
         }
 
         // A footprint on real ground, one yaw for it: dry, off the roads, over the mesh, and no more than the ground's own rise across it.
@@ -163,8 +163,8 @@ public static class Outskirts
                 // A draw r maps to 300 + r × 7592, keeping spots FromSettlements in from both
                 // edges; r = 0.5 gives 4096. The +50 and +100 offsets give x, z and yaw separate
                 // streams.
-                var x = FromSettlements + Noise.Random01(n, (byte)kind, s + salt) * (8192f - FromSettlements * 2);
-                var z = FromSettlements + Noise.Random01(n, (byte)kind + 50, s + salt) * (8192f - FromSettlements * 2);
+                var x = FromSettlements + Noise.Random01(n, (byte)kind, s + salt) * (Protocol.MapSize - FromSettlements * 2);
+                var z = FromSettlements + Noise.Random01(n, (byte)kind + 50, s + salt) * (Protocol.MapSize - FromSettlements * 2);
                 var yaw = Noise.Random01(n, (byte)kind + 100, s + salt) * MathF.PI * 2;
                 // Put runs last because it adds to the list; later draws then see this place in
                 // Clear.
