@@ -171,8 +171,8 @@ public static class Forests
                         < 12f - 40f * (ex - 0.12f) || !Ground(x, z, 3f)) continue;
                     float scrub = Noise.Smoothstep(0.06f, 0.2f, ex);
                     // At most 0.32 of candidates survive, reached at full scrub and full edge.
-                    float denser = 0.04f + 0.28f * scrub * (0.4f + 0.6f * edge);
-                    if (deciding > denser) continue;
+                    float scrubKeep = 0.04f + 0.28f * scrub * (0.4f + 0.6f * edge);
+                    if (deciding > scrubKeep) continue;
                     // The oak share rises from 0.55 to 0.8 with scrub.
                     TreeKind sk = pick < 0.55f + 0.25f * scrub
                         ? (Noise.Random01(gx, id, s + 249u) < 0.5f ? TreeKind.OakA : TreeKind.OakB)
@@ -224,7 +224,7 @@ public static class Forests
                 float x = gx + (Noise.Random01((int)gx, (int)gz, s + 260u) - 0.5f) * 60f;
                 float z = gz + (Noise.Random01((int)gx, (int)gz, s + 261u) - 0.5f) * 60f;
                 float h = land.Height(x, z);
-                if (h < 70f || h > 260f || land.Slope(x, z) > TrunkRadius) continue;
+                if (h < 70f || h > 260f || land.Slope(x, z) > 0.35f) continue;
                 if (Noise.Random01((int)gx, (int)gz, s + 262u) > 0.6f) continue;
                 if (Moorland.RidgeRise(land, x, z, 50f) < 5f) continue;
 
