@@ -205,7 +205,7 @@ namespace Quavolio.Net
                         var list = _bushes[az * Dim + ax];
                         if (list == null) continue;
                         foreach (var (bx, bz, br) in list)
-                            if (Dist(x, z, bx, bz) < r + br + 0.9f) return false;
+                            if (Dist(x, z, bx, bz) < r + br + WalkGap) return false;
                     }
                 return true;
             }
@@ -537,7 +537,7 @@ namespace Quavolio.Net
             if (c.TownDistance(x, z) < 165f || c.SettlementDistance(x, z) < 45f) return false;
             if (c.NearBuilding(x, z, d + 2f)) return false;
             if (land.Obstacles != null && (land.Obstacles.Hit(x, z, d + 0.9f) || land.Obstacles.Hit(x, z, d) || land.Obstacles.Hit(x, z, d * 0.5f))) return false;
-            if (c.WallDistance(x, z) < d + (byWall ? 0.5f : 0.9f)) return false;
+            if (c.WallDistance(x, z) < d + (byWall ? 0.5f : WalkGap)) return false;
             if (!c.BushRoom(x, z, d)) return false;
             probe.Y = land.Height(x, z);
             // Yaw is keyed on position in 10 cm steps, so it depends only on where the bush
