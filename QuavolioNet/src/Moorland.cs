@@ -224,11 +224,11 @@ namespace Quavolio.Net
                 // A point more than 5 m below the mean of six heights on a 40 m ring sits in a
                 // hollow.
                 if (lr / 6f - h > 5f) return 0f;
-                var land = Noise.Smoothstep(-0.05f, 0.3f, Noise.Fbm(x / 420f, z / 420f, S + 801u, 3, 0.5f, 2.03f));
+                var patches = Noise.Smoothstep(-0.05f, 0.3f, Noise.Fbm(x / 420f, z / 420f, S + 801u, 3, 0.5f, 2.03f));
                 var lanes = 1f - Noise.Smoothstep(6f, 30f, Land.RoadDistance(x, z));
                 // The lane scatter draws one value per whole metre of position. The result runs
                 // from 0 to 1 and fades out between 150 m and 230 m of height.
-                return MathF.Max(land, 0.6f * lanes * (0.5f + 0.5f * Noise.Random01((int)x, (int)z, S + 802u)))
+                return MathF.Max(patches, 0.6f * lanes * (0.5f + 0.5f * Noise.Random01((int)x, (int)z, S + 802u)))
                      * (1f - Noise.Smoothstep(150f, 230f, h));
             }
         }
@@ -494,9 +494,9 @@ namespace Quavolio.Net
                 var jx = MathF.Cos(yaw0);
                 var jz = -MathF.Sin(yaw0);     // along the run, the thorns end to end
                 var out0 = Noise.Random01(wi, 2, s + 821) < 0.5f ? -1f : 1f;
-                var stretches = 2 + (int)(Noise.Random01(wi, 3, s + 822) * 4f);
+                var bushes = 2 + (int)(Noise.Random01(wi, 3, s + 822) * 4f);
                 var acc = 0f;
-                for (var i = 0; i < stretches; i++)
+                for (var i = 0; i < bushes; i++)
                 {
                     var r = 0.7f + 0.6f * Noise.Random01(wi, 10 + i, s + 823);
                     // The offset from the wall line grows with bush size, from 1.1r + 0.5 m to
@@ -573,22 +573,22 @@ namespace Quavolio.Net
                 if (Noise.Random01(n, 3, s + 812) > v) continue;
                 // A clump holds 3 up to 3 + 20v bushes, up to 22 at v = 1, within 2.5 to 2.5 + 10v
                 // metres.
-                var bells = 3 + (int)(v * 20f * Noise.Random01(n, 4, s + 813));
+                var bushes = 3 + (int)(v * 20f * Noise.Random01(n, 4, s + 813));
                 var spread = 2.5f + 10f * v * Noise.Random01(n, 5, s + 814);
-                for (var k = 0; k < bells; k++)
+                for (var k = 0; k < bushes; k++)
                 {
                     var theta = Noise.Random01(n, 10 + k, s + 815) * Tau;
                     // The square root spreads bushes evenly over the disc's area instead of
                     // bunching them at the centre.
-                    var region = spread * MathF.Sqrt(Noise.Random01(n, 40 + k, s + 816));
-                    var x = bx + MathF.Cos(theta) * region;
-                    var z = bz + MathF.Sin(theta) * region;
+                    var distance = spread * MathF.Sqrt(Noise.Random01(n, 40 + k, s + 816));
+                    var x = bx + MathF.Cos(theta) * distance;
+                    var z = bz + MathF.Sin(theta) * distance;
                     // Each bush needs gorse of at least 0.15 at its own spot.
                     if (gorse(x, z) < 0.15f) continue;
                     var kind = Noise.Random01(n, 70 + k, s + 817) < 0.5f ? ScatterKind.GorseA : ScatterKind.GorseB;
                     // tight is 1 at the clump's centre and 0 at its edge, so the bigger bushes
                     // grow in the middle.
-                    var tight = 1f - region / MathF.Max(spread, 0.1f);
+                    var tight = 1f - distance / MathF.Max(spread, 0.1f);
                     TryBush(c, kind, x, z, 0.6f + 1.6f * v * tight * (0.5f + 0.5f * Noise.Random01(n, 100 + k, s + 818)), into);
                 }
             }
