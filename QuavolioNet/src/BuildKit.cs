@@ -146,11 +146,11 @@ public static class BuildKit
          case StructureKind.WoodSteps:
          {
             // The run's treads, each one a step higher than the last, climbable.
-            float eath = FoundationHigh / StepsTreads, went = StepsRun / StepsTreads;
+            float rise = FoundationHigh / StepsTreads, depth = StepsRun / StepsTreads;
             // Treads are 1/6 m deep. The last tops out at the steps' Y, the foundation's top, and
             // each earlier one sits 1/6 m lower. All reach down to 0.5 m below the foundation's
             // bottom: Y 10 gives tops from 8.67 to 10, bottoms at 8.
-            for (int i = 0; i < StepsTreads; i++) list.Add(Box(p, 0, -StepsRun / 2 + (i + .5f) * went, StepsWide, went, yb - FoundationHigh - .5f, yb - (StepsTreads - 1 - i) * eath, climb: true));
+            for (int i = 0; i < StepsTreads; i++) list.Add(Box(p, 0, -StepsRun / 2 + (i + .5f) * depth, StepsWide, depth, yb - FoundationHigh - .5f, yb - (StepsTreads - 1 - i) * rise, climb: true));
             break;
          }
          case StructureKind.WoodWall: list.Add(Box(p, 0, 0, Grid, WallThick, yb, yb + WallHigh)); break;
@@ -169,10 +169,10 @@ public static class BuildKit
          case StructureKind.WoodRoof: list.Add(Box(p, 0, 0, Grid, Grid, yb - .25f, yb)); break;        // its own storey's at the top
          case StructureKind.WoodStairs: // eighteen climbable treads up one storey
          {
-            float eath = Storey / StairTreads, went = Grid / StairTreads;
+            float rise = Storey / StairTreads, depth = Grid / StairTreads;
             // Each tread is 1/6 m deep and 1/6 m higher than the last, starting from the back
             // edge; the last tops out at yb + 3, the next storey.
-            for (int i = 0; i < StairTreads; i++) list.Add(Box(p, 0, -Grid / 2 + (i + .5f) * went, StairWide, went, yb, yb + (i + 1) * eath, climb: true));
+            for (int i = 0; i < StairTreads; i++) list.Add(Box(p, 0, -Grid / 2 + (i + .5f) * depth, StairWide, depth, yb, yb + (i + 1) * rise, climb: true));
             break;
          }
          case StructureKind.ClaimPost: list.Add(Box(p, 0, 0, .3f, .3f, yb, yb + 1.5f)); break;
@@ -310,8 +310,8 @@ public static class BuildKit
                {
                   var (x, z) = ToWorld(q, sx * (Grid / 2 + StepsRun / 2), sz * (Grid / 2 + StepsRun / 2));
                   // Its yaw points at the foundation's centre.
-                  float yaw2 = MathF.Atan2(q.X - x, q.Z - z);
-                  Consider(ref best, ref found, x, q.Y, z, yaw2, aimX, aimY, aimZ, -FoundationHigh / 2);
+                  float facing = MathF.Atan2(q.X - x, q.Z - z);
+                  Consider(ref best, ref found, x, q.Y, z, facing, aimX, aimY, aimZ, -FoundationHigh / 2);
                }
                break;
             }
@@ -327,9 +327,9 @@ public static class BuildKit
             // foundation or floor under the aim.
             case StructureKind.ClaimPost or StructureKind.Campfire or StructureKind.Workbench1 or StructureKind.Workbench2 or StructureKind.Workbench3 or StructureKind.ResearchBench:
                if (!IsStandOn(q.Kind)) continue;
-               var (barx, barz) = ToLocal(q, aimX, aimZ);
+               var (lx, lz) = ToLocal(q, aimX, aimZ);
                // Only when the aim falls inside the cell's square and within 1 m of its top.
-               if (MathF.Abs(barx) > Grid / 2 || MathF.Abs(barz) > Grid / 2 || MathF.Abs(aimY - q.Y) >= 1f) continue;
+               if (MathF.Abs(lx) > Grid / 2 || MathF.Abs(lz) > Grid / 2 || MathF.Abs(aimY - q.Y) >= 1f) continue;
                // Placed at the aim itself with the player's yaw; only the height comes from the
                // cell.
                Consider(ref best, ref found, aimX, q.Y, aimZ, yaw, aimX, aimY, aimZ, 0);
@@ -502,16 +502,16 @@ public static class BuildKit
          // come down near the ground.
          case StructureKind.WoodSteps:
          {
-            bool commands = false;
+            bool hasFoundation = false;
             foreach (var q in nearby) if (q.Kind == StructureKind.WoodFoundation && MathF.Abs(q.Y - p.Y) < Tol)
                {
                   var (lx, lz) = ToLocal(q, p.X, p.Z);
-                  float eath = Grid / 2 + StepsRun / 2;
+                  float stepsOut = Grid / 2 + StepsRun / 2;
                   // The steps' centre must lie 2.25 m (half a cell plus half the run) out from the
                   // foundation's centre along one of its axes, and within 0.1 m of that axis.
-                  if (MathF.Abs(MathF.Abs(lx) - eath) < FoundationClear && MathF.Abs(lz) < FoundationClear || MathF.Abs(MathF.Abs(lz) - eath) < FoundationClear && MathF.Abs(lx) < FoundationClear) commands = true;
+                  if (MathF.Abs(MathF.Abs(lx) - stepsOut) < FoundationClear && MathF.Abs(lz) < FoundationClear || MathF.Abs(MathF.Abs(lz) - stepsOut) < FoundationClear && MathF.Abs(lx) < FoundationClear) hasFoundation = true;
                }
-            if (!commands) return "Needs a foundation to lead up to";
+            if (!hasFoundation) return "Needs a foundation to lead up to";
             // 0.65 m back along local z, close to the first tread's centre at -0.67 m.
             var (x, z) = ToWorld(p, 0, -.65f); // its bottom end, which is what has to be on level ground
             // The top of the lowest tread, 8/9 of 1.5 m below the steps' Y. Steps at 10 have it at
