@@ -65,7 +65,7 @@ public static class BuildKit
       StructureKind.WoodRoof => (Grid, Grid, 0.25f), StructureKind.WoodStairs => (StairWide, Grid, Storey), StructureKind.WoodDoor or StructureKind.WoodDoorOpen => (DoorWide, 0.08f, DoorHigh),
       StructureKind.ClaimPost => (0.3f, 0.3f, 1.5f), StructureKind.Campfire or StructureKind.CampfireLit => (0.8f, 0.8f, 0.3f),
       StructureKind.Workbench1 or StructureKind.Workbench2 or StructureKind.Workbench3 => (1.6f, 0.8f, 0.9f),
-      StructureKind.ResearchBench => (DoorWide, 0.8f, 1f),
+      StructureKind.ResearchBench => (1.2f, 0.8f, 1f),
       _ => (0, 0, 0) };
 
    /// <summary>Health when built.</summary>
@@ -601,7 +601,7 @@ public static class BuildKit
          var (small, other) = IsSmall(p.Kind) ? (p, q) : (q, p);
          // The 2.2 m radius takes in the whole padded stairs footprint, whose farthest corner is
          // about 2.08 m from its centre (1.05 by 1.8).
-         if (other.Kind == StructureKind.WoodStairs) return Same(small.X, small.Z, other.X, other.Z, DoorHigh) && MathF.Abs(small.Y - other.Y) < .5f && InFootprint(other, small.X, small.Z, .3f);
+         if (other.Kind == StructureKind.WoodStairs) return Same(small.X, small.Z, other.X, other.Z, 2.2f) && MathF.Abs(small.Y - other.Y) < .5f && InFootprint(other, small.X, small.Z, .3f);
          if (IsEdge(other.Kind) || IsDoor(other.Kind)) return MathF.Abs(small.Y - other.Y) < .5f && InFootprint(other, small.X, small.Z, .4f);
       }
       // Pairs not named above never clash. That is what lets a wall stand on a floor's edge, a
