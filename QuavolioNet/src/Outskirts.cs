@@ -13,7 +13,7 @@ public static class Outskirts
     /// <summary>
     /// How far from a wide road a hunters' cabin must stand.
     /// </summary>
-    public const float DangerReach = 40f;
+    public const float CabinFromRoads = 40f;
 
     /// <summary>
     /// Not within this of a town at all.
@@ -92,7 +92,7 @@ public static class Outskirts
         // ground first, and reordering these calls changes every map.
         PlaceAt(PlaceKind.CrashSite, 901, (x, z) => Wood(x, z) < 0.05f && land.RoadDistanceWide(x, z) > 80 && land.Slope(x, z) < 0.25f);
         PlaceAt(PlaceKind.RangerTower, 902, (x, z) => Wood(x, z) > 0.24f && land.Height(x, z) > 110 && land.Slope(x, z) < 0.3f);
-        PlaceAt(PlaceKind.HuntersCabin, 903, (x, z) => Wood(x, z) > 0.26f && land.RoadDistanceWide(x, z) > DangerReach && land.Slope(x, z) < 0.3f);
+        PlaceAt(PlaceKind.HuntersCabin, 903, (x, z) => Wood(x, z) > 0.26f && land.RoadDistanceWide(x, z) > CabinFromRoads && land.Slope(x, z) < 0.3f);
         PlaceAt(PlaceKind.Campsite, 904, (x, z) => { var w = Wood(x, z); return w > 0.17f && w < 0.25f && land.Slope(x, z) < 0.25f; });
         // Road places come after the wild ones, so they must also keep Apart from all of those.
         Cut(PlaceKind.FuelStop, 905);
