@@ -93,11 +93,11 @@ public static class Forests
         for (int gz = 0; gz < N; gz++)
             for (int gx = 0; gx < N; gx++)
             {
-                float cxx = (gx + 0.5f) * G, czz = (gz + 0.5f) * G;
+                float cellX = (gx + 0.5f) * G, cellZ = (gz + 0.5f) * G;
                 // Both gates are read only at the cell centre; each candidate below is tested
                 // again at its own point.
-                bool dense = Block(cxx, czz) > 0.12f;
-                bool extent = Noise.Fbm(cxx / 210f, czz / 210f, s + 213u,
+                bool dense = Block(cellX, cellZ) > 0.12f;
+                bool extent = Noise.Fbm(cellX / 210f, cellZ / 210f, s + 213u,
                     3, 0.5f, 2.03f) > 0.02f;
                 if (!dense && !extent) continue;
                 for (int n = 0; n < 64; n++)
