@@ -80,7 +80,7 @@ namespace Quavolio.Client
                 case DisconnectReason.OtherVersion:
                     // A version above ours, 11, means the server is newer. Anything else reads as
                     // it being older.
-                    problem = serverVersion > 11
+                    problem = serverVersion > Protocol.Version
                             ? ConnectionProblem.NewerServer
                             : ConnectionProblem.OlderServer;
                     break;
@@ -89,7 +89,7 @@ namespace Quavolio.Client
             }
 
             _refused = problem;
-            Debug.Log($"Server sent goodbye: {why} (server version {serverVersion}, ours {(byte)11})");
+            Debug.Log($"Server sent goodbye: {why} (server version {serverVersion}, ours {Protocol.Version})");
         }
 
         /// <summary>
@@ -103,7 +103,7 @@ namespace Quavolio.Client
             if (data.Length < 4) return false;
             // Bytes 0 and 1 are the packet mark and byte 2 the version. A marked packet of our own
             // version is not claimed here.
-            if (data[0] != 'M' || data[1] != 'W' || data[2] == 11) return false;
+            if (data[0] != 'M' || data[1] != 'W' || data[2] == Protocol.Version) return false;
 
             // A server that does not know us says goodbye, and that is said as such.
             if (data[3] == (byte)PacketType.Disconnect)
@@ -1290,7 +1290,7 @@ namespace Quavolio.Client
                 {
                     int reason = r.Remaining > 0 ? r.U8() : 0;
                     // A goodbye in our own format carries our version, 11.
-                    Refused((DisconnectReason)reason, 11);
+                    Refused((DisconnectReason)reason, Protocol.Version);
                     return;
                 }
                 case PacketType.Welcome:
