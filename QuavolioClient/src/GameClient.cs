@@ -1010,7 +1010,7 @@ namespace Quavolio.Client
                 }
             }
 
-            if (_haveServerTick) _serverTick += dt * 30f;
+            if (_haveServerTick) _serverTick += dt * Protocol.TickRate;
             // A negative forced hour leaves daylight to the server clock, which runs at 30 ticks a
             // second between snapshots.
             if (_haveServerTick && Weather.ForcedHour < 0f)
@@ -1070,7 +1070,7 @@ namespace Quavolio.Client
                 // Owes one input per 30th of a second since the first input, plus one so the first
                 // frame sends at once, less what has been sent. For example, 0.1 s in with one
                 // sent, 3 + 1 - 1 = 3 are due.
-                long due = (ts - _firstInputTs) * 30L / Stopwatch.Frequency + 1 - Stats.InputsSent;
+                long due = (ts - _firstInputTs) * Protocol.TickRate / Stopwatch.Frequency + 1 - Stats.InputsSent;
                 // At most four inputs go out in a frame. Those past four are counted as sent as
                 // well as dropped, so the schedule stays tied to the first input and a stall is
                 // not made up in a burst later. For example, a 1 s hitch owes 30, 4 are sent and
@@ -1091,7 +1091,7 @@ namespace Quavolio.Client
             float target = _serverTick - InterpDelayTicks;
             float behind = target - _renderTick;
             if (Mathf.Abs(behind) > 3f) _renderTick = target;
-            else _renderTick += dt * 30f * (1f + Mathf.Clamp(behind * 0.5f, -0.1f, 0.1f));
+            else _renderTick += dt * Protocol.TickRate * (1f + Mathf.Clamp(behind * 0.5f, -0.1f, 0.1f));
 
             var land = _world != null && _world.Ready ? _world.Land : null;
 
@@ -1248,7 +1248,7 @@ namespace Quavolio.Client
             // The view clock runs at 30 ticks a second, nudged by at most 5% towards the smoothed
             // drift. For example, a drift of 0.3 tick runs it 3% fast.
             if (_viewClock)
-                _viewTicks += dt * 30f * (1f + Mathf.Clamp(_viewDrift * 0.1f, -0.05f, 0.05f));
+                _viewTicks += dt * Protocol.TickRate * (1f + Mathf.Clamp(_viewDrift * 0.1f, -0.05f, 0.05f));
 
             float off = (float)(target - _viewTicks);
             // The first call, or more than a whole tick off, sets the clock to the target and
