@@ -188,7 +188,7 @@ namespace Quavolio.Client
         readonly List<(int, uint)> _pendingAcks = new List<(int, uint)>();
         readonly List<uint> _expired = new List<uint>();
 
-        readonly byte[] _sendBuffer = new byte[1200];
+        readonly byte[] _sendBuffer = new byte[Protocol.MaxPacketSize];
 
         uint _nonce;
         bool _welcomed;
@@ -215,8 +215,8 @@ namespace Quavolio.Client
         float _renderTick;
         ushort _lastAck;
         /// <summary>Our own pocket, as the server last read it. Indexed by item kind less 16.</summary>
-        public readonly ushort[] Inventory = new ushort[112];
-        readonly ushort[] _inventoryBefore = new ushort[112];
+        public readonly ushort[] Inventory = new ushort[ItemKinds.LootCount];
+        readonly ushort[] _inventoryBefore = new ushort[ItemKinds.LootCount];
 
         /// <summary>
         /// How many ticks behind the server the player sees itself.
@@ -1333,7 +1333,7 @@ namespace Quavolio.Client
                     {
                         var kind = (StructureKind)r.U8();
                         ushort count = r.U16();
-                        if (r.Ok && ItemKinds.IsLoot(kind)) Inventory[(byte)kind - 16] = count;
+                        if (r.Ok && ItemKinds.IsLoot(kind)) Inventory[(byte)kind - (byte)ItemKinds.FirstLoot] = count;
                     }
                     if (!r.Ok)
                     {
@@ -1726,7 +1726,7 @@ namespace Quavolio.Client
 
             for (int i = 0; i < Inventory.Length; i++)
             {
-                var kind = (StructureKind)(byte)(16 + i);
+                var kind = (StructureKind)(byte)((byte)ItemKinds.FirstLoot + i);
                 if (Inventory[i] > 0) Hotbar?.Offer(kind);
 
                 // The first inventory after joining sets the baseline and shows no gains.
@@ -1779,7 +1779,7 @@ namespace Quavolio.Client
             var parts = new List<string>();
             for (int i = 0; i < Inventory.Length; i++)
                 if (Inventory[i] > 0)
-                    parts.Add($"{Inventory[i]} {ItemKinds.Name((StructureKind)(byte)(16 + i)).ToLowerInvariant()}");
+                    parts.Add($"{Inventory[i]} {ItemKinds.Name((StructureKind)(byte)((byte)ItemKinds.FirstLoot + i)).ToLowerInvariant()}");
             return string.Join(", ", parts);
         }
 
@@ -2270,7 +2270,7 @@ namespace Quavolio.Client
         public int Count(StructureKind k)
         {
             // Inventory slots start at kind 16. A kind outside the slots always counts as 0.
-            int slot = (byte)k - 16;
+            int slot = (byte)k - (byte)ItemKinds.FirstLoot;
             if (slot < 0 || slot >= Inventory.Length) return 0;
             return Inventory[slot];
         }
@@ -3061,7 +3061,7 @@ namespace Quavolio.Client
 
             for (int i = 0; i < Inventory.Length; i++)
             {
-                var kind = (StructureKind)(byte)(16 + i);
+                var kind = (StructureKind)(byte)((byte)ItemKinds.FirstLoot + i);
                 if (Inventory[i] > before[i])
                 {
                     // A gain matching something being crafted plays the craft sound and uses up
