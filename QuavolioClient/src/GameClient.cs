@@ -1175,7 +1175,7 @@ namespace Quavolio.Client
             // Infection limits the message before it is predicted, so the local prediction runs
             // the same input the server is sent.
             InputMessage msg = _player.BuildInput(in intent, _maxSnapTick);
-            msg = Infection.Limit(msg, Vitals.InfectionStage, (Vitals.Flags & 64) != 0);
+            msg = Infection.Limit(msg, Vitals.InfectionStage, (Vitals.Flags & VitalFlags.BrokenLeg) != 0);
             _player.Predict(in msg);
             // The send time is stored by the sequence's low byte, the same slot HandleSnapshot
             // reads when this input is acked.
@@ -1440,7 +1440,7 @@ namespace Quavolio.Client
                 // Bit 1 of the flags marks a full state. Otherwise the record is a delta against
                 // this entity's state BaselineOffset ticks earlier. An offset of 0 or a baseline
                 // not held drops the record and counts a miss.
-                if ((rec.Flags & 1) != 0)
+                if ((rec.Flags & DeltaCodec.Full) != 0)
                 {
                     state = rec.Values;
                 }
@@ -2491,7 +2491,7 @@ namespace Quavolio.Client
                     _weaponKnown = true;
                     Held = (StructureKind)held;
                     RoundsLoaded = rounds;
-                    Reloading = (flags & 1) != 0;
+                    Reloading = (flags & GamePackets.WeaponReloading) != 0;
                     return;
                 }
                 case PacketType.Hit:
@@ -2504,20 +2504,20 @@ namespace Quavolio.Client
                     HitSound(what);
                     switch (what)
                     {
-                        case 0:   // we hit something
+                        case HitWhat.YouHit:   // we hit something
                             Feedback.HitAt = now;
                             HitsLanded++;
                             return;
-                        case 2:   // we killed something
+                        case HitWhat.YouKilled:   // we killed something
                             Feedback.KillAt = now;
                             HitsLanded++;
                             return;
-                        case 1:   // we were hurt
+                        case HitWhat.YouWereHit:   // we were hurt
                             Feedback.HurtAt = now;
                             Feedback.HurtAmount = amount;
                             HitsTaken++;
                             return;
-                        case 3:   // we gathered
+                        case HitWhat.YouGathered:   // we gathered
                             Gathered(amount, now);
                             return;
                         default:
@@ -2972,13 +2972,13 @@ namespace Quavolio.Client
 
             switch (what)
             {
-                case 0:
+                case HitWhat.YouHit:
                     Audio.PlayFlat("hit-marker", 1f);
                     return;
-                case 2:
+                case HitWhat.YouKilled:
                     Audio.PlayFlat("hit-kill", 1f);
                     return;
-                case 1:
+                case HitWhat.YouWereHit:
                 {
                     Vector3 me = new Vector3(_player.X, _player.Y, _player.Z);
                     Audio.Play("hurt", me + Vector3.up * 1.5f, 1f);
@@ -3019,7 +3019,7 @@ namespace Quavolio.Client
                         Audio.Play(clip, attacker.Root.transform.position + Vector3.up * 1.2f, 1f);
                     return;
                 }
-                case 3:
+                case HitWhat.YouGathered:
                     _gatheredAt = Time.unscaledTime;
                     return;
                 default:
