@@ -808,12 +808,12 @@ namespace Quavolio.Client
             }
 
             _lightAt.Clear();
-            Vector3 eyeF = _cam.transform.position;
+            Vector3 eye = _cam.transform.position;
             foreach (StructureState p in NearPieces())
             {
                 if (p.Kind != StructureKind.CampfireLit) continue;
                 Vector3 c = new Vector3(p.X, p.Y, p.Z);
-                if ((c - eyeF).sqrMagnitude >= LightsWithin * LightsWithin) continue;
+                if ((c - eye).sqrMagnitude >= LightsWithin * LightsWithin) continue;
                 _lightAt.Add((new Vector3(p.X, p.Y + 0.5f, p.Z), false, p.Id));
             }
 
@@ -826,7 +826,7 @@ namespace Quavolio.Client
                 if (v.Health <= 0) continue;
                 if (v.HeldKind != StructureKind.Torch) continue;
 
-                if ((v.Root.transform.position - eyeF).sqrMagnitude >= LightsWithin * LightsWithin) continue;
+                if ((v.Root.transform.position - eye).sqrMagnitude >= LightsWithin * LightsWithin) continue;
                 // The light sits at a hand offset in the carrier's own rotation, 1.6 m up.
                 _lightAt.Add((v.Root.transform.position + v.Root.transform.rotation * new Vector3(0.3f, 1.6f, 0.3f), true, v.Id));
             }
@@ -834,7 +834,7 @@ namespace Quavolio.Client
             // Nearest first: the nearest eight get a light.
             _lightAt.Sort((a, b) =>
             {
-                Vector3 pa = a.Item1 - eyeF, pb = b.Item1 - eyeF;
+                Vector3 pa = a.Item1 - eye, pb = b.Item1 - eye;
                 return pa.sqrMagnitude.CompareTo(pb.sqrMagnitude);
             });
 
