@@ -107,7 +107,7 @@ namespace Quavolio.Client
 
             // Crafting and building go through the client's own entry points - the same ones
             // the keys use.
-            if (_client.Alive) Loop(t);
+            if (_client.Alive) CraftAndBuild(t);
 
             return intent;
         }
@@ -119,7 +119,7 @@ namespace Quavolio.Client
         private int _hudStage;
         private float _hudStageAt;
 
-        private void Loop(float t)
+        private void CraftAndBuild(float t)
         {
             // Craft the first recipe that can be afforded, every fifteen seconds.
             if (t - _lastCraft > 15f)
