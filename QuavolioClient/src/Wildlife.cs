@@ -221,12 +221,12 @@ namespace Quavolio.Client
                 return;
             }
 
-            float d2 = new Vector2(a.Target.x - pos.x, a.Target.z - pos.z).magnitude;
+            float toTarget = new Vector2(a.Target.x - pos.x, a.Target.z - pos.z).magnitude;
             if (a.Fleeing)
             {
                 // Flight ends within 1 of the target or after 8 s; the stopping point becomes the
                 // new Home.
-                if (d2 < 1f || t > a.Until)
+                if (toTarget < 1f || t > a.Until)
                 {
                     a.Fleeing = false;
                     a.Home = pos;
@@ -245,7 +245,7 @@ namespace Quavolio.Client
 
             // Speed above zero marks a walk in progress; zero means resting, whatever the distance
             // to Target.
-            if (d2 > 0.4f && a.Speed > 0f)
+            if (toTarget > 0.4f && a.Speed > 0f)
             {
                 Move(a, k.Walk, dt, false, t);
                 Play(a, "Walk");
@@ -304,10 +304,10 @@ namespace Quavolio.Client
                     // Detours widen step by step, alternating sides, with the same step length.
                     foreach (float angle in new[] { 30f, -30f, 60f, -60f, 90f, -90f, 125f, -125f })
                     {
-                        var d2 = Quaternion.Euler(0, angle, 0) * dir;
-                        if (Clear(pos, d2, look))
+                        var detour = Quaternion.Euler(0, angle, 0) * dir;
+                        if (Clear(pos, detour, look))
                         {
-                            dir = d2;
+                            dir = detour;
                             next = pos + dir * step;
                             found = true;
                             break;
