@@ -51,7 +51,7 @@ namespace Quavolio.Client
 
         public static ZombieBody? Attach(Transform pivot, int seed, ZombieType kind = ZombieType.Shambler)
         {
-            var t = (int)kind;
+            var index = (int)kind;
             // The flag is set before loading, so a missing asset is not retried and later calls
             // see the same nulls.
             if (!_loaded)
@@ -67,15 +67,15 @@ namespace Quavolio.Client
                 if (_controller == null) Debug.LogWarning("Zombie animation controller missing");
             }
             // An unknown byte becomes a walker rather than a body at the world origin.
-            if (t < 0 || t >= Types.Length || _models[t] == null || _mats[t] == null) t = 0;
+            if (index < 0 || index >= Types.Length || _models[index] == null || _mats[index] == null) index = 0;
             // Returns null when even the Shambler fallback or the controller did not load.
-            if (_models[t] == null || _mats[t] == null || _controller == null) return null;
+            if (_models[index] == null || _mats[index] == null || _controller == null) return null;
 
-            var body = Object.Instantiate(_models[t], pivot, false);
-            body.name = $"Zombie body ({Types[t]})";
+            var body = Object.Instantiate(_models[index], pivot, false);
+            body.name = $"Zombie body ({Types[index]})";
             foreach (var r in body.GetComponentsInChildren<SkinnedMeshRenderer>())
             {
-                r.sharedMaterial = _mats[t];
+                r.sharedMaterial = _mats[index];
                 r.updateWhenOffscreen = false;
             }
             var animator = body.GetComponentInChildren<Animator>();
@@ -83,7 +83,7 @@ namespace Quavolio.Client
             // model.
             if (animator == null || animator.avatar == null || !animator.avatar.isHuman)
             {
-                Debug.LogWarning($"Zombie {Types[t]} has no humanoid rig");
+                Debug.LogWarning($"Zombie {Types[index]} has no humanoid rig");
                 Object.Destroy(body);
                 return null;
             }
