@@ -519,7 +519,7 @@ public sealed class GameHud
     private int HotbarAt(UnityEngine.Vector2 at)
     {
         // The slots do not overlap, so at most one can match. A point in a gap gives -1.
-        for (var i = 0; i < 6; i++)
+        for (var i = 0; i < Hotbar.Slots; i++)
         {
             if (HotbarRect(i).Contains(at))
             {
@@ -532,7 +532,7 @@ public sealed class GameHud
     private void DrawHotbar(GameClient c)
     {
         var e = UnityEngine.Event.current;
-        for (var i = 0; i < 6; i++)
+        for (var i = 0; i < Hotbar.Slots; i++)
         {
             var r = HotbarRect(i);
             var held = c.HotbarKind(i);
