@@ -1194,10 +1194,10 @@ public sealed class GameHud
             var row = new UnityEngine.Rect(list.x, y, list.width, CraftRow);
             // Shared recipes show what the bench needs, before the raw cost, so the
             // ones you can't make yet are clear without trying.
-            var shared = recipe.Shared.Id != 0
+            var why = recipe.Shared.Id != 0
                 ? Quavolio.Net.Progression.CanCraft(ref recipe.Shared, c.BenchNear, c.BenchKnown, c.Blueprints)
                 : null;
-            var craftable = recipe.CanAfford(c) && shared == null;
+            var craftable = recipe.CanAfford(c) && why == null;
             var over = row.Contains(e.mousePosition);
             Fill(row, over && craftable ? SlotHoverColor : SlotColor);
             var was = _rowName.normal.textColor;
@@ -1206,7 +1206,7 @@ public sealed class GameHud
             UnityEngine.GUI.Label(new UnityEngine.Rect(row.x + 8, row.y + 4, row.width - 70, 20),
                 recipe.Name + per, _rowName);
             _rowName.normal.textColor = was;
-            var cost = shared != null ? recipe.Cost() + ". " + shared
+            var cost = why != null ? recipe.Cost() + ". " + why
                 : recipe.NeedsFire ? recipe.Cost() + ", by a fire" : recipe.Cost();
             UnityEngine.GUI.Label(new UnityEngine.Rect(row.x + 8, row.y, row.width - 70, row.height - 4),
                 cost, _rowCost);
