@@ -21,25 +21,25 @@ namespace Quavolio.Client
         /// These numbers go on the wire and must match the server's. A change on one side alone
         /// misreads packets.
         /// </summary>
-        public const PacketType Vitals = (PacketType)9;
-        public const PacketType UseItem = (PacketType)10;
-        public const PacketType Equip = (PacketType)11;
-        public const PacketType Hit = (PacketType)12;
-        public const PacketType Respawn = (PacketType)13;
-        public const PacketType Weapon = (PacketType)14;
-        public const PacketType Ready = (PacketType)15;
-        public const PacketType CellPatch = (PacketType)16;
-        public const PacketType Craft = (PacketType)17;
-        public const PacketType Place = (PacketType)18;
-        public const PacketType Claim = (PacketType)19;
-        public const PacketType Crafting = (PacketType)20;
-        public const PacketType Cough = (PacketType)21;
+        public const PacketType Vitals = PacketType.Vitals;
+        public const PacketType UseItem = PacketType.UseItem;
+        public const PacketType Equip = PacketType.Equip;
+        public const PacketType Hit = PacketType.Hit;
+        public const PacketType Respawn = PacketType.Respawn;
+        public const PacketType Weapon = PacketType.Weapon;
+        public const PacketType Ready = PacketType.Ready;
+        public const PacketType CellPatch = PacketType.CellPatch;
+        public const PacketType Craft = PacketType.Craft;
+        public const PacketType Place = PacketType.Place;
+        public const PacketType Claim = PacketType.Claim;
+        public const PacketType Crafting = PacketType.Crafting;
+        public const PacketType Cough = PacketType.Cough;
 
-        public const EntityKind Animal = (EntityKind)5;
+        public const EntityKind Animal = EntityKind.Animal;
         /// <summary>
         /// Bit 5 of the input button mask.
         /// </summary>
-        public const InputButtons Reload = (InputButtons)(1 << 5);
+        public const InputButtons Reload = InputButtons.Reload;
         public const byte WeaponReloading = 1;
 
         public const int InfectionStageShift = 4;
@@ -48,14 +48,14 @@ namespace Quavolio.Client
     /// <summary>Status flags, shared with the server.</summary>
     public static class VitalFlags
     {
-        public const byte Bleeding = 1 << 0;
-        public const byte Starving = 1 << 1;
-        public const byte Dehydrated = 1 << 2;
-        public const byte Sick = 1 << 3;
+        public const byte Bleeding = (byte)Net.VitalFlags.Bleeding;
+        public const byte Starving = (byte)Net.VitalFlags.Starving;
+        public const byte Dehydrated = (byte)Net.VitalFlags.Dehydrated;
+        public const byte Sick = (byte)Net.VitalFlags.Sick;
         /// <summary>
         /// Bits 4 and 5 are not used by these flags.
         /// </summary>
-        public const byte BrokenLeg = 1 << 6;
+        public const byte BrokenLeg = (byte)Net.VitalFlags.BrokenLeg;
     }
 
     /// <summary>
@@ -89,6 +89,6 @@ namespace Quavolio.Client
         /// <summary>
         /// Values of the byte a Hit packet reports. They must match the server's.
         /// </summary>
-        public const byte YouHit = 0, YouWereHit = 1, YouKilled = 2, YouGathered = 3;
+        public const byte YouHit = (byte)Net.HitWhat.YouHit, YouWereHit = (byte)Net.HitWhat.YouWereHit, YouKilled = (byte)Net.HitWhat.YouKilled, YouGathered = (byte)Net.HitWhat.YouGathered;
     }
 }
