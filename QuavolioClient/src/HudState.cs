@@ -29,7 +29,7 @@ namespace Quavolio.Client
         /// <summary>
         /// Bits 4 and 5 of Flags hold the stage, 0 to 3. For example, Flags 0x20 gives stage 2.
         /// </summary>
-        public int InfectionStage { get { return (Flags >> 4) & 3; } }
+        public int InfectionStage { get { return (Flags >> GamePackets.InfectionStageShift) & 3; } }
     }
 
     // Times of the player's own hits, kills and hurts, and the size of the last hurt.
