@@ -307,25 +307,25 @@ namespace Quavolio.Client
                 foreach (var name in kind) names.Add(name);
 
             // -showtrees prefix shows only the models whose names start with it.
-            var photo = Environment.GetCommandLineArgs();
-            var only = Array.IndexOf(photo, "-showtrees");
-            if (only >= 0 && only + 1 < photo.Length)
+            var args = Environment.GetCommandLineArgs();
+            var only = Array.IndexOf(args, "-showtrees");
+            if (only >= 0 && only + 1 < args.Length)
             {
                 names.Clear();
                 // With a prefix, the scanned list is replaced by every GameObject under
                 // Resources/Store whose name starts with it.
                 foreach (var store in Resources.LoadAll<GameObject>("Store"))
-                    if (store.name.StartsWith(photo[only + 1])) names.Add(store.name);
+                    if (store.name.StartsWith(args[only + 1])) names.Add(store.name);
             }
 
             Directory.CreateDirectory(Options.ShotsDir ?? ".");
             var at = new Vector3(400, 0, 400);
-            foreach (var picture in names)
+            foreach (var modelName in names)
             {
-                var model = Resources.Load<GameObject>($"Store/{picture}/{picture}");
+                var model = Resources.Load<GameObject>($"Store/{modelName}/{modelName}");
                 if (model == null)
                 {
-                    Debug.Log($"SHOWCASE Trees: {picture} not in the build");
+                    Debug.Log($"SHOWCASE Trees: {modelName} not in the build");
                     continue;
                 }
                 var tree = Instantiate(model, at, Quaternion.identity);
@@ -336,13 +336,13 @@ namespace Quavolio.Client
                 foreach (var r in tree.GetComponentsInChildren<MeshRenderer>()) b.Encapsulate(r.bounds);
                 // The distance back is 1.25 times the largest side. A 20 m tall tree puts the
                 // camera 25 m back and 5.7 m up: centre 10, minus 6, plus 1.7.
-                var half = Mathf.Max(b.size.y, b.size.x, b.size.z);
+                var largest = Mathf.Max(b.size.y, b.size.x, b.size.z);
                 cam.fieldOfView = 50;
-                cam.transform.position = b.center + new Vector3(0, -b.extents.y * 0.6f + 1.7f, -half * 1.25f);
+                cam.transform.position = b.center + new Vector3(0, -b.extents.y * 0.6f + 1.7f, -largest * 1.25f);
                 cam.transform.LookAt(b.center);
                 yield return null;
                 yield return null;
-                yield return Screenshots.Capture(cam, Path.Combine(Options.ShotsDir ?? ".", $"Tree-{picture}.png"), 1600, 900);
+                yield return Screenshots.Capture(cam, Path.Combine(Options.ShotsDir ?? ".", $"Tree-{modelName}.png"), 1600, 900);
                 // Destroy waits until the end of the frame. The extra frame keeps this tree out of
                 // the next picture.
                 Destroy(tree);
@@ -389,8 +389,8 @@ namespace Quavolio.Client
             {
                 for (var i = 0; i < moves.Length; i++)
                 {
-                    var shot = moves[i].Item1 == "Attack" ? roots[i].position + new Vector3(0, 0, -1) : you;
-                    bodies[i].Update(moves[i].Item2, moves[i].Item1 == "Death" ? (byte)0 : (byte)100, shot);
+                    var target = moves[i].Item1 == "Attack" ? roots[i].position + new Vector3(0, 0, -1) : you;
+                    bodies[i].Update(moves[i].Item2, moves[i].Item1 == "Death" ? (byte)0 : (byte)100, target);
                 }
                 yield return null;
             }
@@ -474,14 +474,14 @@ namespace Quavolio.Client
 
             // The group standing idle, from in front, close and above.
             var look = at + new Vector3(0, 1.0f, 0);
-            var held = new[]
+            var views = new[]
             {
                 ("group", at + new Vector3(0, 1.4f, -5.5f), look, fov),
                 ("close", at + new Vector3(-0.6f, 1.6f, -1.8f), at + new Vector3(-0.6f, 1.4f, 0), 45f),
                 ("from above", at + new Vector3(0f, 9f, -9f), look, fov),
             };
             Directory.CreateDirectory(Options.ShotsDir ?? ".");
-            foreach (var (Label, Position, Aim, Fov) in held)
+            foreach (var (Label, Position, Aim, Fov) in views)
             {
                 cam.fieldOfView = Fov;
                 cam.transform.position = Position;
@@ -816,7 +816,7 @@ namespace Quavolio.Client
             foreach (var r in land.Rivers) if (r.Length > river.Length) river = r;
             // Points with a stretch around them that is open river, not under
             // ground and not in a lake.
-            var dry = new List<int>();
+            var open = new List<int>();
             // Only points whose run from six before to twelve after is open river qualify. That
             // keeps the reads at two before, two after and ten after inside the stretch.
             for (var i = 6; i + 12 < river.Length; i++)
@@ -824,16 +824,16 @@ namespace Quavolio.Client
                 var free = true;
                 for (var k = -6; k <= 12; k++)
                     free &= !river[i + k].Under && !land.LakeShore(river[i + k].X, river[i + k].Z, out _);
-                if (free) dry.Add(i);
+                if (free) open.Add(i);
             }
             var shown = 0;
             foreach (var fraction in new[] { 0.15f, 0.5f, 0.85f })
             {
-                if (dry.Count == 0) break;
+                if (open.Count == 0) break;
                 // The picks fall 15, 50 and 85 percent of the way through the qualifying points.
                 // With 40 points those are entries 6, 20 and 34. The cast rounds down, so the
                 // index stays below the count.
-                var at = dry[(int)(dry.Count * fraction)];
+                var at = open[(int)(open.Count * fraction)];
                 var p = river[at];
                 // Along the bank, at the water's edge, across it, and from above.
                 var along = new Vector3(river[at + 2].X - river[at - 2].X, 0, river[at + 2].Z - river[at - 2].Z).normalized;
@@ -866,7 +866,7 @@ namespace Quavolio.Client
 
             // The first place where one river joins another, from above and from
             // the bank of the smaller.
-            for (int s = 0, at = 0; s < land.Rivers.Count && at < 1; s++)
+            for (int s = 0, joinsShown = 0; s < land.Rivers.Count && joinsShown < 1; s++)
             {
                 // RiverJoins is read by the index of the smaller river. A negative major means
                 // that river joins none, and only the first join found is shown.
@@ -880,15 +880,15 @@ namespace Quavolio.Client
                 var dir = new Vector3(head.X - j.X, 0, head.Z - j.Z).normalized;
                 views.Add(("where two rivers meet", new Vector3(j.X, j.Surface + 30, j.Z) + dir * 35, new Vector3(j.X, j.Surface, j.Z)));
                 views.Add(("where two rivers meet from the bank", Eye(head.X - dir.z * (head.HalfWidth + 4), head.Z + dir.x * (head.HalfWidth + 4)), new Vector3(j.X, j.Surface, j.Z)));
-                at++;
+                joinsShown++;
             }
 
             // The biggest lakes, the reservoir's first, each from two points on its
             // shore and from above.
             const int size = 2049;
             var wet = new int[land.Lakes.Count];
-            var plx = new double[land.Lakes.Count];
-            var plz = new double[land.Lakes.Count];
+            var sumX = new double[land.Lakes.Count];
+            var sumZ = new double[land.Lakes.Count];
             var bank = new List<(int X, int Z)>[land.Lakes.Count];
             // The height grid has 2049 by 2049 cells, row by row in z, with 4 m between cells. The
             // outer row and column are skipped so that the x-1 and x+1 neighbours always exist.
@@ -899,8 +899,8 @@ namespace Quavolio.Client
                 // A cell counts for a lake only when the ground there is below that lake's level.
                 if (lake < 0 || land.Heights[z * size + x] >= land.Lakes[lake]) continue;
                 wet[lake]++;
-                plx[lake] += x * 4f;
-                plz[lake] += z * 4f;
+                sumX[lake] += x * 4f;
+                sumZ[lake] += z * 4f;
                 // A wet cell is on the bank when its east or west neighbour stands at least 0.2 m
                 // above the water. Only these two neighbours are tested, so banks running east to
                 // west are rarely found.
@@ -919,7 +919,7 @@ namespace Quavolio.Client
             for (var n = 0; n < Mathf.Min(3, lakes.Count); n++)
             {
                 var lake = lakes[n];
-                var mid = new Vector3((float)(plx[lake] / wet[lake]), land.Lakes[lake], (float)(plz[lake] / wet[lake]));
+                var mid = new Vector3((float)(sumX[lake] / wet[lake]), land.Lakes[lake], (float)(sumZ[lake] / wet[lake]));
                 foreach (var frac in new[] { 0.3f, 0.7f })
                 {
                     // Bank cells are listed in scan order, south row first. So 0.3 and 0.7 pick
@@ -988,8 +988,8 @@ namespace Quavolio.Client
             for (float z = 4500; z < 7800; z += 60)
                 if (land.Height(x, z) > high) { high = land.Height(x, z); monument = new Vector2(x, z); }
 
-            var cottagePos = new Vector2(4000, 4000);
-            var low = float.MinValue;
+            var hollow = new Vector2(4000, 4000);
+            var deepest = float.MinValue;
             for (float x = 1800; x < 7600; x += 80)
             for (float z = 1800; z < 7600; z += 80)
                 if (land.IsLand(x, z))
@@ -1000,17 +1000,17 @@ namespace Quavolio.Client
                     // The score is how far the ground 160 m away in eight directions averages
                     // above the point. The highest score is the deepest hollow.
                     var score = around / 8 - land.Height(x, z);
-                    if (score > low) { low = score; cottagePos = new Vector2(x, z); }
+                    if (score > deepest) { deepest = score; hollow = new Vector2(x, z); }
                 }
 
-            var cottage = cottagePos;
-            var high2 = float.MinValue;
+            var overlook = hollow;
+            var overlookHeight = float.MinValue;
             // The valley view stands at the highest of sixteen points 110 m round the hollow and
             // looks down into it.
             for (int i = 0; i < 16; i++)
             {
-                var p = cottagePos + new Vector2(Mathf.Cos(i * Mathf.PI / 8), Mathf.Sin(i * Mathf.PI / 8)) * 110;
-                if (land.Height(p.x, p.y) > high2) { high2 = land.Height(p.x, p.y); cottage = p; }
+                var p = hollow + new Vector2(Mathf.Cos(i * Mathf.PI / 8), Mathf.Sin(i * Mathf.PI / 8)) * 110;
+                if (land.Height(p.x, p.y) > overlookHeight) { overlookHeight = land.Height(p.x, p.y); overlook = p; }
             }
 
             var shore = 4000f;
@@ -1020,11 +1020,11 @@ namespace Quavolio.Client
                 if (!land.IsLand(x, 4000)) { shore = x; break; }
 
             var r = land.Reservoir;
-            var inRes = r.Item1;
+            var bankX = r.Item1;
             // The reservoir view stands at the first land east of the reservoir point that is more
             // than 3 m above Item4, within 1200 m.
             for (var x = r.Item1; x < r.Item1 + 1200; x += 4)
-                if (land.IsLand(x, r.Item2) && land.Height(x, r.Item2) > r.Item4 + 3) { inRes = x; break; }
+                if (land.IsLand(x, r.Item2) && land.Height(x, r.Item2) > r.Item4 + 3) { bankX = x; break; }
 
             var towns = TestLayout.Towns(Options.Seed);
             var town = towns[0];
@@ -1053,10 +1053,10 @@ namespace Quavolio.Client
                     list.Add(new StructureState { Kind = (StructureKind)(16 + placed++ % 112), X = s.X, Y = s.Y, Z = s.Z, Yaw = placed * 1.7f });
                 }
             foreach (var pair in copies) lootViews.SetCell(pair.Key, pair.Value);
-            var cottage0 = System.Array.FindIndex(world.Buildings, x => x.Kind == BuildingKind.CottageA);
+            var firstCottage = System.Array.FindIndex(world.Buildings, x => x.Kind == BuildingKind.CottageA);
             // This is the first spot in the first cottage more than 0.7 m above that building's Y,
             // which is something raised off the floor.
-            var inCottage = System.Array.Find(spots, s => s.Building == cottage0 && s.Y - world.Buildings[cottage0].Y > 0.7f);
+            var inCottage = System.Array.Find(spots, s => s.Building == firstCottage && s.Y - world.Buildings[firstCottage].Y > 0.7f);
             var rocks = Scenery.Rocks(land);
             var rock = rocks[0];
             var rock2 = rocks[Mathf.Min(5, rocks.Length - 1)];
@@ -1104,9 +1104,9 @@ namespace Quavolio.Client
             var views = new (string Label, Vector3 At, Vector3 Aim, float Fov)[]
             {
                 ("high moor", Eye(monument.x, monument.y), Point(monument.x - 300, monument.y - 300), 70),
-                ("valley", Eye(cottage.x, cottage.y), Point(cottagePos.x, cottagePos.y), 70),
+                ("valley", Eye(overlook.x, overlook.y), Point(hollow.x, hollow.y), 70),
                 ("coast", Eye(shore + 70, 4000), Point(shore - 120, 3940), 70),
-                ("reservoir", Eye(inRes + 30, r.Item2), new Vector3(r.Item1, r.Item4, r.Item2), 70),
+                ("reservoir", Eye(bankX + 30, r.Item2), new Vector3(r.Item1, r.Item4, r.Item2), 70),
                 ("in a cottage", Indoors(world, BuildingKind.CottageA, 1.3f), Indoors(world, BuildingKind.CottageA, 5f), 70),
                 ("in a terrace house", Indoors(world, BuildingKind.Terrace, 1.3f), Indoors(world, BuildingKind.Terrace, 5f), 70),
                 ("in the chapel", Indoors(world, BuildingKind.Chapel, 1.3f), Indoors(world, BuildingKind.Chapel, 9f), 70),
@@ -1184,7 +1184,7 @@ namespace Quavolio.Client
             // thread and the GPU.
             var frameTimes = new[]
             {
-                ("across the open moor", Eye(cottage.x, cottage.y), Point(cottagePos.x, cottagePos.y, 0)),
+                ("across the open moor", Eye(overlook.x, overlook.y), Point(hollow.x, hollow.y, 0)),
                 ("underfoot in the grass", Eye(monument.x + 20, monument.y), Point(monument.x + 21.5f, monument.y + 2, 0)),
                 ("inside the forest", Eye(oak.X + 1.5f, oak.Z + 1.5f), Point(oak.X + 30, oak.Z + 12, 3)),
                 ("over the forest", new Vector3(oak.X - 160, land.Height(oak.X, oak.Z) + 90, oak.Z - 160), Point(oak.X, oak.Z, 0)),
@@ -1226,7 +1226,7 @@ namespace Quavolio.Client
             // part costs is measured rather than inferred.
             var homes = new[]
             {
-                ("moor", Eye(cottage.x, cottage.y), Point(cottagePos.x, cottagePos.y, 0)),
+                ("moor", Eye(overlook.x, overlook.y), Point(hollow.x, hollow.y, 0)),
                 ("village", VillageView(land, towns[0], 30, 1.7f), Point(towns[0].Item1, towns[0].Item2, 2)),
             };
             foreach (var (label, pos, aim) in homes)
@@ -1236,11 +1236,11 @@ namespace Quavolio.Client
                 for (var f = 0; f < 600 && FoliageField.Busy; f++) yield return null;
                 // GameObject.Find only finds active objects. Without an active World, only the
                 // baseline is measured.
-                var world0 = GameObject.Find("World");
+                var worldRoot = GameObject.Find("World");
                 var timing = new FrameTiming[1];
                 var steps = new List<Transform>();
-                if (world0 != null)
-                    foreach (Transform child in world0.transform) steps.Add(child);
+                if (worldRoot != null)
+                    foreach (Transform child in worldRoot.transform) steps.Add(child);
                 // The leading null is the baseline, with nothing hidden. Each direct child of
                 // World is then hidden for one measurement and shown again before the next.
                 steps.Insert(0, null);
