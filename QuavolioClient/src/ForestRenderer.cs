@@ -155,36 +155,36 @@ namespace Quavolio.Client
         /// than its index.</summary>
         void Build(Tree[] trees)
         {
-            var kinds = new List<Model>();
+            var models = new List<Model>();
             var kindOf = new List<int>();
             _first = new int[Art.Length];
             _variants = new int[Art.Length];
 
             for (int k = 0; k < Art.Length; k++)
             {
-                _first[k] = kinds.Count;
+                _first[k] = models.Count;
                 foreach (string pack in Scanned[k])
                 {
                     var prefab = Resources.Load<GameObject>("Store/" + pack + "/" + pack);
                     if (prefab != null && FromScanned(prefab, out var m))
                     {
-                        kinds.Add(m);
+                        models.Add(m);
                         kindOf.Add(k);
                     }
                 }
-                _variants[k] = kinds.Count - _first[k];
+                _variants[k] = models.Count - _first[k];
                 // OwnModel can return null; that model slot then stays null and both drawing paths
                 // skip it.
                 if (_variants[k] <= 0)
                 {
                     // No store pack found: fall back to the hand-made model.
                     var own = OwnModel(k);
-                    kinds.Add(own);
+                    models.Add(own);
                     kindOf.Add(k);
                     _variants[k] = 1;
                 }
             }
-            _models = kinds.ToArray();
+            _models = models.ToArray();
             _kindOf = kindOf.ToArray();
 
             _chunks = new Chunk[ChunkDim * ChunkDim];
@@ -204,8 +204,8 @@ namespace Quavolio.Client
                 // the two must stay identical so both paths pick the same model. For example, with
                 // _first[k] = 6, _variants[k] = 5 and h % 5 = 3, the tree uses model 9.
                 uint h = (uint)(Mathf.RoundToInt(t.X * 7.3f) * 73856093 ^ Mathf.RoundToInt(t.Z * 7.3f) * 19349663);
-                int container = _first[k] + (int)(h % (uint)_variants[k]);
-                (c.Trees[container] ??= new List<Matrix4x4>())
+                int model = _first[k] + (int)(h % (uint)_variants[k]);
+                (c.Trees[model] ??= new List<Matrix4x4>())
                     .Add(Matrix4x4.TRS(new Vector3(t.X, Foot(t), t.Z),
                                        Quaternion.Euler(0, t.Yaw * Mathf.Rad2Deg, 0), Vector3.one * t.Scale));
             }
@@ -259,9 +259,9 @@ namespace Quavolio.Client
             {
                 int k = (int)t.Kind;
                 uint h = (uint)(Mathf.RoundToInt(t.X * 7.3f) * 73856093 ^ Mathf.RoundToInt(t.Z * 7.3f) * 19349663);
-                int s = _first[k] + (int)(h % (uint)_variants[k]);
+                int model = _first[k] + (int)(h % (uint)_variants[k]);
                 Quaternion r = Quaternion.Euler(0, t.Yaw * Mathf.Rad2Deg, 0);
-                var list = bases[s] ?? (bases[s] = new List<Vector4>());
+                var list = bases[model] ?? (bases[model] = new List<Vector4>());
                 // Two vectors per tree, in this order: position and scale, then rotation.
                 list.Add(new Vector4(t.X, Foot(t), t.Z, t.Scale));
                 list.Add(new Vector4(r.x, r.y, r.z, r.w));
@@ -475,14 +475,14 @@ namespace Quavolio.Client
                 for (int j = 0; j < c; j++) _batch[j] = src[k, i + j];
                 for (int sub = 0; sub < mesh.subMeshCount && sub < m.Mats[lod].Length; sub++)
                 {
-                    Material f = m.Mats[lod][sub]; if (f == null) continue;
-                    var drp = new RenderParams(f)
+                    Material mat = m.Mats[lod][sub]; if (mat == null) continue;
+                    var renderParams = new RenderParams(mat)
                     {
-                        worldBounds = new Bounds(eye, Vector3.one * (2 * 1100 + 20)),
+                        worldBounds = new Bounds(eye, Vector3.one * (2 * DrawDistance + 20)),
                         shadowCastingMode = lod == 2 ? ShadowCastingMode.Off : ShadowCastingMode.On,
                         receiveShadows = true,
                     };
-                    Graphics.RenderMeshInstanced(drp, mesh, sub, _batch, c);
+                    Graphics.RenderMeshInstanced(renderParams, mesh, sub, _batch, c);
                 }
             }
         }
