@@ -50,21 +50,21 @@ public sealed partial class MoorRenderer : MonoBehaviour
         var v = mesh.vertices;
         float lo = float.MaxValue, hi = float.MinValue;
         foreach (var p in v) { lo = Mathf.Min(lo, p.y); hi = Mathf.Max(hi, p.y); }
-        float canopy = 0;
+        float width = 0;
         // The width is measured only from points within 1.2 of the lowest point, as a radius from
         // the model's axis.
         foreach (var p in v)
             if (p.y < lo + 1.2f)
-                canopy = Mathf.Max(canopy, new Vector2(p.x, p.z).magnitude);
+                width = Mathf.Max(width, new Vector2(p.x, p.z).magnitude);
         float height = Mathf.Max(hi - lo, 0.1f);
         // The width is kept between 0.1 and 1 after the 0.6 factor. In the fit below, the base
         // ends at x -0.5 and the top at x 0.5, lifted by 0.8 × width / height.
-        canopy = Mathf.Clamp(canopy * 0.6f, 0.1f, 1f);
+        width = Mathf.Clamp(width * 0.6f, 0.1f, 1f);
 
         // Base at the origin, turned on its side, centred along its length and
         // lifted by its base width, then scaled to unit length.
         fit = Matrix4x4.Scale(Vector3.one / height)
-            * Matrix4x4.Translate(new Vector3(-height / 2, canopy * 0.8f, 0))
+            * Matrix4x4.Translate(new Vector3(-height / 2, width * 0.8f, 0))
             * Matrix4x4.Rotate(Quaternion.Euler(0, 0, -90))
             * Matrix4x4.Translate(new Vector3(0, -lo, 0));
         return true;
