@@ -1,5 +1,6 @@
 using System.Threading;
 using UnityEngine;
+using Quavolio.Net;
 
 namespace Quavolio.Client
 {
@@ -19,7 +20,7 @@ namespace Quavolio.Client
         /// </summary>
         public double InputLead => InputsSent == 0 ? 0
             : InputsSent - (System.Diagnostics.Stopwatch.GetTimestamp() - FirstInputAt)
-              * 30d / System.Diagnostics.Stopwatch.Frequency;
+              * (double)Protocol.TickRate / System.Diagnostics.Stopwatch.Frequency;
         public int CatchUpFrames;
         public int DroppedTicks;
         // The worst frame while warming up, against the worst once in the world.
