@@ -546,7 +546,7 @@ namespace Quavolio.Client
                 int count = river.Length;
                 var (into, item) = Land.RiverJoins[ri];
                 var parent = into >= 0 ? Land.Rivers[into][item] : default(Quavolio.Net.Terrain.RiverPoint);
-                var Line = new List<Vector3>();
+                var verts = new List<Vector3>();
                 var uv = new List<Vector2>();
                 var tris = new List<int>();
                 bool linked = false;
@@ -563,8 +563,8 @@ namespace Quavolio.Client
                     var c = river[Mathf.Min(river.Length - 1, k + 1)];
                     var track = new Vector2(c.X - a.X, c.Z - a.Z);
                     // Kept above zero so that two points at the same spot do not divide by zero.
-                    float Length = Mathf.Max(track.magnitude, 0.01f);
-                    var ride = track / Length;
+                    float length = Mathf.Max(track.magnitude, 0.01f);
+                    var ride = track / length;
                     // The strip reaches 1.2 m beyond the half width into the bank.
                     float span = river[k].HalfWidth + 1.2f;
 
@@ -581,18 +581,18 @@ namespace Quavolio.Client
                     var right = new Vector2(-ride.y, ride.x) * span;
 
                     // Steeper stretches flow faster.
-                    float downstream = Mathf.Clamp(0.5f + 14f * Mathf.Max(0f, a.Surface - c.Surface) / Length, 0.5f, 2.6f);
+                    float downstream = Mathf.Clamp(0.5f + 14f * Mathf.Max(0f, a.Surface - c.Surface) / length, 0.5f, 2.6f);
                     float x0 = river[k].X - right.x, z0 = river[k].Z - right.y;
                     float x1 = river[k].X + right.x, z1 = river[k].Z + right.y;
                     // The surface never rises above the bank.
-                    Line.Add(new Vector3(x0, Mathf.Min(river[k].Surface, Land.Height(x0, z0) + 0.05f), z0));
-                    Line.Add(new Vector3(x1, Mathf.Min(river[k].Surface, Land.Height(x1, z1) + 0.05f), z1));
+                    verts.Add(new Vector3(x0, Mathf.Min(river[k].Surface, Land.Height(x0, z0) + 0.05f), z0));
+                    verts.Add(new Vector3(x1, Mathf.Min(river[k].Surface, Land.Height(x1, z1) + 0.05f), z1));
                     // The UV holds the flow direction scaled by the speed, not a texture position.
                     uv.Add(ride * downstream);
                     uv.Add(ride * downstream);
                     if (linked)
                     {
-                        int g = Line.Count - 4;
+                        int g = verts.Count - 4;
                         tris.Add(g);     tris.Add(g + 2); tris.Add(g + 1);
                         tris.Add(g + 1); tris.Add(g + 2); tris.Add(g + 3);
                         // The last two triangles repeat the first two with the opposite winding,
@@ -605,34 +605,34 @@ namespace Quavolio.Client
                 }
 
                 if (tris.Count == 0) continue;
-                var Hill = new Mesh { indexFormat = IndexFormat.UInt32, name = "River" };
-                Hill.SetVertices(Line);
-                Hill.SetUVs(0, uv);
-                Hill.SetTriangles(tris, 0);
-                var normals = new Vector3[Line.Count];
+                var riverMesh = new Mesh { indexFormat = IndexFormat.UInt32, name = "River" };
+                riverMesh.SetVertices(verts);
+                riverMesh.SetUVs(0, uv);
+                riverMesh.SetTriangles(tris, 0);
+                var normals = new Vector3[verts.Count];
                 for (int k = 0; k < normals.Length; k++) normals[k] = Vector3.up;
-                Hill.normals = normals;
-                Hill.RecalculateBounds();
-                Add("River", Hill, riverMat);
+                riverMesh.normals = normals;
+                riverMesh.RecalculateBounds();
+                Add("River", riverMesh, riverMat);
                 made++;
             }
             Debug.Log("Placed " + made + " rivers");
 
             // The lakes are a grid of their own, over the cells covered in water.
             int n = 2048 + 1;
-            var LakeSheets = new Dictionary<int, (List<Vector3> verts, List<int> tris, Dictionary<int, int> made)>();
+            var lakeSheets = new Dictionary<int, (List<Vector3> verts, List<int> tris, Dictionary<int, int> made)>();
             (List<Vector3> verts, List<int> tris, Dictionary<int, int> made) sheet = default;
             float level = 0f;
             var near = default(Quavolio.Net.Terrain.RiverPoint);
             for (int gz = 0; gz < n - 1; gz++)
                 for (int gx = 0; gx < n - 1; gx++)
                 {
-                    int lake = AGrid(gx, gz);
+                    int lake = LakeAt(gx, gz);
                     // A cell belongs to a lake when any of its four corners is under it. The first
                     // corner found decides which lake.
-                    if (lake < 0 && AGrid(gx + 1, gz) >= 0) lake = AGrid(gx + 1, gz);
-                    if (lake < 0 && AGrid(gx, gz + 1) >= 0) lake = AGrid(gx, gz + 1);
-                    if (lake < 0 && AGrid(gx + 1, gz + 1) >= 0) lake = AGrid(gx + 1, gz + 1);
+                    if (lake < 0 && LakeAt(gx + 1, gz) >= 0) lake = LakeAt(gx + 1, gz);
+                    if (lake < 0 && LakeAt(gx, gz + 1) >= 0) lake = LakeAt(gx, gz + 1);
+                    if (lake < 0 && LakeAt(gx + 1, gz + 1) >= 0) lake = LakeAt(gx + 1, gz + 1);
                     if (lake < 0) continue;
 
                     // A cell where a river runs is the river's, since the two covers must not double up.
@@ -641,18 +641,18 @@ namespace Quavolio.Client
                         overRiver = Land.RiverDistance((gx + d % 2) * 4f, (gz + d / 2) * 4f, ref near) < near.HalfWidth + 1.2f;
                     if (overRiver) continue;
 
-                    if (!LakeSheets.TryGetValue(lake, out sheet)) LakeSheets[lake] = sheet = (new List<Vector3>(), new List<int>(), new Dictionary<int, int>());
+                    if (!lakeSheets.TryGetValue(lake, out sheet)) lakeSheets[lake] = sheet = (new List<Vector3>(), new List<int>(), new Dictionary<int, int>());
 
-                    // ACell reads sheet and level, so both must be set for this lake before the
+                    // SheetVertex reads sheet and level, so both must be set for this lake before the
                     // corners are made. Each lake keeps its own vertices, so a lake's sheet sits
                     // at that lake's level.
                     level = Land.Lakes[lake];
-                    int a = ACell(gx, gz), b = ACell(gx + 1, gz), d2 = ACell(gx, gz + 1), e = ACell(gx + 1, gz + 1);
-                    sheet.tris.Add(a); sheet.tris.Add(d2); sheet.tris.Add(b);
-                    sheet.tris.Add(b); sheet.tris.Add(d2); sheet.tris.Add(e);
+                    int a = SheetVertex(gx, gz), b = SheetVertex(gx + 1, gz), c = SheetVertex(gx, gz + 1), e = SheetVertex(gx + 1, gz + 1);
+                    sheet.tris.Add(a); sheet.tris.Add(c); sheet.tris.Add(b);
+                    sheet.tris.Add(b); sheet.tris.Add(c); sheet.tris.Add(e);
                 }
 
-            foreach (var kv in LakeSheets)
+            foreach (var kv in lakeSheets)
             {
                 var lm = new Mesh { indexFormat = IndexFormat.UInt32, name = "Lake" };
                 lm.SetVertices(kv.Value.verts);
@@ -663,7 +663,7 @@ namespace Quavolio.Client
                 lm.RecalculateBounds();
                 Add("Lake", lm, lakeMat);
             }
-            Debug.Log("Placed " + LakeSheets.Count + " lakes");
+            Debug.Log("Placed " + lakeSheets.Count + " lakes");
 
             void Add(string name, Mesh mesh, Material material)
             {
@@ -676,7 +676,7 @@ namespace Quavolio.Client
             }
 
             // The lake at a height-map point, or -1 when the ground there is not under its water.
-            int AGrid(int gx, int gz)
+            int LakeAt(int gx, int gz)
             {
                 int index = Land.LakeAtGrid(gx, gz);
                 // A point counts only when its ground is strictly below that lake's level. A
@@ -686,7 +686,7 @@ namespace Quavolio.Client
             }
 
             // The vertex of the current lake sheet at a height-map point, made on first use.
-            int ACell(int gx, int gz)
+            int SheetVertex(int gx, int gz)
             {
                 int key = gz * n + gx;
                 if (!sheet.made.TryGetValue(key, out int v))
@@ -810,17 +810,17 @@ namespace Quavolio.Client
                     }
                 }
 
-                var Hill = new Mesh { indexFormat = IndexFormat.UInt32 };
-                Hill.SetVertices(verts);
-                Hill.SetUVs(0, uv);
-                Hill.SetTriangles(tris, 0);
-                Hill.RecalculateNormals();
-                Hill.RecalculateTangents();
-                Hill.RecalculateBounds();
+                var mesh = new Mesh { indexFormat = IndexFormat.UInt32 };
+                mesh.SetVertices(verts);
+                mesh.SetUVs(0, uv);
+                mesh.SetTriangles(tris, 0);
+                mesh.RecalculateNormals();
+                mesh.RecalculateTangents();
+                mesh.RecalculateBounds();
 
                 var go = new GameObject("Road");
                 go.transform.SetParent(group, false);
-                go.AddComponent<MeshFilter>().sharedMesh = Hill;
+                go.AddComponent<MeshFilter>().sharedMesh = mesh;
                 var mr = go.AddComponent<MeshRenderer>();
                 mr.sharedMaterial = track;
 
