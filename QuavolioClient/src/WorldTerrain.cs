@@ -385,7 +385,7 @@ namespace Quavolio.Client
             const int R = 1024;
             // Indexed row, column, layer, which is the order SetAlphamaps takes. A block holds
             // 1024 × 1024 × 8 floats.
-            var T = new float[R, R, LayerCount];
+            var paint = new float[R, R, LayerCount];
             // The ground paint has 2 m samples. The four blocks of 1024 make GroundRes, 4096.
             // Block 3's last sample is at (4095.5) × 2 = 8191 m.
             float step = 8192f / GroundRes;
@@ -394,14 +394,14 @@ namespace Quavolio.Client
             Parallel.For(0, R, row =>
             {
                 Span<float> w = stackalloc float[8];
-                float Z = (zBlock * R + row + 0.5f) * step;
-                for (int X = 0; X < R; X++)
+                float z = (zBlock * R + row + 0.5f) * step;
+                for (int col = 0; col < R; col++)
                 {
-                    float x = (xBlock * R + X + 0.5f) * step;
-                    Ground(land, s, x, Z, w);
+                    float x = (xBlock * R + col + 0.5f) * step;
+                    Ground(land, s, x, z, w);
 
                     // Under the trees the grass and heather give way to forest floor.
-                    float ws = Noise.Smoothstep(0.12f, 0.5f, WoodsAt(x, Z) + 0.08f * Noise.Fbm(x / 7f, Z / 7f, s + 46, 2, 0.5f, 2.03f));
+                    float ws = Noise.Smoothstep(0.12f, 0.5f, WoodsAt(x, z) + 0.08f * Noise.Fbm(x / 7f, z / 7f, s + 46, 2, 0.5f, 2.03f));
                     if (ws > 0f)
                     {
                         // The share moved to forest floor is taken from the four grass and heather
@@ -412,10 +412,10 @@ namespace Quavolio.Client
                         w[Forest] = w[Forest] + grass;
                     }
 
-                    for (int layer = 0; layer < LayerCount; layer++) T[row, X, layer] = w[layer];
+                    for (int layer = 0; layer < LayerCount; layer++) paint[row, col, layer] = w[layer];
                 }
             });
-            return T;
+            return paint;
         }
 
         /// <summary>How wooded the spot is, from 0 to 1, interpolated from the woods map.</summary>
