@@ -390,11 +390,11 @@ namespace Quavolio.Client
         {
             if (_mist == null) return;
             // 8192 / 32 gives a 256 by 256 grid, with one height sampled at each cell's centre.
-            var n = Mathf.CeilToInt(8192f / MistCell);
+            var n = Mathf.CeilToInt(Protocol.MapSize / MistCell);
             var h = new float[n * n];
             for (var z = 0; z < n; z++)
                 for (var x = 0; x < n; x++)
-                    h[z * n + x] = land.Height((x + .5f) * 32, (z + .5f) * 32);
+                    h[z * n + x] = land.Height((x + .5f) * MistCell, (z + .5f) * MistCell);
             // Two passes, along x and then z, give the mean over a 19 by 19 box. Near the edges
             // only the cells inside the map count.
             var wide = Filter(Filter(h, n, 1, 0, false), n, 0, 1, false);
@@ -417,7 +417,7 @@ namespace Quavolio.Client
             // as floats.
             tops.Apply(false, true);
             Shader.SetGlobalTexture("_MistTops", tops);
-            Shader.SetGlobalFloat("_MistMapSize", 8192f);
+            Shader.SetGlobalFloat("_MistMapSize", Protocol.MapSize);
             _mist.enabled = true;
         }
 

@@ -141,7 +141,7 @@ namespace Quavolio.Client
                         // step see the loops' final value of 4 when it runs.
                         int x0 = gx, z0 = gz;
                         // Block (1, 2) is written at alphamap (1024, 2048).
-                        steps.Add(($"ground {gx},{gz}", () => _data.SetAlphamaps(x0 * 1024, z0 * 1024, GroundBlock(x0, z0)))); }
+                        steps.Add(($"ground {gx},{gz}", () => _data.SetAlphamaps(x0 * BlockRes, z0 * BlockRes, GroundBlock(x0, z0)))); }
                 // One foliage spec per art of each plant layer, the layer's density shared among its arts.
                 {
                     var specs = new List<FoliageField.Spec>();
@@ -238,7 +238,7 @@ namespace Quavolio.Client
             var woods = new float[SplatRes * SplatRes];
             // Each tree darkens the floor a little around it, a smooth blob rather than a copy of the
             // crown, so the plants under it can thin out.
-            float step = 8192f / SplatRes;
+            float step = Protocol.MapSize / SplatRes;
             // Cover cells are 8192 / 2048 = 4 m across.
             foreach (var tree in trees)
             {
@@ -388,7 +388,7 @@ namespace Quavolio.Client
             var paint = new float[R, R, LayerCount];
             // The ground paint has 2 m samples. The four blocks of 1024 make GroundRes, 4096.
             // Block 3's last sample is at (4095.5) × 2 = 8191 m.
-            float step = 8192f / GroundRes;
+            float step = Protocol.MapSize / GroundRes;
             var land = Land;
             uint s = (uint)_seed;
             Parallel.For(0, R, row =>
@@ -424,8 +424,8 @@ namespace Quavolio.Client
             if (_woods == null) return 0f;
             // The -0.5 lines up with the centre-of-cell samples. The clamp to 2046.999 keeps ix +
             // 1 and iz + 1 inside the map. Example: x = 6 m gives fx = 6 / 8192 × 2048 - 0.5 = 1.
-            float fx = Mathf.Clamp(x / 8192f * SplatRes - 0.5f, 0f, SplatRes - 1.001f);
-            float fz = Mathf.Clamp(z / 8192f * SplatRes - 0.5f, 0f, SplatRes - 1.001f);
+            float fx = Mathf.Clamp(x / Protocol.MapSize * SplatRes - 0.5f, 0f, SplatRes - 1.001f);
+            float fz = Mathf.Clamp(z / Protocol.MapSize * SplatRes - 0.5f, 0f, SplatRes - 1.001f);
             int ix = (int)fx, iz = (int)fz;
             float ui = fx - ix, uz = fz - iz;
             int i = iz * SplatRes + ix;
@@ -464,7 +464,7 @@ namespace Quavolio.Client
             tex.Apply(true, true);
             Shader.SetGlobalTexture("_GroundCoverMap", tex);
             // World x and z times this scale give 0–1 across the 8192 m land.
-            Shader.SetGlobalFloat("_GroundCoverScale", 1f / 8192f);
+            Shader.SetGlobalFloat("_GroundCoverScale", 1f / Protocol.MapSize);
         }
 
         private void MakeTerrain(float[,] heights)
@@ -478,7 +478,7 @@ namespace Quavolio.Client
             // The size is set after heightmapResolution, because setting the resolution rescales
             // the size. Its 450 m height and the -30 m position below must stay in step with the
             // span and offset in Compute.
-            d.size = new Vector3(8192f, 450f, 8192f);
+            d.size = new Vector3(Protocol.MapSize, 450f, Protocol.MapSize);
             d.SetHeights(0, 0, heights);
 
             // Each layer gets its own tile size, offset and tint.
@@ -525,7 +525,7 @@ namespace Quavolio.Client
             mat.SetTexture("_WaveTex", WaveNormals());
 
             // One flat sheet at sea level, reaching well past the land on every side.
-            var sea = Grid(-3000f, -3000f, 8192f + 6000f, 64f, (_, _) => true, 0f);
+            var sea = Grid(-3000f, -3000f, Protocol.MapSize + 6000f, 64f, (_, _) => true, 0f);
             Add("Sea", sea, mat);
 
             var riverMat = new Material(mat) { name = "River water" };
