@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.Rendering;
-using WmTerrain = Quavolio.Net.Terrain;
+using Terrain = Quavolio.Net.Terrain;
 
 namespace Quavolio.Client
 {
@@ -19,7 +19,7 @@ namespace Quavolio.Client
         private const float ChunkSize = 128f;
         private Camera? _cam;
 
-        public static FarmRenderer Create(Transform parent, Net.Farmland.Placed? farm, WmTerrain land)
+        public static FarmRenderer Create(Transform parent, Net.Farmland.Placed? farm, Terrain land)
         {
             var go = new GameObject("Farmland");
             go.transform.SetParent(parent, false);
@@ -58,7 +58,7 @@ namespace Quavolio.Client
         }
 
         // the bridges and their trestles. each span gets a deck laid along it from end to end
-        private void AddBridges(WmTerrain land)
+        private void AddBridges(Terrain land)
         {
             if (land.Bridges.Count == 0) return;
             var deck = Load("Bridge_Deck", 900f, true);
@@ -109,7 +109,7 @@ namespace Quavolio.Client
             Debug.Log($"BRIDGES {land.BridgeCount} bridges, {land.Bridges.Count} spans, {piers} trestle storeys");
         }
         
-        private void Build(Net.Farmland.Placed farm, WmTerrain land)
+        private void Build(Net.Farmland.Placed farm, Terrain land)
         {
             // one-unit cells. x 12.7, z 40.2 gives 1200040.
             static long Key(float x, float z) => (long)Mathf.FloorToInt(x) * 100000 + Mathf.FloorToInt(z);
@@ -173,8 +173,8 @@ namespace Quavolio.Client
             // the bridges, each span a deck along its slope, with trestles under the joints of a crossing
             AddBridges(land);
             // the homestead's own trees, drawn from scanned models through the foliage field
-            var ff0 = FoliageField.Instance;
-            if (ff0 != null && ff0.Usable && farm.Trees.Length > 0)
+            var foliage = FoliageField.Instance;
+            if (foliage != null && foliage.Usable && farm.Trees.Length > 0)
             {
                 var models = new ForestRenderer.Model[FieldTrees.Length];
                 for (int i = 0; i < FieldTrees.Length; i++)
@@ -212,7 +212,7 @@ namespace Quavolio.Client
                         baked[a] = a > 0 && tm.Mesh[a] == tm.Mesh[a - 1] && tm.Local[a] == tm.Local[a - 1]
                             ? baked[a - 1]
                             : (tm.Local[a] == Matrix4x4.identity ? tm.Mesh[a] : FoliageField.Bake(tm.Mesh[a], tm.Local[a], 0f));
-                    ff0.AddFixed("field tree " + FieldTrees[ty], baked, tm.Mats, 35f, 110f, 1100f, 0.008f, true, slots[ty].ToArray());
+                    foliage.AddFixed("field tree " + FieldTrees[ty], baked, tm.Mats, 35f, 110f, 1100f, 0.008f, true, slots[ty].ToArray());
                 }
             }
             Debug.Log($"FARMLAND {farm.Fences.Length} fence sections, {farm.Bales.Length} bales, {farm.Stands.Length} stands, {farm.Trees.Length} field trees");
