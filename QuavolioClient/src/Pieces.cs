@@ -23,7 +23,7 @@ public static class Pieces
     {
         var solids = BuildKit.Solids(in p);
         var world = new List<Matrix4x4>();
-        // DoorFour always takes the box path, even when it has solids, so it gets the hinge turn
+        // WoodDoorOpen always takes the box path, even when it has solids, so it gets the hinge turn
         // below.
         if (solids.Count > 0 && p.Kind != StructureKind.WoodDoorOpen)
         {
