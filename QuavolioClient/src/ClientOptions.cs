@@ -2,12 +2,13 @@ using System;
 using System.Globalization;
 using System.Net;
 using System.Net.Sockets;
+using Quavolio.Net;
 
 namespace Quavolio.Client
 {
     public sealed class ClientOptions
     {
-        public IPEndPoint Server = new IPEndPoint(IPAddress.Loopback, 27015);
+        public IPEndPoint Server = new IPEndPoint(IPAddress.Loopback, Protocol.DefaultPort);
         public string ServerText;
         public bool ServerGiven;
         public bool Autopilot;
@@ -75,7 +76,7 @@ namespace Quavolio.Client
             }
             int colon = s.LastIndexOf(':');
             string host = colon > 0 ? s.Substring(0, colon) : s;
-            int port = 27015;
+            int port = Protocol.DefaultPort;
             if (colon > 0)
             {
                 // NumberStyles.None rejects signs and spaces, so "+80" or "80 " fails as well as
