@@ -66,7 +66,7 @@ public sealed class LocalPlayer
         {
             _history[input.Seq % History] = input;
             Movement.Step(ref X, ref Z, ref Y, out vx, out vz, in input,
-                1f / 30f, Land);
+                Protocol.TickSeconds, Land);
         }
         _predicted[input.Seq % History] = new Vector3(X, Y, Z);
         Seq = input.Seq;
@@ -169,7 +169,7 @@ public sealed class LocalPlayer
                 var input = _history[q % History];
                 if (input.Seq != q) break;
                 Movement.Step(ref X, ref Z, ref Y, out rvx, out rvz, in input,
-                    1f / 30f, Land);
+                    Protocol.TickSeconds, Land);
                 _predicted[q % History] = new Vector3(X, Y, Z);
             }
 
@@ -260,7 +260,7 @@ public sealed class LocalPlayer
 
         // A held model is attached once per kind and kept afterwards; only the current kind is
         // shown.
-        if (HeldKind != 0 && !_held.ContainsKey(HeldKind))
+        if (HeldKind != StructureKind.None && !_held.ContainsKey(HeldKind))
         {
             _held[HeldKind] = HeldGun.Attach(cam, HeldKind);
         }
