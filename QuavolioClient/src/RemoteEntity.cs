@@ -164,7 +164,7 @@ namespace Quavolio.Client
         bool Jumped(int i)
         {
             float apart = Vector3.Distance(_pos[i - 1], _pos[i]);
-            float gap = (_ticks[i] - _ticks[i - 1]) * (1f / 30f);
+            float gap = (_ticks[i] - _ticks[i - 1]) * Protocol.TickSeconds;
             return apart > JumpMin && apart > JumpSpeed * gap;
         }
 
@@ -207,13 +207,13 @@ namespace Quavolio.Client
             {
                 // Past the newest sample: keep moving on the velocity it left behind, but
                 // never for longer than two ticks.
-                float ahead = Mathf.Min(renderTick - _ticks[_count - 1], MaxAheadTicks) * (1f / 30f);
+                float ahead = Mathf.Min(renderTick - _ticks[_count - 1], MaxAheadTicks) * Protocol.TickSeconds;
                 // With a single sample, the server's velocity is used as it is.
                 Vector3 extrapolated = _vel[_count - 1];
                 if (_count > 1)
                 {
                     // The velocity the last two samples' positions show, a tick being 1/30 s.
-                    float last = (_ticks[_count - 1] - _ticks[_count - 2]) * (1f / 30f);
+                    float last = (_ticks[_count - 1] - _ticks[_count - 2]) * Protocol.TickSeconds;
                     extrapolated = (_pos[_count - 1] - _pos[_count - 2]) / last;
                     extrapolated.y = 0f;
                     // Anything over 20 units/s matches the jump speed and is not extrapolated.
