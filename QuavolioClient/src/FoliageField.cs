@@ -92,7 +92,7 @@ namespace Quavolio.Client
 
             var reach = 0f;
             // Reach comes from every spec, including any whose art fails to load below.
-            foreach (var s in (IEnumerable<Spec>)specs) reach = Mathf.Max(reach, s.Range);
+            foreach (var s in specs) reach = Mathf.Max(reach, s.Range);
             f._reach = Mathf.CeilToInt(reach / CellSize);
             // Cells are wanted within _reach of the camera's cell but only dropped past _reach +
             // 1, so up to 2 * _reach + 3 a side can be held at once, and the slot count covers
@@ -102,7 +102,7 @@ namespace Quavolio.Client
             f._slots = side * side;
             for (var i = f._slots - 1; i >= 0; i--) f._free.Push(i);
 
-            foreach (var s in (IEnumerable<Spec>)specs)
+            foreach (var s in specs)
             {
                 var l = f.MakePlantLayer(s);
                 if (l == null) continue;
@@ -396,8 +396,8 @@ namespace Quavolio.Client
         {
             // The cover map spans the same 8192 m; at _res 1024 a texel is 8 m. cover must hold
             // _res × _res bytes.
-            var tx = Mathf.Clamp((int)(x / 8192f * _res), 0, _res - 1);
-            var tz = Mathf.Clamp((int)(z / 8192f * _res), 0, _res - 1);
+            var tx = Mathf.Clamp((int)(x / Quavolio.Net.Protocol.MapSize * _res), 0, _res - 1);
+            var tz = Mathf.Clamp((int)(z / Quavolio.Net.Protocol.MapSize * _res), 0, _res - 1);
             return cover[tz * _res + tx] / 255f;
         }
 
@@ -626,12 +626,12 @@ namespace Quavolio.Client
                 _cull.Dispatch(_kernel, Mathf.CeilToInt(l.Count / 256f), 1, 1);
                 var arg = 0;
                 for (var i = 0; i < l.Levels; i++)
-                    for (var s2 = 0; s2 < l.Subs[i]; s2++, arg++)
+                    for (var sub = 0; sub < l.Subs[i]; sub++, arg++)
                     {
                         // The drawn count comes straight off the GPU — no readback, so no frame
                         // late at the edge of the cull.
                         GraphicsBuffer.CopyCount(l.Vis[i], l.Args, (arg * 5 + 1) * 4);
-                        var mat = l.Mats[i][s2];
+                        var mat = l.Mats[i][sub];
                         // The count is still copied for a submesh without a material, or under
                         // -nofoliagedraw; only the draw is skipped.
                         if (mat == null || NoDraw) continue;
