@@ -25,7 +25,7 @@ public sealed class AnimalBody
 	private const float SlowestCycle = 0.5f;
 	private const float FastestCycle = 2.5f;
 
-	private readonly Species _s;
+	private readonly Species _species;
 	private readonly Animator _animator;
 	private readonly Transform _body;
 	private readonly SkinnedMeshRenderer[] _skins;
@@ -55,7 +55,7 @@ public sealed class AnimalBody
 
 	private AnimalBody(Species s, Animator animator, Transform body, uint id)
 	{
-		_s = s;
+		_species = s;
 		_animator = animator;
 		_body = body;
 		_skins = body.GetComponentsInChildren<SkinnedMeshRenderer>();
@@ -163,18 +163,18 @@ public sealed class AnimalBody
 		}
 		foreach (string row in rows.text.Split('\n'))
 		{
-			string[] at = row.Trim().Split('=');
-			if (at.Length == 2 && float.TryParse(at[1], NumberStyles.Float, CultureInfo.InvariantCulture, out float metres))
+			string[] parts = row.Trim().Split('=');
+			if (parts.Length == 2 && float.TryParse(parts[1], NumberStyles.Float, CultureInfo.InvariantCulture, out float metres))
 			{
-				if (at[0] == "Walk")
+				if (parts[0] == "Walk")
 				{
 					walk = metres;
 				}
-				else if (at[0] == "Run")
+				else if (parts[0] == "Run")
 				{
 					run = metres;
 				}
-				else if (at[0] == "Fly")
+				else if (parts[0] == "Fly")
 				{
 					fly = metres;
 				}
@@ -206,11 +206,11 @@ public sealed class AnimalBody
 			string state;
 			// Hysteresis: a deer starts running above 2.6 m/s and only drops to Walk below 1.95.
 			// Walk likewise starts above 0.15 and stops below 0.08.
-			if (pace > (running ? _s.RunAt * 0.75f : _s.RunAt))
+			if (pace > (running ? _species.RunAt * 0.75f : _species.RunAt))
 				state = "Run";
 			else if (pace > (moving ? WalkUntil : WalkAt))
 				state = "Walk";
-			else if (_s.Reach > 0f && Flat(you - _body.position).sqrMagnitude < _s.Reach * _s.Reach)
+			else if (_species.Reach > 0f && Flat(you - _body.position).sqrMagnitude < _species.Reach * _species.Reach)
 				state = "Attack";
 			else
 				state = Resting(now);
@@ -229,7 +229,7 @@ public sealed class AnimalBody
 		}
 		//The pace follows the ground, so a small deer doesn't slide and a hill doesn't
 		//outrun the feet; with no stride measured it runs in step (1).
-		float stride = _playing == "Run" ? _s.RunStride : _playing == "Walk" ? _s.WalkStride : 0;
+		float stride = _playing == "Run" ? _species.RunStride : _playing == "Walk" ? _species.WalkStride : 0;
 		// With a 1.2 m walk stride, 0.6 m/s gives 0.5 cycles a second and 6 m/s is held to 2.5.
 		float step = stride > 0.05f ? Mathf.Clamp(pace / stride, SlowestCycle, FastestCycle) : 1;
 		// Eases toward the target with a 0.25 s time constant, the same at any frame rate.
@@ -280,7 +280,7 @@ public sealed class AnimalBody
 			return _rest;
 		double roll = _rng.NextDouble();
 		// A wolf howls 12%, eats 48% and idles 40% of the time; the others eat 60% and idle 40%.
-		_rest = _s.Howls && roll < 0.12 ? "Howl" : roll < 0.6 ? "Eat" : "Idle";
+		_rest = _species.Howls && roll < 0.12 ? "Howl" : roll < 0.6 ? "Eat" : "Idle";
 		// Each rest lasts 4 to 12 s.
 		_restUntil = now + 4 + (float)_rng.NextDouble() * 8;
 		return _rest;
