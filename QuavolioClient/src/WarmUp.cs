@@ -98,10 +98,10 @@ public sealed class WarmUp
             return true;
         }
         // With 3 views, frame 9 gives step 4, which is view 1 at heading 0.
-        var (pos, yaw) = _views[(_frame / 2) / Yaws.Length];
+        var (pos, yaw) = _views[(_frame / FramesPerView) / Yaws.Length];
         // Pitched a little down, the way play looks.
         cam.transform.SetPositionAndRotation(pos,
-            Quaternion.Euler(8, yaw + Yaws[(_frame / 2) % Yaws.Length], 0));
+            Quaternion.Euler(8, yaw + Yaws[(_frame / FramesPerView) % Yaws.Length], 0));
         _frame++;
         return false;
     }
