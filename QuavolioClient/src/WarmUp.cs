@@ -111,7 +111,7 @@ public sealed class WarmUp
         // Eye height of 1.65 above the ground at (1, 1), with ground below zero treated as zero.
         float h = Mathf.Max(_world.Land.Height(1, 1), 0) + 1.65f;
         cam.transform.SetPositionAndRotation(new Vector3(1, h, 1),
-                                             Quaternion.Euler(ShelfDistance, 0, 0));
+                                             Quaternion.Euler(12, 0, 0));
     }
 
     // Each kind's own mesh and materials, put on a shelf in front of the
@@ -202,6 +202,6 @@ public sealed class WarmUp
             float x = b.X, z = Mathf.Max(1, b.Z - 25);      // south of it, looking north
             _views.Add((new Vector3(x, land.Height(x, z) + 3, z), 0));
         }
-        _views.Add((new Vector3(4096, ShelfDistance, -40), 0));
+        _views.Add((new Vector3(4096, 12, -40), 0));
     }
 }
