@@ -168,8 +168,8 @@ namespace Quavolio.Client
             // Update collects the answer once it's done.
             _lookup = Task.Run(() =>
             {
-                var p = ClientOptions.TryParseEndPoint(address, out var ep, out var error);
-                return (p, ep, error);
+                var ok = ClientOptions.TryParseEndPoint(address, out var ep, out var error);
+                return (ok, ep, error);
             });
         }
 
