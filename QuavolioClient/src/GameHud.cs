@@ -365,8 +365,8 @@ public sealed class GameHud
         // 980. The row count must match the number of DrawBar calls below, or the stack drifts.
         var y = _h - Margin - rows * BarRow;
         // Flag bits as used here: 1 bleeding, 64 broken leg, 2 starving, 8 sick, 4 dehydrated.
-        var bleeding = (vitals.Flags & (int)VitalFlags.Bleeding) != 0;
-        var broken = (vitals.Flags & (int)VitalFlags.BrokenLeg) != 0;
+        var bleeding = (vitals.Flags & VitalFlags.Bleeding) != 0;
+        var broken = (vitals.Flags & VitalFlags.BrokenLeg) != 0;
         DrawBar(ref y, "Health", c.Player.Health,
             bleeding && broken ? "Bleeding, broken leg" : bleeding ? "Bleeding" : broken ? "Broken leg"
                                                                                           : null);
@@ -375,11 +375,11 @@ public sealed class GameHud
             return;
         }
         DrawBar(ref y, "Food", vitals.Food,
-            (vitals.Flags & (int)VitalFlags.Starving) != 0 ? "Starving"
-                : (vitals.Flags & (int)VitalFlags.Sick) != 0 ? "Sick"
+            (vitals.Flags & VitalFlags.Starving) != 0 ? "Starving"
+                : (vitals.Flags & VitalFlags.Sick) != 0 ? "Sick"
                                           : null);
         DrawBar(ref y, "Water", vitals.Water,
-            (vitals.Flags & (int)VitalFlags.Dehydrated) != 0 ? "Dehydrated" : null);
+            (vitals.Flags & VitalFlags.Dehydrated) != 0 ? "Dehydrated" : null);
         if (infected)
         {
             // Fills as it gets worse, so this one goes red as it fills.
